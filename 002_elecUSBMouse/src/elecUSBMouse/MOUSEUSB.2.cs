@@ -1,0 +1,873 @@
+using CyUSB;
+using NAudio.Wave;
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace elecUSBMouse
+{
+	public partial class MOUSEUSB
+	{
+		private static void GetConnectedDevices_AOC()
+		{
+			string pathcol = "col06";
+			int num = usbDevices_back.Count;
+			foreach (USBDevice item in usbDevices_back)
+			{
+				if (item.VendorID == 13652)
+				{
+					type_mouse = 4;
+					deviceIndex = usbDevices_back.DeviceIndex(item);
+					if (item.Path != null)
+					{
+						if (item.Path.IndexOf(pathcol) > -1)
+                        {
+							if ((object)myHidDeviceInfo != null)
+							{
+								myHidDeviceInfo.Dispose();
+							}
+							myHidDeviceInfo = (item as CyHidDevice);
+						}
+					}
+				}
+			}
+			int num2 = usbDevices.Count;
+			foreach (USBDevice item2 in usbDevices)
+			{
+				if (item2.VendorID == 13652)
+				{
+					type_mouse = 4;
+					deviceIndex = usbDevices.DeviceIndex(item2);
+					have_hid = 2;
+					if (item2.Path != null)
+					{
+						if (item2.Path.IndexOf(pathcol) > -1)
+						{
+							myHidDevice=(item2 as CyHidDevice);
+						}
+					}
+				}
+			}
+		}
+		private static void GetConnectedDevices_by()
+		{
+			int num = usbDevices_back.Count;
+			string pathcol="col01";
+			foreach (USBDevice item in usbDevices_back)
+			{
+				if ((item.VendorID==0x1EA7&&item.ProductID==0x64)||(item.VendorID==0x1EA7&&item.ProductID==0x66) || ( item.VendorID == 0x32C2  && item.ProductID == 0x64)||(item.VendorID == 0x32C2  && item.ProductID == 0x66)||(item.VendorID == 0x1EA7  && item.ProductID == 0x67))
+				{
+					if (item.VendorID == 0x1EA7  && item.ProductID == 0x64)
+					{
+                        pathcol = "col01";
+					}
+					if (item.VendorID == 0x1EA7  && item.ProductID == 0x66)
+					{
+                        pathcol = "col02";
+					}
+					if (item.VendorID == 0x32C2 && item.ProductID == 0x64)
+					{
+                        pathcol = "col01";
+					}
+					if (item.VendorID == 0x32C2 && item.ProductID == 0x66)
+					{
+                        pathcol = "col02";
+					}
+					if (item.VendorID == 0x1EA7 && item.ProductID == 0x67)
+					{
+						pathcol="col02";
+					}
+					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", pathcol + "keytest....\n");
+					deviceIndex = usbDevices_back.DeviceIndex(item);
+					if (item.Path != null)
+					{
+						if (item.Path.IndexOf(pathcol) > -1)
+						{
+							if ((object)myHidDeviceback != null)
+							{
+								myHidDeviceback.Dispose();
+							}
+							myHidDeviceback = (item as CyHidDevice);
+						}
+					}
+				}
+			}
+			int num2 = usbDevices.Count;
+			foreach (USBDevice item2 in usbDevices)
+			{
+				if ((item2.VendorID == 0x1EA7 && item2.ProductID == 0x64) || (item2.VendorID == 0x1EA7 && item2.ProductID == 0x66) || (item2.VendorID == 0x32C2  && item2.ProductID == 0x64) || (item2.VendorID == 0x32C2 && item2.ProductID == 0x66) || (item2.VendorID == 0x1EA7 && item2.ProductID == 0x67))
+				{
+					if (item2.VendorID == 0x1EA7 && item2.ProductID == 0x64)
+					{
+						pathcol = "col01";
+					}
+					if (item2.VendorID == 0x1EA7 && item2.ProductID == 0x66)
+					{
+						pathcol = "col02";
+					}
+					if (item2.VendorID == 0x32C2 && item2.ProductID == 0x64)
+					{
+						pathcol = "col01";
+					}
+					if (item2.VendorID == 0x32C2 && item2.ProductID == 0x66)
+					{
+						pathcol = "col02";
+					}
+					if (item2.VendorID == 0x1EA7 && item2.ProductID == 0x67)
+					{
+						pathcol = "col02";
+					}
+					deviceIndex = usbDevices.DeviceIndex(item2);
+					if (item2.Path != null)
+					{
+						if (item2.Path.IndexOf(pathcol) > -1)
+						{
+							if ((object)myHidDevice != null)
+							{
+								myHidDevice.Dispose();
+							}
+							myHidDevice = (item2 as CyHidDevice);
+							type_mouse =3;
+							have_hid = 2;
+						}
+					}
+				}
+			}
+		}
+		private static void UsbDevices_DeviceAttached(object sender, EventArgs e)
+		{
+			USBEventArgs uSBEventArgs = e as USBEventArgs;
+			Console.WriteLine("usb add123....");
+			File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", uSBEventArgs.VendorID + "UsbDevices_DeviceAttached..\n");
+			startevent_add = true;
+			if (uSBEventArgs.VendorID == 0x10D6 && uSBEventArgs.ProductID == 45064)
+			{
+				Console.WriteLine("usb add 789....");
+			}
+		}
+		private static void UsbDevices_DeviceRemoved(object sender, EventArgs e)
+		{
+			USBEventArgs uSBEventArgs = e as USBEventArgs;
+			if (type_mouse == 7)
+			{
+				return;
+			}
+			if (uSBEventArgs.VendorID == 4310||uSBEventArgs.VendorID == 26229 || uSBEventArgs.VendorID ==7847 || uSBEventArgs.VendorID == 12994 || uSBEventArgs.VendorID==13652 || uSBEventArgs.VendorID==6700 || uSBEventArgs.VendorID==26229 )
+			{
+				File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", have_hid + "have_hid..\n");
+				if (hs_type)
+				{
+					hs_token_str = "";
+					hs_urlparam_str = "";
+					stb_app_deinit();
+				}
+				if (have_hid == 2)
+				{
+					have_hid = 1;
+					statsu_connetc_usb = 3;
+					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "UsbDevices_DeviceRemoved 123123..\n");
+                    if (m_back_usbaddremove != null)
+                    {
+						testconnectack("connected_fail");
+                    }
+					if (uSBEventArgs.VendorID == 13652 )
+					{
+						myHidDevice = null;
+						myHidDeviceback = null;
+						myHidDeviceInfo = null;
+					}
+					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", uSBEventArgs.VendorID + "UsbDevices_DeviceRemoved1231..\n");
+				}
+			}
+		}
+		public int ReceiveUSBData(byte[] data)
+		{
+			int num = 0;
+			if((object)myHidDevice!=null)
+			{
+				if (myHidDevice.ReadInput())
+				{
+					num = myHidDevice.Inputs.RptByteLen;
+					if (num > 0)
+					{
+						for (int i = 0; i < num - 1; i++)
+						{
+							data[i] = myHidDevice.Inputs.DataBuf[i];
+						}
+					}
+				}
+				else if (myHidDevice.ReadInput())
+				{
+					num = myHidDevice.Inputs.RptByteLen;
+					if (num > 0)
+					{
+						for (int j = 0; j < num - 1; j++)
+						{
+							data[j] = myHidDevice.Inputs.DataBuf[j];
+						}
+					}
+				}
+			}
+			return num;
+		}
+		public static int ReceiveUSBDataInfo(byte[] data)
+		{
+			int result = 0;
+			if ((object)myHidDeviceInfo != null)
+			{
+				if (myHidDeviceInfo.ReadInput())
+				{
+					result = myHidDeviceInfo.Inputs.RptByteLen;
+					if (result > 0)
+					{
+						for (int i = 0; i < result - 1; i++)
+						{
+							data[i] = myHidDeviceInfo.Inputs.DataBuf[i];
+						}
+					}
+				}
+				else if (myHidDeviceInfo.ReadInput())
+				{
+					result = myHidDeviceInfo.Inputs.RptByteLen;
+					if (result > 0)
+					{
+						for (int j = 0; j < result - 1; j++)
+						{
+							data[j] = myHidDeviceInfo.Inputs.DataBuf[j];
+						}
+					}
+				}
+			}
+			return result;
+		}
+		public bool SendUSBData(byte[] data, int length)
+		{
+			bool result = false;
+			if ((object)myHidDevice != null)
+			{
+				myHidDevice.Outputs.DataBuf[0] = myHidDevice.Outputs.ID;
+				for (int i = 0; i < length; i++)
+				{
+					myHidDevice.Outputs.DataBuf[i + 1] = data[i];
+				}
+				result = myHidDevice.WriteOutput();
+			}
+			return result;
+		}
+		public static bool SendUSBDataInfo(byte[] data, int length)
+		{
+			bool result = false;
+			if ((object)myHidDeviceInfo != null)
+			{
+				myHidDeviceInfo.Outputs.DataBuf[0] = myHidDeviceInfo.Outputs.ID;
+				for (int i = 0; i < 65; i++)
+				{
+					if (i < length)
+					{
+						myHidDeviceInfo.Outputs.DataBuf[i] = data[i];
+					}
+					else
+					{
+						myHidDeviceInfo.Outputs.DataBuf[i] = 0;
+					}
+				}
+				result = myHidDeviceInfo.WriteOutput();
+			}
+			return result;
+		}
+		public static bool SendUSBDataback(byte[] data, int length)
+		{
+			bool result = false;
+			if ((object)myHidDeviceback != null)
+			{
+				myHidDeviceback.Outputs.DataBuf[0] = myHidDeviceback.Outputs.ID;
+				int num = 65;
+				if(type_mouse==3)
+				{
+					num=9;
+				}
+				for (int i = 0; i < num; i++)
+				{
+					if (i < length)
+					{
+						myHidDeviceback.Outputs.DataBuf[i] = data[i];
+					}
+					else
+					{
+						myHidDeviceback.Outputs.DataBuf[i] = 0;
+					}
+				}
+				result = myHidDeviceback.WriteOutput();
+			}
+			return result;
+		}
+		public void sendcmdth()
+		{
+			if (m_back_cmdget != null)
+			{
+				m_back_cmdget.Invoke(cmd_hexstring);
+			}
+		}
+		public void startrecord()
+        {
+			try
+			{
+				if (waveSource != null)
+				{
+					waveSource.StartRecording();
+				}
+			}
+			catch
+			{
+				File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "error startrec...\n");
+				Console.WriteLine("StartRecording……");
+			}
+		}
+		public void stoprecord()
+		{
+			try
+			{
+				if (waveSource != null)
+				{
+					waveSource.StopRecording();
+				}
+			}
+			catch
+			{
+				File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "error stoprec...\n");
+				Console.WriteLine("StopRecording……");
+			}
+		}
+
+		public void TransfersThread()
+		{
+			byte[] array = new byte[100];
+			byte[] array2 = new byte[256];
+			byte[] sourceArray = new byte[32];
+			byte[] sourceArray2 = new byte[4960];
+			byte[] sourceArray3 = new byte[128];
+			byte[] array3 = new byte[1024];
+			byte[] array4 = new byte[200];
+			byte[] array5 = new byte[200];
+			byte[] array6 = new byte[496];
+			int lastindex= 0;
+			int lastindex_bt=0;
+			int lastindex_adpcm = 0;
+			while (bRunning)
+			{
+				Array.Clear(array, 0, array.Length);
+				int num = ReceiveUSBData(array);
+				if (num == 0)
+				{
+					break;
+				}
+				byte[] array7 = new byte[32];
+				Array.Copy(array, 0, array7, 0, 32);
+				string text = BitConverter.ToString(array7).Replace("-", "");
+				cmd_hexstring = text;
+				if (type_mouse == 7)
+				{
+                    var intro_1 = System.Text.Encoding.Default.GetString(array);
+					if (array[2] != 0 && array[3]==0 && array[4] ==0 && array[5] ==0 )
+                    {
+						string b1 =intro_1.Substring(1,2);
+						Console.WriteLine(b1);
+						info_brand_str=b1;
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_brand_str + "robinfo_brand_str...\n");
+					}
+					if (array[2] ==0 &&  array[3] ==0 && array[4]==0)
+					{
+						
+						int battery = (int)array[1];
+						Console.WriteLine(battery.ToString());
+						info_bat_str = battery.ToString();
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_bat_str + "robinfo_bat_str...\n");
+						
+                    }
+					if (text.Contains("EFAA080002E100E3") && array[9]!=0)
+					{
+						int yearp= array[9];
+						int monthp= array[10];
+						int dayp= array[11];
+						string b1=yearp.ToString()+"."+monthp.ToString()+"."+dayp.ToString();
+						Console.WriteLine(b1);
+						info_version_str=b1;
+						text=text.Replace("EFAA080002E100E3", "version");
+
+					}
+					if (text.Contains("5342544A"))
+					{
+						var intro = System.Text.Encoding.Default.GetString(array);
+						string b = intro.Substring(7, 12);
+						Console.WriteLine(b);
+						info_mac_str=b;
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_mac_str + "robinfo_mac_str...\n");
+					}
+					if (cmd_hexstring.Contains("00EFAA07"))
+					{
+						cmd_hexstring = "0A67FF18BC3100040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA08"))
+					{
+						cmd_hexstring = "0A67FF18BC3200040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA05"))
+					{
+						cmd_hexstring = "0A67FF18BC2100040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA06"))
+					{
+						cmd_hexstring = "0A67FF18BC2200040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA0A"))
+					{
+						cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA03"))
+					{
+						cmd_hexstring = "0A67FF18BC2500040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA04"))
+					{
+						cmd_hexstring = "0A67FF18BC2600040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA09"))
+					{
+						cmd_hexstring = "0A67FF18BC4300040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA01"))
+					{
+						cmd_hexstring = "0A67FF18BC2700040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("00EFAA02"))
+					{
+						cmd_hexstring = "0A67FF18BC2800040101C045028A0FA5";
+					}
+				}
+
+
+					if (type_mouse == 3)
+				{
+					if (text.Contains("B52D"))
+					{
+						string b1 = text.Substring(4, 6);
+						string before_1 = b1.Substring(0, 1);
+						string before_2 = b1.Substring(2, 2);
+						string before_3 = b1.Substring(4, 2);
+						info_mac_str = "42" + before_3 + before_2 + before_1 + "00000";
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_mac_str + "hexstring12...\n");
+					}
+					if (cmd_hexstring.Contains("B52C00"))
+					{
+						gunstr_by = cmd_hexstring.Substring(6, 8);
+					}
+					if (cmd_hexstring.Contains("B52C01"))
+					{
+						randomstr_by = cmd_hexstring.Substring(6, 4);
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_mac_str + "info_mac_str...\n");
+					}
+					if (cmd_hexstring.Contains("B5200443") || cmd_hexstring.Contains("B5208443")|| cmd_hexstring.Contains("B52080"))
+					{
+						cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
+					}
+
+					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", cmd_hexstring + "B5200057...\n");
+					if (cmd_hexstring.Contains("B5200057"))
+					{
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", cmd_hexstring + "cB5200057...\n");
+						cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
+					}
+				}
+				if (type_mouse == 2)
+				{
+					if (!text.Contains("05FFF1FEC03021"))
+					{
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", text + "hexstring12...\n");
+					}
+					if (hs_type && !text.Contains("05120A270056") )
+					{
+						if (text.Contains("05127B")&& text.Contains("7D"))
+						{
+							var intro = System.Text.Encoding.Default.GetString(array,2, num-2);
+							Console.WriteLine(intro);
+							File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", intro + "hexstring12...\n");
+							lastindex_bt=0;
+
+						}
+						else
+						if (text.Contains("05127B") && !text.Contains("7D"))
+						{
+							if (lastindex_bt + 19 > array4.Length)
+							{
+								lastindex_bt = 0;
+							}
+							Array.Copy(array, 2, array4, lastindex_bt, 19);
+							lastindex_bt=lastindex_bt+19;
+						}
+						else
+						if (!text.Contains("05127B") && text.Contains("7D") && lastindex_bt>0)
+						{
+							int last_index=(text.IndexOf("7D")/2)-2;
+							if (last_index >= 0 && lastindex_bt + last_index + 1 <= array4.Length)
+							{
+								Array.Copy(array, 2, array4, lastindex_bt, last_index+1);
+								lastindex_bt = lastindex_bt + last_index+1;
+								var intro = System.Text.Encoding.Default.GetString(array4, 0, lastindex_bt);
+								Console.WriteLine(intro);
+								File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", intro + "hexstring12...\n");
+							}
+							lastindex_bt=0;
+						}
+						else
+						if (lastindex_bt>0)
+						{
+							if (lastindex_bt + 19 > array4.Length)
+							{
+								lastindex_bt = 0;
+							}
+							else
+							{
+								Array.Copy(array, 2, array4, lastindex_bt, 19);
+								Console.WriteLine(Encoding.Default.GetString(array, 2, num - 2));
+								lastindex_bt=lastindex_bt+19;
+							}
+						}
+						else
+						if(lastindex_bt==0)
+						{
+							int last_index=(text.IndexOf("0000")+1)/2-2;
+							if(last_index<1)
+							{
+								Console.WriteLine(text);
+							}
+							if (last_index<0)
+							{
+								lastindex=0;
+							}
+							else if (last_index<18)
+							{
+								Byte[] array_data = new Byte[last_index+lastindex];
+								if (lastindex == 0)
+								{
+									Array.Copy(array, 2, array_data, 0, last_index);
+								}
+								else
+								{
+									Array.Copy(array5, 0, array_data, 0, lastindex);
+									Array.Copy(array, 2, array_data, lastindex, last_index);
+								}
+								if(last_index==7 && lastindex!=38)
+								{
+									Console.WriteLine(text);
+								}
+								Console.WriteLine("index_end:" +array_data.Length);
+								File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", array_data.Length + "stb_app_recv_data_from_device...\n");
+								stb_app_recv_data_from_device(array_data,(uint)array_data.Length);
+								lastindex=0;
+							}
+							else if (lastindex + last_index <= array5.Length)
+                            {
+								Console.WriteLine("save_index_end:" + last_index);
+								Array.Copy(array, 2, array5, lastindex, last_index);
+								lastindex=lastindex+last_index;
+							}
+							else
+							{
+								lastindex=0;
+							}
+						}
+					}
+					if (text.Contains("05FFF1FEC02210"))
+					{
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "mac123213...\n");
+						string a2 = text.Substring(34, 12);
+						if(array[11]==0)
+						{
+							info_brand_str=Encoding.Default.GetString(array, 9, 2).Replace("0","")+"00";
+						}
+						else
+						{
+							info_brand_str = Encoding.Default.GetString(array, 9, 4);
+						}
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_brand_str + "macqq12321312...\n");
+						info_mac_str = a2;
+					}
+					if (text.Contains("05FFF1FEC026"))
+                    {
+						int count_cpilist=array7[7];
+						if(count_cpilist>0)
+						{
+							info_cpilist_str="";
+							for(int i_1=0;i_1<count_cpilist;i_1++)
+                            {
+								info_cpilist_str=info_cpilist_str+(array7[8+i_1]*100).ToString()+",";
+							}
+							File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_cpilist_str + "info_cpilist_str...\n");
+						}
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09C06"))
+                    {
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "temp_dpi123213...\n");
+						string a2 = cmd_hexstring.Substring(14, 4);
+						int version_main=array7[7];
+						int version_small=array7[8];
+						info_version_str = "v" + version_small.ToString() + "." + version_main.ToString();
+						info_brand_str = a2;
+						int cpi_now=array7[9]*100;
+						int battery_now=array7[12];
+						info_bat_str=battery_now.ToString();
+						info_cpi_str=cpi_now.ToString();
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_cpi_str + "temp_dpi...\n");
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0101EF") || cmd_hexstring.Contains("03F9"))
+					{
+						cmd_hexstring = "0A67FF18BC3100040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0102EF") || cmd_hexstring.Contains("03FA"))
+					{
+						cmd_hexstring = "0A67FF18BC3200040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0109EF") || cmd_hexstring.Contains("03F1"))
+					{
+						cmd_hexstring = "0A67FF18BC2100040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0110EF") || cmd_hexstring.Contains("03F2"))
+					{
+						cmd_hexstring = "0A67FF18BC2200040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0103EF") || cmd_hexstring.Contains("03F6"))
+					{
+						cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0111EF") || cmd_hexstring.Contains("03F7"))
+					{
+						cmd_hexstring = "0A67FF18BC2500040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0112EF") || cmd_hexstring.Contains("03F8"))
+					{
+						cmd_hexstring = "0A67FF18BC2600040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0106EF"))
+					{
+						cmd_hexstring = "0A67FF18BC4300040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0113EF"))
+					{
+						cmd_hexstring = "0A67FF18BC2700040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0114EF"))
+					{
+						cmd_hexstring = "0A67FF18BC2800040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0104EF"))
+					{
+						cmd_hexstring = "0A67FF18BC3500040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0105EF"))
+					{
+						cmd_hexstring = "0A67FF18BC3600040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0107EF"))
+					{
+						cmd_hexstring = "0A67FF18BC3700040101C045028A0FA5";
+					}
+					if (cmd_hexstring.Contains("05FFF1FEC09F0108EF"))
+					{
+						cmd_hexstring = "0A67FF18BC3800040101C045028A0FA5";
+					}
+				}
+				string text2 = cmd_hexstring.Substring(10, cmd_hexstring.Length - 10);
+               
+				if (type_mouse == 1)
+				{
+					string aaa = BitConverter.ToString(array).Replace("-", "");
+					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", aaa + "hexstring1201...\n");
+					if (array[2] == 255 && array[4] == 188 && text.Contains(info_mac_str))
+					{
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", text + "hexstring1202...\n");
+						cmd_hexstring = "0A67FF18BC" + text2;
+						if (m_back_cmdget != null)
+						{
+							Thread thread = new Thread(sendcmdth);
+							thread.Start();
+						}
+					}
+					else
+					{
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", text + "hexstring1203...\n");
+						if (!needmic)
+						{
+							Array.Copy(array, 1, sourceArray, 0, 32);
+							Sbc_decoder(sourceArray, ref array2[0]);
+							Array.Copy(array2, 0, array3, lastindex_adpcm * 256, 256);
+							lastindex_adpcm++;
+
+							if (lastindex_adpcm == 4)
+							{
+								lastindex_adpcm = 0;
+								data_pcm_base64 = Convert.ToBase64String(array3);
+								rec_work=true;
+								if (m_back_dataget != null && !data_deal)
+								{
+									data_deal = true;
+									Thread thread = new Thread(senddatapcm);
+									thread.Start();
+
+								}
+
+							}
+						}
+					}
+				}
+				else if (text.Contains("05FFF1FEC03021"))
+                {
+					int ddd=array[7];
+					if (ddd==lastindex_adpcm)
+					{
+						Array.Copy(array, 8, sourceArray3, lastindex_adpcm*32, 32);
+						lastindex_adpcm++;
+						if (lastindex_adpcm == 4)
+						{
+							adpcm_decoder(sourceArray3, ref array6[0]);
+							lastindex_adpcm = 0;
+							Array.Copy(array6, 0, sourceArray2, count_send_data*496, 496);
+							
+							count_send_data ++;
+
+							if (count_send_data == 10)
+							{
+								count_send_data = 0;
+                           
+								using (FileStream fileStream = new FileStream("d:\\test1231.pcm", FileMode.Append))
+								{
+									fileStream.Write(sourceArray2, 0, sourceArray2.Length);
+								}
+								data_pcm_base64 = Convert.ToBase64String(sourceArray2);
+								rec_work=true;
+								if (m_back_dataget != null && !data_deal)
+								{
+									data_deal = true;
+
+									Thread thread = new Thread(senddatapcm);
+									thread.Start();
+
+								}
+							}
+						}
+					}
+					else
+                    {
+						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt",
+	ddd + "index_adpcm" + lastindex_adpcm + "hexstring12...\n");
+						lastindex_adpcm=0;
+					}
+                }
+				else
+				{
+					if (cmd_hexstring.Contains("0A67FF18BC"))
+					{
+						cmd_hexstring.Substring(10, 2);
+						if (m_back_cmdget != null)
+						{
+							Thread thread2 = new Thread(sendcmdth);
+							thread2.Start();
+						}
+					}
+				}
+                int v1 = array[5];
+                string text3 = cmd_hexstring.Substring(10, 2);
+				if (needmic)
+				{
+					Console.WriteLine(v1 + "接收到数据……" + num);
+					if (text3 == "27" || text3 == "21" || text3== "25" || text3== "31")
+					{
+						try
+                        {
+							if (waveSource != null)
+							{
+								waveSource.StartRecording();
+							}
+						}
+						catch
+                        {
+							File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "error startrec...\n");
+							Console.WriteLine("StartRecording……");
+						}
+						
+					}
+                    if (text3 == "28" || text3 == "22" || text3 == "26" || text3 == "32")
+                    {
+						data_deal = false;
+						try
+						{
+							if (waveSource != null)
+							{
+								waveSource.StopRecording();
+							}
+						}
+						catch
+						{
+							File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "error stoprec...\n");
+							Console.WriteLine("StopRecording……");
+						}
+
+					}
+				}
+			}
+			bRunning = false;
+			myHidDevice = null;
+		}
+		public bool check_secret(string secretkey)
+        {
+			char[] arrChar = secretkey.ToCharArray();  //将字符串放到数组中
+
+			for (int i = 0; i < secretkey.Length; i++)
+			{
+				int ascwee = arrChar[i];
+				Console.WriteLine(ascwee);
+				if (ascwee > 300 || ascwee < 48)
+				{
+					return false;
+				}
+			}
+			deviceSecret_str = new string(arrChar);
+			return true;
+		}
+		private string GenerateCheckCodeNum(int codeCount)
+		{
+			string str = string.Empty;
+			long num = DateTime.Now.Ticks + rep;
+			rep++;
+			Random random = new Random((int)((ulong)num & 0xFFFFFFFFu) | (int)(num >> rep));
+			for (int i = 0; i < codeCount; i++)
+			{
+				int num2 = random.Next();
+				str += ((char)(48 + num2 % 10)).ToString();
+			}
+			return str;
+		}
+		public static string ToHMACSHA1_base64(string encryptText, string encryptKey)
+		{
+			HMACSHA1 hMACSHA = new HMACSHA1();
+			hMACSHA.Key = Encoding.UTF8.GetBytes(encryptKey);
+			byte[] bytes = Encoding.UTF8.GetBytes(encryptText);
+			byte[] inArray = hMACSHA.ComputeHash(bytes);
+			string text = Convert.ToBase64String(inArray);
+			Console.WriteLine(text);
+			return text;
+		}
+		public static string UrlEncode(string str)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			byte[] bytes = Encoding.UTF8.GetBytes(str);
+			for (int i = 0; i < bytes.Length; i++)
+			{
+				stringBuilder.Append("%" + Convert.ToString(bytes[i], 16));
+			}
+			return stringBuilder.ToString();
+		}
+	}
+}
