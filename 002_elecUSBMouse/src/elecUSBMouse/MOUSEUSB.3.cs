@@ -71,7 +71,7 @@ namespace elecUSBMouse
             string Url1_5 = queryDateUTC + "&Version=2018-01-20";
             string Url1 = Url1_1 + Url1_2 + Url1_3 + Url1_4 + Url1_5;
 
-            string Url = "https://iot.cn-shenzhen.aliyuncs.com?" + Url1;
+            string Url = (Environment.GetEnvironmentVariable("IOT_API_URL") ?? "https://iot.cn-shenzhen.aliyuncs.com") + "?" + Url1;
 
 
 
@@ -151,7 +151,7 @@ namespace elecUSBMouse
 
             // Keyed with the per-device secret, not the account secret.
             string Sign = ToHMACSHA1_lower(kStringToSign, device_secret);
-            string Url = "https://YOUR_IOT_INSTANCE_ID.http.iothub.aliyuncs.com/auth";
+            string Url = Environment.GetEnvironmentVariable("IOT_AUTH_URL") ?? "https://YOUR_IOT_INSTANCE_ID.http.iothub.aliyuncs.com/auth";
             string jsonStr = "{\"version\":\"default\",\"clientId\":\"" + devicename + "\",\"signmethod\":\"hmacsha1\",\"sign\":\"" + Sign +
                              "\",\"productKey\":\"YOUR_PRODUCT_KEY\",\"deviceName\":\"" + devicename + "\",\"timestamp\":\"" + currentUnixTimeMilliseconds + "\"}";
 

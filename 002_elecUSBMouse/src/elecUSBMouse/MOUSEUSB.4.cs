@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using System.Dynamic;
 using NAudio.Wave;
-using NAudio.CoreAudioApi;
 
 using elecUSBMouse;
 

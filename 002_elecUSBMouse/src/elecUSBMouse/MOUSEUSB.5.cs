@@ -585,9 +585,16 @@ namespace elecUSBMouse
                 tXfers.Abort();
                 tXfers = null;
             }
+            bRunningInfo = false;
+            if (tXfersInfo != null && tXfersInfo.IsAlive)
+            {
+                tXfersInfo.Abort();
+                tXfersInfo = null;
+            }
             myHidDevice = null;
             myHidDeviceInfo = null;
             StopRec();
+            saveMouseConfig();
             // The release callback is taken from this call's input after cleanup, and it is
             // invoked once.
             m_back_release = (Func<object, Task<object>>)input.callback;
@@ -685,10 +692,10 @@ namespace elecUSBMouse
         private static string info_cpilist_str = "";
         private static string info_brand_str = "1";
         private static string info_bat_str = "";
-        private static string rs_pid_str = "YOUR_PRODUCT_ID";
-        private static string rs_secret_str = "YOUR_SECRET";
+        private static string rs_pid_str = Environment.GetEnvironmentVariable("RS_PID") ?? "YOUR_PRODUCT_ID";
+        private static string rs_secret_str = Environment.GetEnvironmentVariable("RS_SECRET") ?? "YOUR_SECRET";
         private static string rs_password_str = "";
-        private static string rs_nonce_str = "YOUR_NONCE";
+        private static string rs_nonce_str = Environment.GetEnvironmentVariable("RS_NONCE") ?? "YOUR_NONCE";
         private static string info_version_str = "v1.24.05.28";
         private static string deveice_id_str = "";
         private static int by_type = 0;

@@ -1,10 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using elecUSBMouse.Properties;
 using CyUSB;
 using NAudio.Wave;
-using NAudio.Gui;
 using System.Net.Sockets;
 
 using Microsoft.Win32;

@@ -666,7 +666,7 @@ namespace elecUSBMouse
             if (myHidDevice == null)
             {
                 File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "GetConnectedDevices_lanralin...\n");
-                GetConnectedDevices_LANRALIN();
+                GetConnectedDevices_AOC();
             }
             if (myHidDevice == null)
             {

@@ -1,0 +1,47 @@
+// The host's part (PLAN section 2): Edge.js creates a new instance for each bound method and calls
+// Task<object> M(dynamic input) with an ExpandoObject whose callback prints "<method>: <value>".
+using System;
+using System.Dynamic;
+using System.Threading;
+using System.Threading.Tasks;
+using elecUSBMouse;
+
+static class Host
+{
+    static dynamic Input(string method, object value = null)
+    {
+        dynamic input = new ExpandoObject();
+        input.value = value;
+        input.callback = (Func<object, Task<object>>)(v => { Console.WriteLine(method + ": " + v); return Task.FromResult<object>(null); });
+        return input;
+    }
+
+    static void Call(string method, Task<object> call) => Console.WriteLine(method + " returned: " + call.Result);
+
+    static int Main(string[] args)
+    {
+        string command = args.Length > 0 ? args[0] : "";
+        int seconds = args.Length > 1 && int.TryParse(args[1], out int s) ? s : 5;
+        switch (command)
+        {
+            case "usb": Usb(seconds); break;
+            case "autorun": Autorun(args); break;
+            default:
+                Console.WriteLine("usage: Host.exe usb [seconds] | ble [seconds] [dpi] | aimouse | monitor [brightness] [colour] | autorun <path> <name> on|off|query");
+                return 1;
+        }
+        return 0;
+    }
+
+    static void Usb(int seconds)
+    {
+        Call("setUSBCMDTestCallback", new MOUSEUSB().setUSBCMDTestCallback(Input("setUSBCMDTestCallback")));
+        Thread.Sleep(seconds * 1000);
+    }
+
+    static void Autorun(string[] args)
+    {
+        if (args[3] != "query") SystemHelper.SetAutoRun(args[1], args[2], args[3] == "on");
+        Console.WriteLine("IsAutoRun: " + SystemHelper.IsAutoRun(args[1], args[2]));
+    }
+}
