@@ -25,6 +25,7 @@ static class Host
         switch (command)
         {
             case "usb": Usb(seconds); break;
+            case "monitor": Monitor(args); break;
             case "autorun": Autorun(args); break;
             default:
                 Console.WriteLine("usage: Host.exe usb [seconds] | ble [seconds] [dpi] | aimouse | monitor [brightness] [colour] | autorun <path> <name> on|off|query");
@@ -37,6 +38,21 @@ static class Host
     {
         Call("setUSBCMDTestCallback", new MOUSEUSB().setUSBCMDTestCallback(Input("setUSBCMDTestCallback")));
         Thread.Sleep(seconds * 1000);
+    }
+
+    static void Monitor(string[] args)
+    {
+        var m = new MonitorControl_DDC.MonitorManager();
+        Action print = () =>
+        {
+            foreach (var i in m.Monitors)
+                Console.WriteLine($"{i.Index}: {i.Description} {i.DeviceName} DDC={i.SupportsDDC} brightness={i.CurrentBrightness}/{i.MaxBrightness} colour={i.CurrentColorTemp}");
+            Console.WriteLine(m.StatusMessage);
+        };
+        print();
+        if (args.Length > 1) m.SetBrightness(uint.Parse(args[1]));
+        if (args.Length > 2) m.SetColor(uint.Parse(args[2]));
+        print();
     }
 
     static void Autorun(string[] args)
