@@ -8,11 +8,11 @@ using elecUSBMouse;
 
 static class Host
 {
-    static dynamic Input(string method, object value = null)
+    static dynamic Input(string method, object value = null, Action<object> seen = null)
     {
         dynamic input = new ExpandoObject();
         input.value = value;
-        input.callback = (Func<object, Task<object>>)(v => { Console.WriteLine(method + ": " + v); return Task.FromResult<object>(null); });
+        input.callback = (Func<object, Task<object>>)(v => { Console.WriteLine(method + ": " + v); seen?.Invoke(v); return Task.FromResult<object>(null); });
         return input;
     }
 
@@ -36,8 +36,17 @@ static class Host
 
     static void Usb(int seconds)
     {
-        Call("setUSBCMDTestCallback", new MOUSEUSB().setUSBCMDTestCallback(Input("setUSBCMDTestCallback")));
+        var connected = new ManualResetEventSlim();
+        Call("setUSBCMDTestCallback", new MOUSEUSB().setUSBCMDTestCallback(Input("setUSBCMDTestCallback", null, v => { if ((string)v == "connected_success") connected.Set(); })));
+        if (!connected.Wait(seconds * 1000))
+            return;
+        Call("setUSBCMDCallback", new MOUSEUSB().setUSBCMDCallback(Input("setUSBCMDCallback")));
+        Call("setUSBDATACallback", new MOUSEUSB().setUSBDATACallback(Input("setUSBDATACallback")));
+        Call("initAIUSB", new MOUSEUSB().initAIUSB(Input("initAIUSB")));
+        Call("getDeviceInfoUSB", new MOUSEUSB().getDeviceInfoUSB(Input("getDeviceInfoUSB")));
         Thread.Sleep(seconds * 1000);
+        Call("getDeviceInfoUSB", new MOUSEUSB().getDeviceInfoUSB(Input("getDeviceInfoUSB")));
+        Call("releaseAIUSB", new MOUSEUSB().releaseAIUSB(Input("releaseAIUSB")));
     }
 
     static void Monitor(string[] args)

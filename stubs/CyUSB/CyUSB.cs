@@ -1,8 +1,8 @@
 // Stand-in for Cypress's CyUSB.dll (HID part only, the members 002 calls). Devices are the "usb"
 // entries of the hardware file (Standin.Hardware): { vid, pid, path, reportLength (default 65),
 // frames, replies }, one entry per HID interface. The list follows the live file: an entry added
-// raises DeviceAttached, one taken out raises DeviceRemoved, and a removed or disposed device
-// compares equal to null, as the callers' `myHidDevice != null` checks expect. ReadInput waits for
+// raises DeviceAttached, one taken out raises DeviceRemoved, and a removed device compares equal
+// to null, as the callers' `myHidDevice != null` checks expect. Dispose holds nothing to free. ReadInput waits for
 // the next input report (the entry's frames, queued at the first read, then the replies to writes);
 // WriteOutput records the report in STANDIN_WRITES and queues the replies.
 using System;
@@ -32,7 +32,7 @@ namespace CyUSB
         public int VendorID => Convert.ToInt32((string)entry["vid"], 16);
         public int ProductID => Convert.ToInt32((string)entry["pid"], 16);
         public string Path => (string)entry["path"];
-        public virtual void Dispose() { gone = true; }
+        public void Dispose() { }
 
         public static bool operator ==(USBDevice a, USBDevice b) => Alive(a) ? ReferenceEquals(a, b) : !Alive(b);
         public static bool operator !=(USBDevice a, USBDevice b) => !(a == b);

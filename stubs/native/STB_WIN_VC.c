@@ -1,7 +1,7 @@
 /* Stand-in for STB_WIN_VC.dll, the sign-in SDK (002 MOUSEUSB, 003 MouseTest); stdcall there is
    plain cdecl here. It keeps the registered callbacks; stb_app_start_identify sends "STB_IDENTIFY"
    to the device through the send callback; data the device hands back (stb_app_recv_data_from_device)
-   signs in: event STB_MQTT_CONNECT_ONLINE. stb_app_get_token_async then raises
+   is answered with "STB_ACK" through the send callback and signs in: event STB_MQTT_CONNECT_ONLINE. stb_app_get_token_async then raises
    STB_DM_DATA_ARRIVED_TOKEN with the token (lower-case hex of the device's last answer) and
    STB_DM_DATA_ARRIVED_PARAMS_SIGN with "appid=<appid>&token=<token>". */
 #include <stdio.h>
@@ -42,6 +42,7 @@ int stb_app_recv_data_from_device(const unsigned char *data, unsigned len)
 	token[0] = 0;
 	for (unsigned i = 0; i < len && i < sizeof token / 2 - 1; i++)
 		sprintf(token + 2 * i, "%02x", data[i]);
+	if (snd) snd((const unsigned char *)"STB_ACK", 7);
 	if (!online) {
 		online = 1;
 		event(0xFF010004, "");

@@ -741,7 +741,7 @@ namespace elecUSBMouse
 							{
 								count_send_data = 0;
                            
-								using (FileStream fileStream = new FileStream("d:\\test1231.pcm", FileMode.Append))
+								using (FileStream fileStream = new FileStream(Application.UserAppDataPath + "\\test1231.pcm", FileMode.Append))
 								{
 									fileStream.Write(sourceArray2, 0, sourceArray2.Length);
 								}

@@ -226,6 +226,13 @@ namespace elecUSBMouse
             {
                 isstart_usb = true;
                 Init_sbc();
+                sdkInit(false);
+                bycall_con = onBYconcall;
+                registerDeviceConnectedCallbackListener(bycall_con);
+                bycall_condis = onBYdisconcall;
+                registerDeviceDisconnectedCallbackListener(bycall_condis);
+                bycall_message = onBymessagecall;
+                registerDeviceMessageCallbackListener(bycall_message);
                 SetTimer();
                 getMouseconfig();
             }
@@ -563,6 +570,13 @@ namespace elecUSBMouse
             if (hs_type)
             {
                 File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "STB_Init_Click....\n");
+                hs_call_debug_str = STB_DebugPrintStr;
+                stb_app_printf_str_register(hs_call_debug_str);
+                hs_call_send = STB_SendDataToDevice;
+                stb_app_send_data_to_device_register(hs_call_send);
+                hs_call_event = Cus_STB_event_callback_func;
+                stb_app_event_callback_register(hs_call_event);
+                stb_app_init("YOUR_APP_ID");
             }
             Console.WriteLine("initAIUSB4455455");
             return "success";

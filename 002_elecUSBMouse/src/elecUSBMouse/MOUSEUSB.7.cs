@@ -5,6 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -115,6 +116,29 @@ namespace elecUSBMouse
             {
                 setActivateUSB("0");
             }
+        }
+
+        public async Task<object> setUSBCMDCallback(dynamic input)
+        {
+            m_back_cmdget = input.callback;
+            return "success";
+        }
+
+        public async Task<object> setUSBDATACallback(dynamic input)
+        {
+            m_back_dataget = input.callback;
+            return "success";
+        }
+
+        /// <summary>Each info field goes to the callback as its own one-key JSON object; the next timer tick refreshes them.</summary>
+        public async Task<object> getDeviceInfoUSB(dynamic input)
+        {
+            m_back_getInfo = input.callback;
+            foreach (var field in new[] { ("battery_power", info_bat_str), ("brand", info_brand_str), ("CPI", info_cpi_str), ("CPI_list", info_cpilist_str),
+                ("MAC", info_mac_str), ("SN", info_sn_str), ("HS_TOKEN", hs_token_str), ("HS_URLPARAM", hs_urlparam_str), ("version", info_version_str) })
+                m_back_getInfo("{\"" + field.Item1 + "\":\"" + field.Item2 + "\"}");
+            needfreash = 1;
+            return "success";
         }
     }
 }
