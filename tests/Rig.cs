@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 static class Rig
 {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "aimouse-tests-" + Process.GetCurrentProcess().Id);
-    public static readonly string HardwareFile = Path.Combine(Dir, "hardware.json");
+    public static readonly string HardwareFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "live-" + Process.GetCurrentProcess().Id + ".json");
     public static readonly string WritesFile = Path.Combine(Dir, "writes.txt");
 
     static Rig()

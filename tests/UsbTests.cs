@@ -37,11 +37,12 @@ public class UsbTests
         Assert.Equal("connected_success", Rig.Next(got));
     }
 
-    static void Scan(string hardware)
+    public static void Scan(string hardware)
     {
         Rig.Hardware(hardware);
         foreach (var f in new[] { "myHidDevice", "myHidDeviceInfo", "myHidDeviceback" }) Rig.Set(M, f, null);
         Rig.Set(M, "type_mouse", -1);
+        Rig.Set(M, "hs_type", false);
         Rig.Set(M, "initusb", false);
         Rig.Call(M, "InitializeUSB");
     }

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Text;
+using elecUSBMouse;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class UsbRulesTests
+{
+    static readonly Type M = typeof(MOUSEUSB);
+
+    /// <summary>The first mouse of the hardware made by UsbTests.Mouse, with frames on interface n.</summary>
+    static string WithFrames(string hardware, int n, params string[] hex)
+    {
+        var json = JObject.Parse(hardware);
+        json["usb"][n]["frames"] = new JArray(hex.Select((h, i) => new JObject { ["hex"] = h, ["afterMs"] = i == 0 ? 300 : 50 }));
+        return json.ToString();
+    }
+
+    static string FirstCommand(string hardware, bool power = false)
+    {
+        var cmd = new BlockingCollection<string>();
+        var m = new MOUSEUSB();
+        m.setUSBCMDTestCallback(Rig.Input(null)).Wait();
+        UsbTests.Scan(hardware);
+        m.setUSBCMDCallback(Rig.Input(cmd)).Wait();
+        Assert.Equal("success", power ? m.initAIUSB_power() : (string)m.initAIUSB(Rig.Input(null)).Result);
+        string first = Rig.Next(cmd, 3000);
+        m.releaseAIUSB_power();
+        return first;
+    }
+
+    [Fact]
+    public void ReportsMapToCommandsPerMouseType()
+    {
+        Assert.Equal("0A67FF18BC4200040101C045028A0FA5", FirstCommand(WithFrames(UsbTests.Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"), 0, "05FFF1FEC09F0103EF")));
+        Assert.Equal("0A67FF18BC4200040101C045028A0FA5", FirstCommand(WithFrames(UsbTests.Mouse("1EA7", "0064", "col01"), 0, "01B5200443")));
+        Assert.Equal("0A67FF18BC3100040101C045028A0FA5", FirstCommand(WithFrames(UsbTests.Mouse("0D8C", "0312", "mi_03"), 0, "0100EFAA07"), true));
+        Rig.Set(M, "info_mac_str", "A1B2C3D4E5F6");
+        Rig.Set(M, "needmic", true);
+        string type1 = UsbTests.Mouse("6675", "8601", "mi_03", "mi_04");
+        Assert.StartsWith("0A67FF18BC3100040101C045028A0FA5A1B2C3D4E5F6", FirstCommand(WithFrames(type1, 0, "010AFF18BC3100040101C045028A0FA5A1B2C3D4E5F6"), true));
+        Assert.Null(FirstCommand(WithFrames(type1, 0, "010AFF18BC3100040101C045028A0FA5"), true));
+    }
+
+    [Fact]
+    public void InfoJsonIsReassembledAcrossReports()
+    {
+        Rig.Set(M, "info_bat_str", "");
+        var m = new MOUSEUSB();
+        m.setUSBCMDTestCallback(Rig.Input(null)).Wait();
+        UsbTests.Scan(WithFrames(UsbTests.Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"), 1,
+            "0512" + Hex("{\"battery_power\":\""), "0512" + Hex("77\",\"brand\":\"K9\"}")));
+        Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
+        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_brand_str") == "K9", 3000));
+        Assert.Equal("77", Rig.Get(M, "info_bat_str"));
+        m.releaseAIUSB_power();
+    }
+
+    static string Hex(string text) => BitConverter.ToString(Encoding.UTF8.GetBytes(text)).Replace("-", "");
+
+    static string[] Sent(int payload)
+    {
+        System.IO.File.Delete(Rig.WritesFile);
+        byte[] data = Enumerable.Range(0x41, payload).Select(b => (byte)b).ToArray();
+        Assert.Equal(payload, new MOUSEUSB().STB_SendDataToDevice(data, (uint)payload));
+        return Rig.Writes().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ')[1].Substring(0, 40)).ToArray();
+    }
+
+    [Fact]
+    public void SdkDataIsFramedInto05Reports()
+    {
+        UsbTests.Scan(Rig.Fixture("usb-b008.json"));
+        System.IO.File.Delete(Rig.WritesFile);
+        Assert.Equal(-1, new MOUSEUSB().STB_SendDataToDevice(new byte[5], 4));
+        Assert.Equal("", Rig.Writes());
+        Assert.Equal(new[] { "052D2424" + Hex("ABCDEFGH") + "24242D0000000000" }, Sent(8));
+        Assert.Equal(new[] { "052D2424" + Hex("ABCDEFGHIJKLMN") + "0000", "05" + Hex("OPQRST") + "24242D" + new string('0', 20) }, Sent(20));
+        string[] three = Sent(45);
+        Assert.Equal(4, three.Length);
+        Assert.Equal("05" + Hex("`abcdefghijklm$") + "00000000", three[2]);
+        Assert.Equal("05242D0000" + new string('0', 30), three[3]);
+    }
+
+    [Fact]
+    public void DongleSerialBecomesTheMac()
+    {
+        Rig.Set(M, "by_type", 1);
+        MOUSEUSB.onBymessagecall("d", "{\"type\":\"deviceSN\",\"sn\":\"AB12345678XY\"}");
+        Assert.Equal("123455000000", Rig.Get(M, "info_mac_str"));
+        Rig.Set(M, "by_type", 0);
+        MOUSEUSB.onBymessagecall("d", "{\"type\":\"deviceSN\",\"sn\":\"AB12345678XY\"}");
+        Assert.Equal("123456000000", Rig.Get(M, "info_mac_str"));
+    }
+}

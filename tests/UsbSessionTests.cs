@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using elecUSBMouse;
+using Xunit;
+
+public class UsbSessionTests
+{
+    static readonly Type M = typeof(MOUSEUSB);
+    static readonly BlockingCollection<string> Cmd = new BlockingCollection<string>(), Data = new BlockingCollection<string>();
+
+    /// <summary>The host's session start on the given hardware: callbacks set, initAIUSB.</summary>
+    static string Start(string hardware)
+    {
+        var m = new MOUSEUSB();
+        m.setUSBCMDTestCallback(Rig.Input(null)).Wait();
+        UsbTests.Scan(hardware);
+        while (Cmd.TryTake(out _) || Data.TryTake(out _)) { }
+        m.setUSBCMDCallback(Rig.Input(Cmd)).Wait();
+        m.setUSBDATACallback(Rig.Input(Data)).Wait();
+        System.IO.File.Delete(Rig.WritesFile);
+        return (string)m.initAIUSB(Rig.Input(null)).Result;
+    }
+
+    /// <summary>releaseAIUSB as the host calls it; the timer it stops is started again for the tests that follow.</summary>
+    static void Release()
+    {
+        var got = new BlockingCollection<string>();
+        Assert.Equal("success", new MOUSEUSB().releaseAIUSB(Rig.Input(got)).Result);
+        Assert.Equal("success", Rig.Next(got));
+        ((System.Timers.Timer)Rig.Get(M, "aTimer")).Start();
+    }
+
+    static int Bytes(string base64) => base64 == null ? -1 : Convert.FromBase64String(base64).Length;
+
+    static string Info()
+    {
+        var got = new BlockingCollection<string>();
+        new MOUSEUSB().getDeviceInfoUSB(Rig.Input(got)).Wait();
+        return string.Concat(got);
+    }
+
+    [Fact]
+    public void SessionGivesCommandsAdpcmVoiceAndInfo()
+    {
+        Assert.Equal("success", Start(Rig.Fixture("usb-b008.json")));
+        Assert.Equal("0A67FF18BC3100040101C045028A0FA5", Rig.Next(Cmd));
+        Assert.Equal(4960, Bytes(Rig.Next(Data)));
+        Assert.Equal("0A67FF18BC3200040101C045028A0FA5", Rig.Next(Cmd));
+        string info = Info();
+        foreach (var s in new[] { "{\"battery_power\":\"90\"}", "{\"brand\":\"M5\"}", "{\"CPI\":\"1200\"}", "{\"MAC\":\"A1B2C3D4E5F6\"}", "{\"version\":\"v2.3\"}" })
+            Assert.Contains(s, info);
+        Assert.True(Rig.WaitFor(() => Rig.Writes().Contains(Hex("{\"cmd\":\"get_MA")) && Rig.Writes().Contains(Hex("{\"cmd\":\"get_ve"))), "refresh queries");
+        var readers = new[] { (Thread)Rig.Get(M, "tXfers"), (Thread)Rig.Get(M, "tXfersInfo") };
+        Release();
+        Assert.True(Rig.WaitFor(() => readers.All(t => !t.IsAlive), 3000));
+        Assert.Contains("{\"MAC\":\"A1B2C3D4E5F6\"}", Info());
+    }
+
+    static string Hex(string text) => BitConverter.ToString(Encoding.UTF8.GetBytes(text)).Replace("-", "");
+
+    [Fact]
+    public void NoMouseFailsAndPowerCallsNeedNoHost()
+    {
+        Assert.Equal("fail", Start("{}"));
+        var m = new MOUSEUSB();
+        Assert.Equal("fail", m.initAIUSB_power());
+        UsbTests.Scan(Rig.Fixture("usb-b008.json"));
+        Assert.Equal("success", m.initAIUSB_power());
+        Assert.Equal("0A67FF18BC3100040101C045028A0FA5", Rig.Next(Cmd));
+        var reader = (Thread)Rig.Get(M, "tXfers");
+        Assert.Equal("success", m.releaseAIUSB_power());
+        Assert.True(Rig.WaitFor(() => !reader.IsAlive, 3000));
+    }
+
+    [Fact]
+    public void SbcVoiceComesInBatchesOfFourFrames()
+    {
+        Assert.Equal("success", Start(Rig.Fixture("usb-8601.json")));
+        Assert.Equal(1024, Bytes(Rig.Next(Data)));
+        Assert.Equal(1024, Bytes(Rig.Next(Data)));
+        Assert.Null(Rig.Next(Data, 500));
+        Release();
+    }
+
+    [Fact]
+    public void MicrophoneRecordsBetweenStartAndStopButtons()
+    {
+        Rig.Set(M, "isstart_record", false);
+        Assert.Equal("success", Start(Rig.Fixture("usb-b008-mic.json")));
+        Assert.Equal("0A67FF18BC3100040101C045028A0FA5", Rig.Next(Cmd));
+        Assert.Equal(6400, Bytes(Rig.Next(Data)));
+        Assert.Equal("0A67FF18BC3200040101C045028A0FA5", Rig.Next(Cmd));
+        Thread.Sleep(300);
+        while (Data.TryTake(out _)) { }
+        Assert.Null(Rig.Next(Data, 700));
+        Release();
+    }
+
+    [Fact]
+    public void SignInAnswersTheMouseAndLandsTheToken()
+    {
+        Assert.Equal("success", Start(Rig.Fixture("usb-8602.json")));
+        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "hs_token_str") == "a1b2c3d4e5f6"));
+        Assert.Contains("{\"HS_URLPARAM\":\"appid=YOUR_APP_ID&token=a1b2c3d4e5f6\"}", Info());
+        Assert.Contains("052D24245354425F41434B24242D", Rig.Writes());
+        Release();
+    }
+
+    [Fact]
+    public void DongleConnectsReportsTogglesTheMicAndLeaves()
+    {
+        var host = new ProcessStartInfo("mono", "Host.exe usb 10") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+        host.EnvironmentVariables["STANDIN_HARDWARE"] = "hardware/empty.json";
+        host.EnvironmentVariables["STANDIN_DONGLE"] = "hardware/dongle.txt";
+        host.EnvironmentVariables["STANDIN_WRITES"] = Rig.Dir + "/dongle-writes.txt";
+        string output = Process.Start(host).StandardOutput.ReadToEnd();
+        int success = output.IndexOf("setUSBCMDTestCallback: connected_success"), fail = output.IndexOf("setUSBCMDTestCallback: connected_fail");
+        Assert.True(success >= 0 && fail > success, output);
+        foreach (var s in new[] { "{\"MAC\":\"123455000000\"}", "{\"CPI\":\"1600\"}", "{\"CPI_list\":\"800,1600,2400,\"}", "setUSBCMDCallback: 0A67FF18BC3100040101C045028A0FA5" })
+            Assert.Contains(s, output);
+        Assert.Equal("5A3C-0001-DONGLE 01\n", System.IO.File.ReadAllText(Rig.Dir + "/dongle-writes.txt"));
+    }
+}
