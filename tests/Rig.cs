@@ -21,6 +21,32 @@ static class Rig
         File.WriteAllText(HardwareFile, "{}");
         Environment.SetEnvironmentVariable("STANDIN_HARDWARE", HardwareFile);
         Environment.SetEnvironmentVariable("STANDIN_WRITES", WritesFile);
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        CloudUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        foreach (var (name, value) in new[] { ("RS_API_URL", CloudUrl), ("IOT_API_URL", CloudUrl), ("IOT_AUTH_URL", CloudUrl + "/auth"), ("RS_SECRET", "rs-secret-16byte"), ("RS_NONCE", "rs-nonce-16bytes") })
+            Environment.SetEnvironmentVariable(name, value);
+    }
+
+    public static readonly string CloudUrl;
+    static Process cloud;
+
+    /// <summary>Starts the cloud stand-in (stubs/IotServer) at CloudUrl, or stops it.</summary>
+    public static void Cloud(bool on)
+    {
+        if (on && cloud == null)
+        {
+            cloud = Process.Start(new ProcessStartInfo("mono", "IotServer.exe " + CloudUrl.Split(':')[2]) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Cloud(false);
+            cloud.StandardOutput.ReadLine();
+        }
+        else if (!on && cloud != null)
+        {
+            cloud.Kill();
+            cloud.WaitForExit();
+            cloud = null;
+        }
     }
 
     /// <summary>Puts the hardware described by the JSON in place and waits for the stand-ins to see it.</summary>

@@ -27,7 +27,7 @@ public class UsbRulesTests
         m.setUSBCMDCallback(Rig.Input(cmd)).Wait();
         Assert.Equal("success", power ? m.initAIUSB_power() : (string)m.initAIUSB(Rig.Input(null)).Result);
         string first = Rig.Next(cmd, 3000);
-        m.releaseAIUSB_power();
+        if (power) m.releaseAIUSB_power(); else UsbSessionTests.Release();
         return first;
     }
 
@@ -55,7 +55,7 @@ public class UsbRulesTests
         Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
         Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_brand_str") == "K9", 3000));
         Assert.Equal("77", Rig.Get(M, "info_bat_str"));
-        m.releaseAIUSB_power();
+        UsbSessionTests.Release();
     }
 
     static string Hex(string text) => BitConverter.ToString(Encoding.UTF8.GetBytes(text)).Replace("-", "");

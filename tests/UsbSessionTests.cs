@@ -26,7 +26,7 @@ public class UsbSessionTests
     }
 
     /// <summary>releaseAIUSB as the host calls it; the timer it stops is started again for the tests that follow.</summary>
-    static void Release()
+    internal static void Release()
     {
         var got = new BlockingCollection<string>();
         Assert.Equal("success", new MOUSEUSB().releaseAIUSB(Rig.Input(got)).Result);

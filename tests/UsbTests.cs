@@ -13,7 +13,7 @@ public class UsbTests
     static readonly Type M = typeof(MOUSEUSB);
 
     /// <summary>A hardware file holding one mouse with the given HID interfaces (path parts).</summary>
-    public static string Mouse(string vid, string pid, params string[] interfaces) =>
+    internal static string Mouse(string vid, string pid, params string[] interfaces) =>
         "{\"usb\":[" + string.Join(",", interfaces.Select((i, n) =>
             $"{{\"vid\":\"{vid}\",\"pid\":\"{pid}\",\"path\":\"\\\\\\\\?\\\\hid#vid_{vid.ToLower()}&pid_{pid.ToLower()}&{i}#7&2f1e{n}&0&000{n}#{{4d1e55b2}}\"}}")) + "]}";
 
@@ -37,7 +37,7 @@ public class UsbTests
         Assert.Equal("connected_success", Rig.Next(got));
     }
 
-    public static void Scan(string hardware)
+    internal static void Scan(string hardware)
     {
         Rig.Hardware(hardware);
         foreach (var f in new[] { "myHidDevice", "myHidDeviceInfo", "myHidDeviceback" }) Rig.Set(M, f, null);

@@ -1,0 +1,54 @@
+using System;
+using System.Text;
+using System.Threading;
+using elecUSBMouse;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class CloudTests
+{
+    static readonly Type M = typeof(MOUSEUSB);
+
+    static string Hex(string text) => BitConverter.ToString(Encoding.UTF8.GetBytes(text)).Replace("-", "");
+
+    /// <summary>A session on a 6675:8601 mouse whose info interface reports the JSON; answers what was written to the mouse.</summary>
+    static string UsbSession(string json)
+    {
+        var hw = JObject.Parse(UsbTests.Mouse("6675", "8601", "mi_03", "mi_04"));
+        hw["usb"][1]["reportLength"] = 100;
+        hw["usb"][1]["frames"] = new JArray(new JObject { ["hex"] = "00" + Hex(json), ["afterMs"] = 300 });
+        var m = new MOUSEUSB();
+        m.setUSBCMDTestCallback(Rig.Input(null)).Wait();
+        UsbTests.Scan(hw.ToString());
+        System.IO.File.Delete(Rig.WritesFile);
+        Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
+        Assert.True(Rig.WaitFor(() => Rig.Writes().Contains(Hex("ted_dtate"))));
+        Thread.Sleep(1000);
+        UsbSessionTests.Release();
+        return Rig.Writes();
+    }
+
+    [Fact]
+    public void UsbMouseIsActivatedFromTheSecretItReports()
+    {
+        Rig.Cloud(true);
+        string told1 = Hex("ted_dtate\":\"1\"}"), told0 = Hex("ted_dtate\":\"0\"}"), secretSet = Hex("nfig\",\"set_device");
+        Rig.Set(M, "rs_token_str", "");
+        string writes = UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}");
+        Assert.Contains(told1, writes);
+        Assert.DoesNotContain(secretSet, writes);
+        Assert.True(((string)Rig.Get(M, "rs_token_str")).Length > 3);
+
+        writes = UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"not a secret\"}");
+        Assert.True(writes.IndexOf(secretSet) >= 0 && writes.IndexOf(told1) > writes.IndexOf(secretSet), writes);
+        Assert.Equal(30, ((string)Rig.Get(M, "deviceSecret_str")).Length);
+
+        Rig.Set(M, "auth_res", false);
+        writes = UsbSession("{\"MAC\":\"A1B2C3D4E5F7\",\"brand\":\"V8\",\"deviceSecret\":\"x\"}");
+        Assert.True(writes.IndexOf(secretSet) >= 0 && writes.IndexOf(told1) > writes.IndexOf(secretSet), writes);
+        Assert.True((bool)Rig.Get(M, "auth_res"));
+
+        Rig.Cloud(false);
+        Assert.Contains(told0, UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}"));
+    }
+}
