@@ -25,6 +25,8 @@ static class Host
         switch (command)
         {
             case "usb": Usb(seconds); break;
+            case "ble": Ble(seconds, args); break;
+            case "aimouse": AiMouse(seconds); break;
             case "monitor": Monitor(args); break;
             case "autorun": Autorun(args); break;
             default:
@@ -47,6 +49,45 @@ static class Host
         Thread.Sleep(seconds * 1000);
         Call("getDeviceInfoUSB", new MOUSEUSB().getDeviceInfoUSB(Input("getDeviceInfoUSB")));
         Call("releaseAIUSB", new MOUSEUSB().releaseAIUSB(Input("releaseAIUSB")));
+    }
+
+    static void Ble(int seconds, string[] args)
+    {
+        Func<torrerel.MouseTest> mouse = () => new torrerel.MouseTest();
+        var connected = new ManualResetEventSlim();
+        Call("lotDeviceConnect", mouse().lotDeviceConnect(Input("lotDeviceConnect", null, v => { if ((string)v == "connected_success") connected.Set(); })));
+        connected.Wait(seconds * 1000);
+        Call("initLd2", mouse().initLd2(Input("initLd2")));
+        Call("setBleCMDCallback", mouse().setBleCMDCallback(Input("setBleCMDCallback")));
+        Call("setBleDATACallback", mouse().setBleDATACallback(Input("setBleDATACallback")));
+        Call("getDeviceInfo", mouse().getDeviceInfo(Input("getDeviceInfo")));
+        Call("setDPI", mouse().setDPI(Input("setDPI", args.Length > 2 ? args[2] : "1600")));
+        Call("setBLELOG", mouse().setBLELOG(Input("setBLELOG")));
+        Call("Invoke", mouse().Invoke("x"));
+        Call("getMsg", mouse().getMsg(null));
+        Thread.Sleep(seconds * 1000);
+        Call("releaseLd2", mouse().releaseLd2(Input("releaseLd2")));
+    }
+
+    static void AiMouse(int seconds)
+    {
+        var mouse = new AIMOUSE.MouseBle();
+        var ready = new ManualResetEventSlim();
+        mouse.initStatusFinish += ok => Console.WriteLine("initStatusFinish: " + ok);
+        mouse.deviceGetInfo += info => Console.WriteLine("deviceGetInfo: " + info);
+        mouse.dataGetInfo += data => Console.WriteLine("dataGetInfo: " + data.Length + " bytes");
+        mouse.cmdGetInfo += cmd => Console.WriteLine("cmdGetInfo: " + BitConverter.ToString(cmd).Replace("-", ""));
+        mouse.lotAuth += ok => Console.WriteLine("lotAuth: " + ok);
+        mouse.setinint_callback(ok => ready.Set());
+        mouse.initLd2();
+        if (!ready.Wait(seconds * 1000))
+            return;
+        Console.WriteLine("getDeviceInfo returned: " + mouse.getDeviceInfo());
+        Console.WriteLine("setCPI returned: " + mouse.setCPI("1600"));
+        mouse.lotBusinessAuth();
+        Thread.Sleep(seconds * 1000);
+        mouse.releaseLd2();
+        Console.WriteLine("getMsg returned: " + mouse.getMsg());
     }
 
     static void Monitor(string[] args)

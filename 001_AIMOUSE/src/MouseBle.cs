@@ -12,7 +12,8 @@ using Windows.Storage.Streams;
 using Windows.Security.Cryptography;
 using System.IO;
 using BLEComm;
-using LorleRiaCommon;
+using LvYeCommon;
+using static torrerel.MouseTest;
 
 namespace AIMOUSE
 {
@@ -668,7 +669,7 @@ namespace AIMOUSE
         /// <param name="callback"></param>
         public void setinint_callback(CallbackFunction callback)
 		{
-            
+            initStatusFinish += callback;
         }
 
         private async Task<bool> getinitstatus()
@@ -715,7 +716,23 @@ namespace AIMOUSE
         /// </summary>
         public void releaseLd2()
         {
-            
+            if (ble_Characteristics != null && ble_Characteristics.Count > 3)
+            {
+                ble_Characteristics[0].ValueChanged -= Characteristic_ValueChangedAI;
+                ble_Characteristics[3].ValueChanged -= Characteristic_ValueChangedlot;
+            }
+            if (ble_Characteristic != null)
+            {
+                ble_Characteristic.ValueChanged -= Characteristic_ValueChanged;
+                ble_Characteristic = null;
+            }
+            if (ble_Device != null)
+            {
+                ble_Device.ConnectionStatusChanged -= CurrentDevice_ConnectionStatusChanged;
+                ble_Device.Dispose();
+                ble_Device = null;
+            }
+            StopBleDeviceWatcher();
         }
 
         /// <summary>

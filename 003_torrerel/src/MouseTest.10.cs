@@ -242,7 +242,7 @@ namespace torrerel
                     {
                         ble_Service[count_service_save] = services[who_is_it];
                         my_slect_ser_id = who_is_it;
-                        getCharacteristic_zh();
+                        GetAvalableCharacteristics();
                     }
                 }
             }
@@ -265,6 +265,7 @@ namespace torrerel
 
             Console.WriteLine("正在读取特征的数据类别");
             ble_Characteristic[count_service_save] = ble_Characteristics[count_service_save][chara_id];
+            my_slect_ch_id4 = chara_id;
             if (ble_Characteristic[count_service_save] == null)
             {
                 return;
@@ -307,6 +308,7 @@ namespace torrerel
                 // Notification subscription comes after the format is set, so received values can
                 // be read with the current format.
                 HookNotify();
+                GetDeviceInfoAsync();
            
             }
             catch (Exception e)
@@ -361,6 +363,7 @@ namespace torrerel
                 Console.WriteLine("该特征支持操作属性 {" + ble_Characteristic_data[count_service_save].CharacteristicProperties.ToString() + "}");
 
                 HookNotify_data();
+                welcomGattAsyncCallback();
 
             }
             catch (Exception e)

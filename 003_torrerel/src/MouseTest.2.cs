@@ -13,9 +13,6 @@ namespace torrerel
     using Windows.Devices.Bluetooth.GenericAttributeProfile;
     using Windows.Devices.Bluetooth;
     using static BLEComm.BLE_Info;
-    using WolfSSL.CSharp;
-    using Windows.Foundation.Collections;
-    using static WolfSSL.CSharp.wolfSSL.WC_OPTIONS;
     public partial class MouseTest
     {
 
@@ -29,9 +26,9 @@ namespace torrerel
             {
                 // Both the callback characteristic and the subscribed characteristic for
                 // current_id_test must exist; otherwise the event is dropped.
-                if (this.callback_Characteristic[current_id_test] == null)
+                if (callback_Characteristic[current_id_test] == null)
                     return;
-                global::Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristicProperties properties = this.callback_Characteristic[current_id_test].CharacteristicProperties;
+                global::Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristicProperties properties = callback_Characteristic[current_id_test].CharacteristicProperties;
 
 
                 if (properties.HasFlag(GattCharacteristicProperties.Indicate))
@@ -48,7 +45,7 @@ namespace torrerel
                     Console.WriteLine("收到Notify通知");
                 }
 
-                if (this.ble_Characteristic[current_id_test] == null)
+                if (ble_Characteristic[current_id_test] == null)
                     return;
 
 
@@ -60,7 +57,7 @@ namespace torrerel
                     global::Windows.Storage.Streams.IBuffer data = args.CharacteristicValue;
 
                     String dataFormat_str = "";
-                    BLEComm.BLE_Info.FormatValueByPresentation(data, this.presentationFormat[current_id_test], out dataFormat_str);
+                    BLEComm.BLE_Info.FormatValueByPresentation(data, presentationFormat[current_id_test], out dataFormat_str);
                     // iszh is computed from the presentation format but is not used afterwards.
                     Boolean iszh = (dataFormat_str == "UTF8") ? true : false;
                     {
@@ -95,9 +92,9 @@ namespace torrerel
                                     // The first JSON reply longer than 5 bytes marks the link as
                                     // connected and stops device discovery. Later replies skip
                                     // this step because ble_connect stays true.
-                                    if ((this.ble_connect != true))
+                                    if ((ble_connect != true))
                                     {
-                                        this.ble_connect = true;
+                                        ble_connect = true;
                                         File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", Encoding.UTF8.GetString(receivedData) + "zh ble_connect check12...\n");
                                         this.StopBleDeviceWatcher();
                                     }
@@ -108,26 +105,26 @@ namespace torrerel
                                     {
                                         dynamic obj = JsonConvert.DeserializeObject(jsonparam_s);
 
-                                        this.secretKey_str = Convert.ToString(obj.secretKey);
+                                        secretKey_str = Convert.ToString(obj.secretKey);
 
                                     }
                                     if (jsonparam_s.IndexOf("deviceSecret") > -1)
                                     {
                                         dynamic obj = JsonConvert.DeserializeObject(jsonparam_s);
-                                        this.deviceSecret_str = Convert.ToString(obj.deviceSecret);
+                                        deviceSecret_str = Convert.ToString(obj.deviceSecret);
                                         // auth_ready is set as soon as a deviceSecret field
                                         // arrives, before the secret is validated or activation
                                         // succeeds.
-                                        this.auth_ready = true;
+                                        auth_ready = true;
 
-                                        bool is_device_check = check_secret(this.deviceSecret_str);
+                                        bool is_device_check = check_secret(deviceSecret_str);
 
 
                                         // Activation is attempted directly only when the secret is
                                         // exactly 32 characters and check_secret accepts it.
                                         // Otherwise the device is registered first, and activation
                                         // follows only when registration returns "20000".
-                                        if ((this.deviceSecret_str.Length == 32) && is_device_check)
+                                        if ((deviceSecret_str.Length == 32) && is_device_check)
                                         {
                                             Console.WriteLine("startAuth...\n");
                                             this.thisLotactivate();
@@ -153,13 +150,13 @@ namespace torrerel
                                     {
                                         dynamic obj = JsonConvert.DeserializeObject(jsonparam_s);
                                         Console.WriteLine(obj.MAC);
-                                        this.deviceId_str = Convert.ToString(obj.MAC);
+                                        deviceId_str = Convert.ToString(obj.MAC);
                                         // An empty MAC leaves info_mac_str holding its earlier
                                         // value. deviceId_str is still overwritten, even with the
                                         // empty string.
-                                        if (this.deviceId_str.Length > 0)
+                                        if (deviceId_str.Length > 0)
                                         {
-                                            this.info_mac_str = this.deviceId_str;
+                                            info_mac_str = deviceId_str;
                                         }
                                     }
                                     if (jsonparam_s.IndexOf("productKey") > -1)
@@ -168,7 +165,7 @@ namespace torrerel
                                         Console.WriteLine(obj.productKey);
                                         if (Convert.ToString(obj.productKey).Length > 0)
                                         {
-                                            this.productKey_str = Convert.ToString(obj.productKey);
+                                            productKey_str = Convert.ToString(obj.productKey);
                                         }
                                     }
                                     // The "SN" substring test is case-sensitive, so it does not
@@ -191,17 +188,17 @@ namespace torrerel
 
                                         }
 
-                                        Console.WriteLine(this.sn_str = new string(cs));
-                                        if (this.sn_str.Length > 0)
+                                        Console.WriteLine(sn_str = new string(cs));
+                                        if (sn_str.Length > 0)
                                         {
-                                            this.info_sn_str = this.sn_str;
+                                            info_sn_str = sn_str;
                                         }
                                     }
                                     if (jsonparam_s.IndexOf("version") > -1)
                                     {
                                         dynamic obj = JsonConvert.DeserializeObject(jsonparam_s);
                                         Console.WriteLine(obj.version);
-                                        this.info_version_str = Convert.ToString(obj.version);
+                                        info_version_str = Convert.ToString(obj.version);
                                     }
                                     if (jsonparam_s.IndexOf("brand") > -1)
                                     {
@@ -209,7 +206,7 @@ namespace torrerel
                                         Console.WriteLine(obj.brand);
                                         if (Convert.ToString(obj.brand).Length > 0)
                                         {
-                                            this.info_brand_str = Convert.ToString(obj.brand);
+                                            info_brand_str = Convert.ToString(obj.brand);
                                         }
                                     }
                                     if (jsonparam_s.IndexOf("CPI_list") > -1)
@@ -219,7 +216,7 @@ namespace torrerel
                                         Console.WriteLine(obj.CPI_list);
                                         if (Convert.ToString(obj.CPI_list).Length > 0)
                                         {
-                                            this.info_cpilist_str = Convert.ToString(obj.CPI_list);
+                                            info_cpilist_str = Convert.ToString(obj.CPI_list);
                                         }
                                     }
                                     // IndexOf("CPI") also matches a reply that only carries
@@ -232,7 +229,7 @@ namespace torrerel
                                         Console.WriteLine(obj.CPI);
                                         if (Convert.ToString(obj.CPI).Length > 0)
                                         {
-                                            this.info_cpi_str = Convert.ToString(obj.CPI);
+                                            info_cpi_str = Convert.ToString(obj.CPI);
                                         }
                                     }
                                     if (jsonparam_s.IndexOf("battery_power") > -1)
@@ -241,15 +238,15 @@ namespace torrerel
                                         Console.WriteLine(obj.battery_power);
                                         if (Convert.ToString(obj.battery_power).Length > 0)
                                         {
-                                            this.info_bat_str = Convert.ToString(obj.battery_power);
+                                            info_bat_str = Convert.ToString(obj.battery_power);
                                         }
                                     }
                                     // Every JSON reply longer than 5 bytes is forwarded whole to
                                     // the info callback after the fields are extracted. This
                                     // happens whichever keys it carried.
-                                    if (this.m_back_getInfo != null)
+                                    if (m_back_getInfo != null)
                                     {
-                                        if (jsonparam_s.Length > 0) this.m_back_getInfo(jsonparam_s);
+                                        if (jsonparam_s.Length > 0) m_back_getInfo(jsonparam_s);
                                     }
                                     // Any reply whose text contains "set_config" is reported as a
                                     // successful configuration write. The reply content is not
@@ -268,11 +265,11 @@ namespace torrerel
                                 // Non-JSON data goes to the handshake only while the token or URL
                                 // parameter is still empty. Once both are set, such data is
                                 // silently dropped.
-                                if ((this.hs_token_str.Length < 1 || this.hs_urlparam_str.Length < 1))
+                                if ((hs_token_str.Length < 1 || hs_urlparam_str.Length < 1))
                                 {
 
                                     File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", "hsdatazh blue check12...\n");
-                                    this.stb_app_recv_data_from_device(receivedData, (uint)(receivedData.Length));
+                                    stb_app_recv_data_from_device(receivedData, (uint)(receivedData.Length));
                                 }
                             }
 

@@ -29,7 +29,7 @@ namespace torrerel
             Console.WriteLine(s);
             string hsum = ToHMACSHA1_lower(s, device_secret);
 
-            string postUrl = "https://YOUR_INSTANCE_ID.http.iothub.aliyuncs.com/auth";
+            string postUrl = Environment.GetEnvironmentVariable("IOT_AUTH_URL") ?? "https://YOUR_INSTANCE_ID.http.iothub.aliyuncs.com/auth";
             string param = "{\"version\":\"default\",\"clientId\":\"" + devicename + "\",\"signmethod\":\"hmacsha1\",\"sign\":\"" + hsum + "\",\"productKey\":\"YOUR_PRODUCT_KEY\",\"deviceName\":\"" + devicename +
              "\",\"timestamp\":\"" + timestamp + "\"}";
             Console.WriteLine(param);

@@ -3,7 +3,6 @@
 #pragma warning disable CS0105
 using System;
 using System.Data;
-using System.Deployment.Application;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -16,20 +15,11 @@ using System.Windows.Forms;
 
 using BLEComm;
 using Newtonsoft.Json;
-using Windows.ApplicationModel;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using Windows.Devices.Input;
-using Windows.Devices.Radios;
-using Windows.Security.Authentication.Web;
-using Windows.Security.Credentials;
 using Windows.Security.Cryptography;
-using Windows.Security.Cryptography.Certificates;
-using Windows.Security.ExchangeActiveSyncProvisioning;
-using Windows.Security.Cryptography.Core;
 using Windows.Storage.Streams;
-using Windows.Foundation.Metadata;
 
 namespace torrerel
 {
@@ -46,10 +36,10 @@ namespace torrerel
         /// </summary>
         private void Characteristic_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
-            if (this.callback_Characteristic[this.current_id_test] != null)
+            if (callback_Characteristic[current_id_test] != null)
             {
 
-                GattCharacteristicProperties cProperties = this.callback_Characteristic[this.current_id_test].CharacteristicProperties;
+                GattCharacteristicProperties cProperties = callback_Characteristic[current_id_test].CharacteristicProperties;
                 if (cProperties.HasFlag(GattCharacteristicProperties.Indicate))
                 {
                     Console.WriteLine("收到Indicate通知");
@@ -60,7 +50,7 @@ namespace torrerel
                 }
                 // With no characteristic kept for the current slot, the notification is dropped
                 // after the log lines above and none of the parsing below runs.
-                if (this.ble_Characteristic[this.current_id_test] == null)
+                if (ble_Characteristic[current_id_test] == null)
                 {
                     return;
                 }
@@ -74,7 +64,7 @@ namespace torrerel
                     // Only the UTF8 type skips the raw byte handler. Every other format goes to
                     // stb_app_recv_data_from_device first, and then both paths fall through to the
                     // same JSON and hex parsing below.
-                    BLE_Info.FormatValueByPresentation(buf, this.presentationFormat[this.current_id_test], out datatype_str);
+                    BLE_Info.FormatValueByPresentation(buf, presentationFormat[current_id_test], out datatype_str);
                     if (datatype_str == "UTF8")
                     {
                         File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", "UTF8Characteristic_ValueChanged..\n");
@@ -313,17 +303,17 @@ namespace torrerel
                         string hex_str = BitConverter.ToString(data).Replace("-", "");
                         Console.WriteLine(hex_str);
                         int cmd_len = (int)data.Length;
-                        this.cmd_hexstring = hex_str;
+                        cmd_hexstring = hex_str;
                         //返回版本类型
-                        if (this.cmd_hexstring.Contains("960200"))
+                        if (cmd_hexstring.Contains("960200"))
                         {
-                            this.m_back_getSetconfig("success");
+                            m_back_getSetconfig("success");
 
 
                         }
 
                         //返回mousebrand MAC地址
-                        if (this.cmd_hexstring.Contains("220210"))
+                        if (cmd_hexstring.Contains("220210"))
                         {
                             // Brand is taken from bytes 5 to 7. When byte 7 is zero, only bytes 5
                             // and 6 are used and '0' characters are stripped. The address is hex
@@ -347,7 +337,7 @@ namespace torrerel
 
 
                         //返回MAC ADDRESS
-                        if (this.cmd_hexstring.Contains("9C0206"))
+                        if (cmd_hexstring.Contains("9C0206"))
                         {
                             // Version bytes are shown minor-first reversed, so data[3]=2 and
                             // data[4]=1 give "v1.2".
@@ -400,7 +390,7 @@ namespace torrerel
                         // for the step thread. The chain is first-match, so order matters only if
                         // a packet could contain more than one code. Unmatched packets leave the
                         // received hex in cmd_hexstring.
-                        if (this.cmd_hexstring.Contains("9F020109"))
+                        if (cmd_hexstring.Contains("9F020109"))
                         {
                             cmd_hexstring = "0A67FF18BC2100040101C045028A0FA5";
 

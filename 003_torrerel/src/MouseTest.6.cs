@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 using Microsoft.Win32;
+using elecUSBMouse;
 
 
 namespace torrerel
@@ -604,7 +605,7 @@ namespace torrerel
 
        public  void setinint_callback( CallbackFunction callback)
         {
-           
+            initStatusFinish += callback;
 
         }
 

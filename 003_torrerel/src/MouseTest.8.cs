@@ -10,9 +10,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Windows;
-using Windows.Devices.Enumeration.Pnp;
 using Windows.Devices.Enumeration;
-using Windows.Devices.Bluetooth.Background;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Bluetooth;
@@ -125,11 +123,11 @@ namespace torrerel
         static string info_bat_str = "";
         static string info_version_str = "v1.24.05.28";
         
-        static string rs_pid_str = "YOUR_PID";
-        static string rs_secret_str = "YOUR_SECRET";
+        static string rs_pid_str = Environment.GetEnvironmentVariable("RS_PID") ?? "YOUR_PID";
+        static string rs_secret_str = Environment.GetEnvironmentVariable("RS_SECRET") ?? "YOUR_SECRET";
         static string rs_password_str = "";
 
-        static string rs_nonce_str = "YOUR_NONCE";
+        static string rs_nonce_str = Environment.GetEnvironmentVariable("RS_NONCE") ?? "YOUR_NONCE";
         static string token_str = "";
         static string hs_token_str = "";
         static int get_hs_token_count = 0;

@@ -11,7 +11,6 @@ using Windows.Storage.Streams;
 using System.Timers;
 using BLEComm;
 using System.Windows.Forms;
-using Windows.Media.Devices;
 using System.IO;
 using System.IO.Ports;
 using System.Net.Sockets;
@@ -270,6 +269,7 @@ namespace torrerel
                         System.Console.WriteLine("该特征支持操作属性 {" + properties.ToString() + "}");
                     //设置特征notify注册回调函数
                     HookNotify_zh();
+                    welcomGattAsync();
                 }
                 catch (Exception ex)
                 {
@@ -339,6 +339,7 @@ namespace torrerel
                         if (my_slect_ch_id2 >= 0)
                         {
                             getDataCharacteristic_zh(my_slect_ch_id2);
+                            GetCurrentBleCharacteristic_zh(my_slect_ch_id2);
                             onInitChanged(true);
                         }
                     }

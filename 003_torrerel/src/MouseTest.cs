@@ -1,4 +1,3 @@
-using BLEComm.Communication;
 using LvYeCommon;
 using Newtonsoft.Json;
 using System;
@@ -14,10 +13,8 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using Windows.Devices.Usb;
 using Windows.Security.Cryptography;
 using Windows.Storage.Streams;
-using Windows.UI.Notifications;
 
 namespace torrerel
 {
@@ -101,10 +98,10 @@ namespace torrerel
             }
         }
 
-        public delegate void stb_event_callback_func(uint event_type, uint result, IntPtr buf, uint len);
+        public delegate void stb_event_callback_func(uint event_type, [MarshalAs(UnmanagedType.LPStr)] string str, uint len);
         public delegate void stb_debug_func(uint level, char[] format, IntPtr storage);
-        public delegate void stb_debug_only_str_func(uint level, char[] str);
-        public delegate void stb_data_send_to_device(byte[] data, uint len);
+        public delegate void stb_debug_only_str_func([MarshalAs(UnmanagedType.LPStr)] string str);
+        public delegate int stb_data_send_to_device([MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] byte[] data, uint len);
 
 
         [DllImport("STB_WIN_VC.dll", CallingConvention = CallingConvention.StdCall)]
@@ -295,10 +292,12 @@ namespace torrerel
             }).Invoke();
         }
 
-        private void pair_service()
+        private async void pair_service()
         {
             System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", System.DateTime.Now + "pair_service ...\n");
-            GetDeviceServices();
+            ble_Device = await BluetoothLEDevice.FromIdAsync(id_mouse);
+            ble_Device.ConnectionStatusChanged += CurrentDevice_ConnectionStatusChanged;
+            getService();
         }
 
         private void StartBleDeviceWatcher()
@@ -473,30 +472,6 @@ namespace torrerel
             }
         }
 
-        private async void getCharacteristic_data()
-        {
-            ble_result = null;
-            ble_Characteristics[current_id_test] = await ble_Service[current_id_test].GetCharacteristicsAsync();
-            int n = 0;
-            foreach (GattCharacteristic characteristic in ble_Characteristics[current_id_test])
-            {
-                n++;
-                if (n == 4)
-                {
-                    break;
-                }
-            }
-            if (ble_Characteristics[current_id_test].Count >= 4)
-            {
-                ble_Characteristic[current_id_test] = ble_Characteristics[current_id_test][3];
-            }
-            DevicePairingResult result = await ble_Service[current_id_test].Device.DeviceInformation.Pairing.PairAsync(DevicePairingProtection.None);
-            if (ble_Characteristic[current_id_test] != null & ble_Service[current_id_test].ConnectionStatus == BluetoothConnectionStatus.Connected)
-            {
-                HookNotify_data();
-            }
-        }
-
         private async void GetDeviceServices()
         {
             int i;
@@ -525,91 +500,6 @@ namespace torrerel
                     getCharacteristic();
                     i++;
                 }
-            }
-        }
-
-        private async void getService()
-        {
-            int getservices_count = 0;
-            ble_Service = new GattDeviceService[10];
-            ble_Characteristics = new IReadOnlyList<GattCharacteristic>[10];
-            ble_Characteristic = new GattCharacteristic[10];
-
-            IReadOnlyList<GattDeviceService> services = (await last_ble_Device.GetGattServicesAsync()).Services;
-            sum_deveice_count = 0;
-            foreach (GattDeviceService service in services)
-            {
-                System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logblesc.txt", getservices_count.ToString() + ":" + service.ToString() + "\n");
-
-                if (sum_deveice_count < 10)
-                {
-                    ble_Service[sum_deveice_count] = service;
-
-                    sum_deveice_count++;
-                }
-                getservices_count++;
-            }
-
-            getCharacteristic();
-        }
-        private async void getCharacteristic()
-        {
-            ble_Characteristics[count_service_save] = await ble_Service[count_service_save].GetCharacteristicsAsync();
-            if (ble_Characteristics[count_service_save].Count >= 4)
-            {
-                ble_Characteristic[count_service_save] = ble_Characteristics[count_service_save][3];
-            }
-            DevicePairingResult result = await ble_Service[count_service_save].Device.DeviceInformation.Pairing.PairAsync(DevicePairingProtection.None);
-            if (ble_Service[count_service_save].ConnectionStatus == BluetoothConnectionStatus.Connected)
-            {
-                id_mouse = ble_Service[count_service_save].Device.DeviceInformation.Id;
-                ble_Characteristic[count_service_save] = ble_Characteristics[count_service_save][3];
-                getCharacteristicData();
-            }
-        }
-        private async void getDataCharacteristic(int chara_id)
-        {
-            ble_Characteristics[count_service_save] = await ble_Service[count_service_save].GetCharacteristicsAsync();
-            if (ble_Characteristics[count_service_save].Count > chara_id)
-            {
-                ble_Characteristic[count_service_save] = ble_Characteristics[count_service_save][chara_id];
-                id_mouse_save[count_service_save] = ble_Service[count_service_save].Device.DeviceId;
-                string output = "\n" + "Id : " + ble_Characteristic[count_service_save].AttributeHandle + "  Uuid : " + ble_Characteristic[count_service_save].Uuid + "\n" + "";
-                if (ble_Characteristic[count_service_save].CharacteristicProperties.HasFlag(GattCharacteristicProperties.Read))
-                {
-                    output += "Readable" + " ";
-                }
-                if (ble_Characteristic[count_service_save].CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write))
-                {
-                    output += "Writable" + " ";
-                }
-                if (ble_Characteristic[count_service_save].CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify))
-                {
-                    output += "Notifiable" + " ";
-                }
-            }
-        }
-        private async void getDataCharacteristic_data(int chara_id)
-        {
-            ble_result = null;
-            ble_Characteristics[current_id_test] = await ble_Service[current_id_test].GetCharacteristicsAsync();
-            int n = 0;
-            foreach (GattCharacteristic characteristic in ble_Characteristics[current_id_test])
-            {
-                n++;
-                if (n == 4)
-                {
-                    break;
-                }
-            }
-            if (ble_Characteristics[current_id_test].Count >= 4)
-            {
-                ble_Characteristic[current_id_test] = ble_Characteristics[current_id_test][3];
-            }
-
-            if (ble_Characteristic[current_id_test] != null & ble_Service[current_id_test].ConnectionStatus == BluetoothConnectionStatus.Connected)
-            {
-                HookNotify_data();
             }
         }
         private void Characteristic_ValueChangedlot(GattCharacteristic sender, GattValueChangedEventArgs args)

@@ -4,7 +4,6 @@ using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
 using Windows.Security.Cryptography;
-using Windows.System;
 using System;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
@@ -113,6 +112,11 @@ namespace BLEComm
             result = System.BitConverter.ToString(CryptographicBuffer.CopyToByteArray(buffer));
             return true;
         }
+
+        // A readable name from the uuid: a Bluetooth SIG one by its 16-bit number, any other as custom.
+        static string UuidName(Guid uuid, string kind) => uuid.ToString().EndsWith("-0000-1000-8000-00805f9b34fb") ? kind + " 0x" + uuid.ToString().Substring(4, 4).ToUpper() : "Custom " + kind + ": " + uuid;
+        public static string GetServiceName(GattDeviceService service) => UuidName(service.Uuid, "Service");
+        public static string GetCharacteristicName(GattCharacteristic characteristic) => UuidName(characteristic.Uuid, "Characteristic");
     }//BLE信息
 
 }
