@@ -65,7 +65,12 @@ static class Host
         Call("setBLELOG", mouse().setBLELOG(Input("setBLELOG")));
         Call("Invoke", mouse().Invoke("x"));
         Call("getMsg", mouse().getMsg(null));
+        Call("lotBusinessAuth", mouse().lotBusinessAuth(Input("lotBusinessAuth")));
         Thread.Sleep(seconds * 1000);
+        Call("getDeviceToken", mouse().getDeviceToken(Input("getDeviceToken")));
+        Call("getDeviceAuthStatus", mouse().getDeviceAuthStatus(Input("getDeviceAuthStatus")));
+        Call("freshToken", mouse().freshToken(Input("freshToken")));
+        Call("getDeviceInfo", mouse().getDeviceInfo(Input("getDeviceInfo")));
         Call("releaseLd2", mouse().releaseLd2(Input("releaseLd2")));
     }
 

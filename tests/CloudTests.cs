@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using elecUSBMouse;
@@ -50,5 +53,57 @@ public class CloudTests
 
         Rig.Cloud(false);
         Assert.Contains(told0, UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}"));
+    }
+}
+
+public class BleCloudTests
+{
+    /// <summary>The host's ble run (example/Host.cs) in a process of its own on the VMouse of stubs/hardware with its
+    /// deviceSecret reply; answers what the host printed and what was written to the mouse.</summary>
+    static (string output, string writes) HostBle(string deviceSecret)
+    {
+        var hw = JObject.Parse(Rig.Fixture("vmouse.json"));
+        ((JArray)hw["ble"][0]["replies"]).Add(new JObject { ["when"] = "get_deviceSecret", ["then"] = new JArray(new JObject { ["text"] = "{\"deviceSecret\":\"" + deviceSecret + "\"}" }) });
+        ((JArray)hw["ble"][0]["replies"]).Add(new JObject { ["when"] = "STB_IDENTIFY", ["then"] = new JArray(new JObject { ["hex"] = "A55A0102030405" }) });
+        string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "cloud-" + Guid.NewGuid().ToString("N") + ".json"), writes = file + ".writes";
+        System.IO.File.WriteAllText(file, hw.ToString());
+        var host = new ProcessStartInfo("mono", "Host.exe ble 5") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+        host.EnvironmentVariables["STANDIN_HARDWARE"] = file;
+        host.EnvironmentVariables["STANDIN_WRITES"] = writes;
+        string output = Process.Start(host).StandardOutput.ReadToEnd();
+        return (output, string.Concat(System.IO.File.ReadAllLines(writes).Select(l => Encoding.UTF8.GetString(Standin.Hardware.Bytes(new JObject { ["hex"] = l.Split(' ')[1] })) + "\n")));
+    }
+
+    [Fact]
+    public void BleMouseIsActivatedAndItsTokensServeTheHost()
+    {
+        Rig.Cloud(true);
+        var (output, writes) = HostBle("0123456789abcdef0123456789ABCDEF");
+        Assert.Contains("lotBusinessAuth: success", output);
+        Assert.Contains("\"set_activated_dtate\":\"1\"", writes);
+        Assert.Matches("getDeviceToken: [0-9a-f]{32}\n", output);
+        Assert.Contains("getDeviceAuthStatus: true", output);
+        Assert.Contains("freshToken: true", output);
+        Assert.Matches("getDeviceInfo: {\"HS_TOKEN\":\"[0-9a-f]+\"}", output);
+    }
+
+    [Fact]
+    public void BleMouseWithAnInvalidSecretIsRegisteredFirst()
+    {
+        Rig.Cloud(true);
+        var (output, writes) = HostBle("not a secret");
+        Assert.Matches("\"set_deviceSecret\":\"[^\"]{30}\"}[^\n]*\n(.*\n)*.*\"set_activated_dtate\":\"1\"", writes);
+        Assert.Contains("getDeviceAuthStatus: true", output);
+    }
+
+    [Fact]
+    public void BleActivationFailsWithoutTheServer()
+    {
+        Rig.Cloud(false);
+        var (output, writes) = HostBle("0123456789abcdef0123456789ABCDEF");
+        Assert.Contains("lotBusinessAuth: fail", output);
+        Assert.Contains("\"set_activated_dtate\":\"0\"", writes);
+        Assert.Contains("getDeviceAuthStatus: false", output);
+        Assert.Contains("freshToken: false", output);
     }
 }

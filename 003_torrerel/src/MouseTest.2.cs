@@ -158,6 +158,12 @@ namespace torrerel
                                         {
                                             info_mac_str = deviceId_str;
                                         }
+                                        // The MAC lotBusinessAuth asked for starts the query sequence that leads to activation.
+                                        if (activeble_test)
+                                        {
+                                            activeble_test = false;
+                                            new System.Threading.Thread(auth_data).Start();
+                                        }
                                     }
                                     if (jsonparam_s.IndexOf("productKey") > -1)
                                     {

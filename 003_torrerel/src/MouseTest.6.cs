@@ -38,7 +38,6 @@ namespace torrerel
             {
 
                 // 写数据到bleblue
-                byte[] test123 = new byte[3] { 12, 1, 0 };
 
                 Console.WriteLine("正在写入数据");
                 // type_text is always 1, so the inner branch always runs. The write happens only
@@ -50,7 +49,7 @@ namespace torrerel
                     {
                         Console.WriteLine("正在写入数据123");
 
-                        bool succ = await WriteBufferToSelectedCharacteristicAsync(test123.AsBuffer());
+                        bool succ = await WriteBufferToSelectedCharacteristicAsync(System.Text.Encoding.UTF8.GetBytes(txt).AsBuffer());
                     }
                 }
                 else

@@ -270,10 +270,11 @@ namespace torrerel
                 
             }
             System.Console.WriteLine("\n解密：" + hhh.Length);
-            // Only a 30-character plaintext is sent to the device as its deviceSecret; any other
+            // Only a 30-character plaintext is kept and sent to the device as its deviceSecret; any other
             // length is dropped without a message.
             if (hhh.Length == 30)
             {
+                deviceSecret_str = hhh;
                 Write_data_ble("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + hhh + "\"}$$-");
             }
         }

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Text;
+
+namespace elecUSBMouse
+{
+    /// <summary>
+    /// System.IO.File for this namespace, with the appends taken one at a time: the bridge logs
+    /// from its reader, timer and host threads into one file, and two appends at once throw a
+    /// sharing violation into whichever thread came second.
+    /// </summary>
+    static class File
+    {
+        static readonly object gate = new object();
+
+        public static void AppendAllText(string path, string contents)
+        {
+            lock (gate)
+                System.IO.File.AppendAllText(path, contents);
+        }
+
+        public static bool Exists(string path) => System.IO.File.Exists(path);
+        public static void Delete(string path) => System.IO.File.Delete(path);
+        public static string ReadAllText(string path) => System.IO.File.ReadAllText(path);
+        public static string[] ReadAllLines(string path, Encoding encoding) => System.IO.File.ReadAllLines(path, encoding);
+        public static void WriteAllLines(string path, IEnumerable<string> contents, Encoding encoding) => System.IO.File.WriteAllLines(path, contents, encoding);
+    }
+}
