@@ -103,6 +103,8 @@ public class UsbSessionTests
     [Fact]
     public void SignInAnswersTheMouseAndLandsTheToken()
     {
+        MOUSEUSB.stb_app_deinit();                 // the SDK is one per process: other tests' mice signed in before
+        Rig.Set(M, "start_gettoken", false);
         Assert.Equal("success", Start(Rig.Fixture("usb-8602.json")));
         Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "hs_token_str") == "a1b2c3d4e5f6"));
         Assert.Contains("{\"HS_URLPARAM\":\"appid=YOUR_APP_ID&token=a1b2c3d4e5f6\"}", Info());
