@@ -48,10 +48,6 @@ namespace torrerel
         private void savestatus() => File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", "savestatus " + id_mouse + "\n");
         private void pair_service_output() => File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", "pair_service " + name_mouse + " " + id_mouse + "\n");
 
-        // The AI channels (voice and button frames) hand their frames on as they come.
-        private void Characteristic_ValueChangedAI(GattCharacteristic sender, GattValueChangedEventArgs args) => onDataGetInfo(CryptographicBuffer.CopyToByteArray(args.CharacteristicValue));
-        private void Characteristic_ValueChangedAI_zh(GattCharacteristic sender, GattValueChangedEventArgs args) => Characteristic_ValueChangedAI(sender, args);
-
         static string timestamp() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
 
         /// <summary>Registers the mouse with the rs platform, which issues it a new secret (handed to the mouse). Answers the code.</summary>

@@ -2,7 +2,8 @@
 """Makes the stand-in audio of stubs/hardware with real encoders: a 16 kHz 16-bit mono tone
 (tone.pcm, the microphone), SBC frames from Debian's sbcenc (sbc-tools; 8 subbands, 16 blocks,
 bitpool 12: 32-byte frames) and IMA-ADPCM blocks (Python's audioop encoder; 4-byte header, then
-248 samples low nibble first). Prints the SBC frames and ADPCM blocks as hex, one a line."""
+248 samples low nibble first). Prints the SBC frames and ADPCM blocks as hex, one a line:
+make_audio.py [sbc frames, default 8] [adpcm blocks, default 10]."""
 import audioop, math, os, struct, subprocess, sys, tempfile
 
 here = os.path.dirname(os.path.abspath(__file__))
@@ -17,7 +18,7 @@ frames = [sbc[i:i + 32] for i in range(0, 32 * int(sys.argv[1] if len(sys.argv) 
 print("sbc", *(f.hex().upper() for f in frames))
 
 blocks, state = [], None
-for b in range(10):
+for b in range(int(sys.argv[2]) if len(sys.argv) > 2 else 10):
     chunk = pcm[b * 496:(b + 1) * 496]
     head = struct.pack("<hBB", *(state or (0, 0)), 0)
     code, state = audioop.lin2adpcm(chunk, 2, state)
