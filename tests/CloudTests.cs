@@ -58,13 +58,12 @@ public class CloudTests
 
 public class BleCloudTests
 {
-    /// <summary>The host's ble run (example/Host.cs) in a process of its own on the VMouse of stubs/hardware with its
-    /// deviceSecret reply; answers what the host printed and what was written to the mouse.</summary>
+    /// <summary>The host's ble run (example/Host.cs) in a process of its own on the VMouse of stubs/hardware, replying the
+    /// given deviceSecret; answers what the host printed and what was written to the mouse.</summary>
     static (string output, string writes) HostBle(string deviceSecret)
     {
         var hw = JObject.Parse(Rig.Fixture("vmouse.json"));
-        ((JArray)hw["ble"][0]["replies"]).Add(new JObject { ["when"] = "get_deviceSecret", ["then"] = new JArray(new JObject { ["text"] = "{\"deviceSecret\":\"" + deviceSecret + "\"}" }) });
-        ((JArray)hw["ble"][0]["replies"]).Add(new JObject { ["when"] = "STB_IDENTIFY", ["then"] = new JArray(new JObject { ["hex"] = "A55A0102030405" }) });
+        hw["ble"][0]["replies"].Single(r => (string)r["when"] == "get_deviceSecret")["then"][0]["text"] = "{\"deviceSecret\":\"" + deviceSecret + "\"}";
         string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "cloud-" + Guid.NewGuid().ToString("N") + ".json"), writes = file + ".writes";
         System.IO.File.WriteAllText(file, hw.ToString());
         var host = new ProcessStartInfo("mono", "Host.exe ble 5") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
