@@ -23,7 +23,8 @@ public class UsbTests
         Rig.Hardware("{}");
         var got = new BlockingCollection<string>();
         Assert.Equal("success", new MOUSEUSB().setUSBCMDTestCallback(Rig.Input(got)).Result);
-        Assert.True(Rig.WaitFor(() => got.Contains("connected_success"), 7000) == false);
+        Assert.False(Rig.WaitFor(() => got.Contains("connected_success"), 7000));
+        while (got.TryTake(out _)) { }              // the mouse an earlier test left may be reported gone
 
         Rig.Hardware(Rig.Fixture("usb-b008.json"));
         Assert.Equal("connected_success", Rig.Next(got));

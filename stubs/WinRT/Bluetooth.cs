@@ -10,7 +10,7 @@
 // disconnected); GATT calls on a disconnected device answer Unreachable. A write is recorded (STANDIN_WRITES) and answered with the replies it
 // matches; the "frames" are sent once the project first subscribes (descriptor Notify/Indicate) after connecting.
 // Each reply or frame arrives as a ValueChanged notification on the characteristic named by its "uuid", else on the
-// one written or subscribed.
+// one written or subscribed. A disposed device sends nothing more.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -141,7 +141,7 @@ namespace Windows.Devices.Bluetooth
     public class BluetoothLEDevice : IDisposable
     {
         BluetoothConnectionStatus last;
-        bool framesSent;
+        bool framesSent, disposed;
         List<GattDeviceService> services;
         public string DeviceId { get; private set; }
         public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
@@ -173,7 +173,11 @@ namespace Windows.Devices.Bluetooth
             ConnectionStatusChanged?.Invoke(this, null);
         }
 
-        public void Dispose() => Hardware.Changed -= Check;
+        public void Dispose()
+        {
+            disposed = true;
+            Hardware.Changed -= Check;
+        }
 
         public Task<GattDeviceServicesResult> GetGattServicesAsync(BluetoothCacheMode cacheMode)
         {
@@ -194,7 +198,7 @@ namespace Windows.Devices.Bluetooth
         internal void Send(List<JObject> frames, GattCharacteristic to) => Hardware.Play(frames, (frame, bytes) =>
         {
             string uuid = (string)frame["uuid"];
-            if (Status == GattCommunicationStatus.Success)
+            if (Status == GattCommunicationStatus.Success && !disposed)
                 (uuid == null ? to : services.SelectMany(s => s.Characteristics).First(c => c.Uuid == Guid.Parse(uuid))).Notify(bytes);
         });
     }
