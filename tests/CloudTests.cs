@@ -54,6 +54,29 @@ public class CloudTests
         Rig.Cloud(false);
         Assert.Contains(told0, UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}"));
     }
+
+    [Fact]
+    public void HubChecksWhatRegisterDeviceAndLoginSign()
+    {
+        Rig.Cloud(true);
+        var m = new MOUSEUSB();
+        Assert.Equal("True", m.LotRegister("A1B2C3D4E5F8"));
+        string secret = (string)Rig.Get(M, "deviceSecret_str");
+        Assert.Equal("0", m.LotLogin("A1B2C3D4E5F8", secret));
+        Assert.Equal("401", m.LotLogin("A1B2C3D4E5F8", secret.ToUpperInvariant()));
+
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        string port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port.ToString();
+        free.Stop();
+        var start = new ProcessStartInfo("mono", "IotServer.exe " + port) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+        start.EnvironmentVariables["IOT_ACCESS_KEY_SECRET"] = "another access key secret";
+        var other = Process.Start(start);
+        other.StandardOutput.ReadLine();
+        Environment.SetEnvironmentVariable("IOT_API_URL", "http://127.0.0.1:" + port);
+        try { Assert.Equal("False", m.LotRegister("A1B2C3D4E5F8")); }
+        finally { Environment.SetEnvironmentVariable("IOT_API_URL", Rig.CloudUrl); other.Kill(); }
+    }
 }
 
 public class BleCloudTests
@@ -64,6 +87,11 @@ public class BleCloudTests
     {
         var hw = JObject.Parse(Rig.Fixture("vmouse.json"));
         hw["ble"][0]["replies"].Single(r => (string)r["when"] == "get_deviceSecret")["then"][0]["text"] = "{\"deviceSecret\":\"" + deviceSecret + "\"}";
+        return HostBle(hw);
+    }
+
+    static (string output, string writes) HostBle(JObject hw)
+    {
         string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "cloud-" + Guid.NewGuid().ToString("N") + ".json"), writes = file + ".writes";
         System.IO.File.WriteAllText(file, hw.ToString());
         var host = new ProcessStartInfo("mono", "Host.exe ble 5") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
@@ -93,6 +121,14 @@ public class BleCloudTests
         var (output, writes) = HostBle("not a secret");
         Assert.Matches("\"set_deviceSecret\":\"[^\"]{30}\"}[^\n]*\n(.*\n)*.*\"set_activated_dtate\":\"1\"", writes);
         Assert.Contains("getDeviceAuthStatus: true", output);
+    }
+
+    [Fact]
+    public void BleV8MouseIsRegisteredAndSignedInAtTheHub()
+    {
+        Rig.Cloud(true);
+        var (output, writes) = HostBle(JObject.Parse(Rig.Fixture("nmmouse-v8.json")));
+        Assert.Matches("\"set_deviceSecret\":\"[0-9a-f]{32}\"}[^\n]*\n(.*\n)*.*\"set_activated_dtate\":\"1\"", writes);
     }
 
     [Fact]

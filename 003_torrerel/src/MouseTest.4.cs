@@ -165,6 +165,7 @@ namespace torrerel
                             else
                             {
                                 //V8 先换激活方式
+                                // This handler serves the NMMouse, which is written through its control characteristic (Write_data_ble_hxw).
 
                                 //激活V8
                                 if (deviceId_str.Length > 0)
@@ -180,7 +181,7 @@ namespace torrerel
                                     if (login_str == "0")
                                     {
                                         //写入鼠标 已经激活成功
-                                        Write_data_ble("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"1\"}$$-");
+                                        Write_data_ble_hxw(Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"1\"}$$-"));
 
                                         //写入授权成功
                                         auth_result = true;
@@ -189,13 +190,13 @@ namespace torrerel
                                     else
                                     {
                                         //写入鼠标 激活失败先联网激活
-                                        Write_data_ble("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-");
+                                        Write_data_ble_hxw(Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-"));
                                     }
                                 }
                                 else
                                 {
                                     //写入鼠标 激活失败先联网激活
-                                    Write_data_ble("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-");
+                                    Write_data_ble_hxw(Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-"));
                                 }
                             }
 

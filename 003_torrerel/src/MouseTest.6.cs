@@ -193,8 +193,7 @@ namespace torrerel
                 catch (TaskCanceledException)
                 {
 
-                    // Write_data_ble ignores the text it is given and always writes the fixed
-                    // bytes {12, 1, 0}. This call is async void, so it is not awaited and runs
+                    // Write_data_ble writes the text "123". This call is async void, so it is not awaited and runs
                     // alongside the retry below.
                     Write_data_ble("123");
 

@@ -84,7 +84,7 @@ namespace torrerel
 
         /// <summary>
         /// RegisterDevice (GET signed over "GET&amp;%2F&amp;" + the encoded sorted query, as 002's). On Success the
-        /// DeviceSecret is kept and handed to the mouse. Answers Success as text, or "-1".
+        /// DeviceSecret is kept and handed to the mouse (the NMMouse, whose V8 path alone calls this). Answers Success as text, or "-1".
         /// </summary>
         public string LotRegister(string devicename)
         {
@@ -98,7 +98,7 @@ namespace torrerel
                 if ((bool)json["Success"])
                 {
                     deviceSecret_str = (string)json["Data"]["DeviceSecret"];
-                    Write_data_ble("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + deviceSecret_str + "\"}$$-");
+                    Write_data_ble_hxw(System.Text.Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + deviceSecret_str + "\"}$$-"));
                 }
                 return json["Success"].ToString();
             }
