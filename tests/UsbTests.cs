@@ -124,5 +124,15 @@ public class UsbTests
         Assert.Contains("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + secret.Substring(0, 6), sent);
         Assert.Contains(secret.Substring(8, 15), sent);
         Assert.Equal(secret, Rig.Get(M, "deviceSecret_str"));
+
+        // Only a 30-character secret is taken; the mouse's own secret is checked by character.
+        mouse.EncryptionCBC(secret + "AB", key, iv);
+        File.Delete(Rig.WritesFile);
+        mouse.DecryptionCBC((string)Rig.Get(M, "rs_password_str"), key, iv);
+        Assert.Equal("", Rig.Writes());
+        Assert.True(mouse.check_secret("09AZaz~" + (char)300));
+        Assert.False(mouse.check_secret("0123/"));
+        Assert.False(mouse.check_secret("0123" + (char)301));
+        Assert.Equal("09AZaz~" + (char)300, Rig.Get(M, "deviceSecret_str"));
     }
 }

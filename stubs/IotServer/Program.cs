@@ -1,7 +1,7 @@
 // Stands in for the three cloud servers the code calls (PLAN section 4), on http://127.0.0.1:<port>/:
 // Aliyun IoT RegisterDevice (GET /?Action=RegisterDevice&...), the IoT hub's device auth (POST /auth)
 // and the rs platform (POST /register, /activate, /login). Signs with the code's placeholder secrets;
-// RS_PID, RS_SECRET, RS_NONCE override the rs values. Start: mono IotServer.exe <port>
+// RS_PID, RS_SECRET, RS_NONCE override the rs values, IOT_ACCESS_KEY_SECRET RegisterDevice's. Start: mono IotServer.exe <port>
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 static class Program
 {
-    const string AccessKeySecret = "YOUR_ACCESS_KEY_SECRET";
+    static readonly string AccessKeySecret = Environment.GetEnvironmentVariable("IOT_ACCESS_KEY_SECRET") ?? "YOUR_ACCESS_KEY_SECRET";
     static readonly string RsPid = Environment.GetEnvironmentVariable("RS_PID");
     static readonly string RsSecret = Environment.GetEnvironmentVariable("RS_SECRET") ?? "YOUR_SECRET";
     static readonly string RsNonce = Environment.GetEnvironmentVariable("RS_NONCE") ?? "YOUR_NONCE";
