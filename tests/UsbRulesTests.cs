@@ -58,6 +58,20 @@ public class UsbRulesTests
         UsbSessionTests.Release();
     }
 
+    [Fact]
+    public void CommandInterfaceInfoReportsReadAsTheInfoInterfaceReadsThem()
+    {
+        Rig.Set(M, "info_mac_str", "");
+        var m = new MOUSEUSB();
+        m.setUSBCMDTestCallback(Rig.Input(null)).Wait();
+        UsbTests.Scan(WithFrames(UsbTests.Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"), 0,
+            "05FFF1FEC09C0603020200005A", "05FFF1FEC02210" + "0000" + Hex("V8") + "0000" + "00000000" + "0A0B0C0D0E22"));
+        Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
+        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_mac_str") == "0A0B0C0D0E22", 3000));
+        Assert.Equal(new object[] { "V8", "v2.3", "1200", "90" }, new[] { "info_brand_str", "info_version_str", "info_cpi_str", "info_bat_str" }.Select(f => Rig.Get(M, f)));
+        UsbSessionTests.Release();
+    }
+
     static string Hex(string text) => BitConverter.ToString(Encoding.UTF8.GetBytes(text)).Replace("-", "");
 
     static string[] Sent(int payload)
@@ -77,10 +91,12 @@ public class UsbRulesTests
         Assert.Equal("", Rig.Writes());
         Assert.Equal(new[] { "052D2424" + Hex("ABCDEFGH") + "24242D0000000000" }, Sent(8));
         Assert.Equal(new[] { "052D2424" + Hex("ABCDEFGHIJKLMN") + "0000", "05" + Hex("OPQRST") + "24242D" + new string('0', 20) }, Sent(20));
-        string[] three = Sent(45);
-        Assert.Equal(4, three.Length);
-        Assert.Equal("05" + Hex("`abcdefghijklm$") + "00000000", three[2]);
-        Assert.Equal("05242D0000" + new string('0', 30), three[3]);
+        System.IO.File.Delete(Rig.WritesFile);
+        string secret = "e31e52bdd38d42d897365b7f8eef917b";
+        new MOUSEUSB().setDeviceSecretUSB(secret);
+        string[] reports = Rig.Writes().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(5, reports.Length);
+        Assert.Equal(Hex("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + secret + "\"}$$-"), string.Concat(reports.Select(l => l.Split(' ')[1].Substring(2, 34))).TrimEnd('0'));
     }
 
     [Fact]

@@ -586,7 +586,7 @@ namespace elecUSBMouse
 						string a2 = text.Substring(34, 12);
 						if(array[11]==0)
 						{
-							info_brand_str=Encoding.Default.GetString(array, 9, 2).Replace("0","")+"00";
+							info_brand_str=Encoding.Default.GetString(array, 9, 2).Replace("0","");
 						}
 						else
 						{
@@ -615,11 +615,13 @@ namespace elecUSBMouse
 						int version_main=array7[7];
 						int version_small=array7[8];
 						info_version_str = "v" + version_small.ToString() + "." + version_main.ToString();
-						info_brand_str = a2;
-						int cpi_now=array7[9]*100;
+						int cpi_now=array7[9];
 						int battery_now=array7[12];
 						info_bat_str=battery_now.ToString();
-						info_cpi_str=cpi_now.ToString();
+						if (cpi_now >= 1 && cpi_now <= 4)
+						{
+							info_cpi_str = new string[] { "800", "1200", "1800", "2400" }[cpi_now - 1];
+						}
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_cpi_str + "temp_dpi...\n");
 					}
 					if (cmd_hexstring.Contains("05FFF1FEC09F0101EF") || cmd_hexstring.Contains("03F9"))

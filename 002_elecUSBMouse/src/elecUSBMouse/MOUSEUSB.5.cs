@@ -332,15 +332,6 @@ namespace elecUSBMouse
                 for (int my = 0; my < pack_cnt_num; my++)
                 {
                     Array.Copy(data_change.ToArray(), my * 17, arr1, 1, 17);
-                    // The third chunk (index 2) has its last three copied bytes overwritten with
-                    // zero before it is sent. Bytes 33 to 35 of the framed data never go out in
-                    // this report.
-                    if (my == 2)
-                    {
-                        arr1[16] = 0;
-                        arr1[17] = 0;
-                        arr1[18] = 0;
-                    }
                     SendUSBDataback(arr1, 20);
                 }
                 // There is a pause between the full chunks and the final report that holds the
@@ -350,19 +341,8 @@ namespace elecUSBMouse
                 int tmp = dataLen_change - pack_cnt_num * 17;
                 arr1 = new byte[20];
                 arr1[0] = 0x05;
-                // With fewer than three full chunks, the remainder starts exactly after the last
-                // chunk.
-                if (pack_cnt_num < 3)
-                {
-                    Array.Copy(data_change.ToArray(), pack_cnt_num * 17, arr1, 1, tmp);
-                }
-                else
-                {
-                    // With three or more full chunks, the copy starts 2 bytes earlier and takes 2
-                    // more bytes. The final report repeats the last two bytes of the previous
-                    // chunk. tmp + 2 must stay at most 19 to fit after the report id.
-                    Array.Copy(data_change.ToArray(), pack_cnt_num * 17 - 2, arr1, 1, tmp + 2);
-                }
+                // The remainder starts exactly after the last chunk.
+                Array.Copy(data_change.ToArray(), pack_cnt_num * 17, arr1, 1, tmp);
                 SendUSBDataback(arr1, 20);
             }
 

@@ -459,10 +459,6 @@ namespace elecUSBMouse
                     gfff.Start();
                 }
             }
-            // data_deal is cleared here on every callback, right after it is set above. Because of
-            // that, the !data_deal check above does not stop a second sender thread from being
-            // started.
-            data_deal = false;
             rec_work = true;
         }
 
