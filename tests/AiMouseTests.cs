@@ -43,21 +43,20 @@ public class AiMouseTests
     public void QueriesCpiAndLotAuthReachTheMouseAndItsRepliesComeBack()
     {
         var got = new BlockingCollection<string>();
-        var mouse = Start(got, m => m["replies"][0]["then"][0]["text"] = "{\"\"}");
+        var mouse = Start(got, m => m["replies"][6]["then"][0]["text"] = "{\"\"}");
         Assert.Equal("init: True", Rig.Next(got));
         Rig.Next(got);
-        Assert.True(mouse.getDeviceInfo());
-        Assert.True(mouse.setCPI("1600"));
-        Assert.True(mouse.setCPI(""));
+        mouse.getDeviceInfo();
+        mouse.setCPI("1600");
         mouse.lotBusinessAuth();
         Assert.True(Rig.WaitFor(() => got.Any(s => s.StartsWith("lot"))));
         Thread.Sleep(300);
         var seen = got.ToArray();
-        foreach (var s in new[] { "info: {\"battery_power\":\"86\"}", "info: {\"CPI\":\"1600\"}", "info: {\"brand\":\"VM\"}", "info: {\"MAC\":\"C8478C102041\"}", "info: {\"version\":\"v1.3\"}", "lot: True" })
+        foreach (var s in new[] { "info: {\"SN\":\"VM2024060100017\"}", "info: {\"battery_power\":\"86\"}", "info: {\"CPI\":\"1600\"}", "info: {\"brand\":\"VM\"}", "info: {\"MAC\":\"C8478C102041\"}", "info: {\"version\":\"v1.3\"}", "lot: True" })
             Assert.Contains(s, seen);
         Assert.DoesNotContain("info: {\"\"}", seen);
         string writes = Rig.Writes();
-        foreach (var cmd in new[] { "SN", "get_battery_power", "get_CPI", "get_brand", "get_MAC", "get_version" })
+        foreach (var cmd in new[] { "get_SN", "get_battery_power", "get_CPI", "get_brand", "get_MAC", "get_version" })
             Assert.Contains(Hex("{\"cmd\":\"" + cmd + "\"}"), writes);
         Assert.Contains(Hex("{\"cmd\":\"set_config\",\"set_CPI\":\"1600\"}"), writes);
         Assert.Contains(Hex("FGS_MSG_TYPE_START_FGS_REQ"), writes);

@@ -28,7 +28,7 @@ public class BleTests
     static readonly Type T = typeof(MouseTest);
     static readonly BlockingCollection<string> connection = new BlockingCollection<string>();
     static readonly JArray mice = new JArray();
-    static readonly JObject vmouse = Mouse("vmouse.json"), nmmouse = Mouse("nmmouse.json");
+    static readonly JObject vmouse = Mouse("vmouse.json"), nmmouse = Mouse("nmmouse.json", m => m["frames"][0]["hex"] = m["replies"][0]["then"][0]["hex"] = "22021000004E4D4B3100000000E01020304052");
     static bool connected;
     static int count;
 
@@ -106,6 +106,9 @@ public class BleTests
         Assert.Null(Rig.Next(connection, 4500));
         Use(vmouse);
         Use(nmmouse);
+        string mac = "{\"MAC\":\"" + ((string)nmmouse["id"]).Substring(41).Replace(":", "").ToUpper() + "\"}";
+        Assert.True(Rig.WaitFor(() => Info()[6] == mac));
+        Assert.Equal("{\"brand\":\"NMK1\"}", Info()[2]);
         Environment.SetEnvironmentVariable("STANDIN_BT_STATE", "1");
         Assert.Equal("connected_fail", Rig.Next(connection));
         Environment.SetEnvironmentVariable("STANDIN_BT_STATE", null);
@@ -185,7 +188,7 @@ public class BleTests
         Use(Mouse("nmmouse.json", m => m["name"] = "VMouse"));
         Assert.Equal("success", SetDpi("1200"));
         Assert.Contains(" 06010102\n", Rig.Writes());
-        Use(Mouse("vmouse.json", m => { m["name"] = "AI Mouse"; m["services"][3]["characteristics"] = new JArray(m["services"][3]["characteristics"].Reverse()); }));
+        Use(Mouse("vmouse.json", m => { m["name"] = "AI Mouse"; m["services"][3]["characteristics"] = new JArray(m["services"][3]["characteristics"].Reverse()); m["services"] = new JArray(m["services"].Reverse()); }));
         Assert.Equal("success", SetDpi("3200"));
         Assert.Contains(Hex("\"set_CPI\":\"3200\""), Rig.Writes());
     }

@@ -124,11 +124,14 @@ public class BleCloudTests
     }
 
     [Fact]
-    public void BleV8MouseIsRegisteredAndSignedInAtTheHub()
+    public void BleNMMouseIsToldOfItsActivationV8AfterRegisterDevice()
     {
         Rig.Cloud(true);
         var (output, writes) = HostBle(JObject.Parse(Rig.Fixture("nmmouse-v8.json")));
         Assert.Matches("\"set_deviceSecret\":\"[0-9a-f]{32}\"}[^\n]*\n(.*\n)*.*\"set_activated_dtate\":\"1\"", writes);
+        (output, writes) = HostBle(JObject.Parse(Rig.Fixture("nmmouse-v8.json").Replace("00005638", "00004E4D")));
+        Assert.Contains("getDeviceAuthStatus: true", output);
+        Assert.Contains("\"set_activated_dtate\":\"1\"", writes);
     }
 
     [Fact]

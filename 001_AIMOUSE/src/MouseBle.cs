@@ -686,7 +686,7 @@ namespace AIMOUSE
         public bool getDeviceInfo()
         {
             //id sn 
-            Write_data_ble("{\"cmd\":\"SN\"}");
+            Write_data_ble("{\"cmd\":\"get_SN\"}");
             //battery
             Write_data_ble("{\"cmd\":\"get_battery_power\"}");
             //cpi

@@ -236,9 +236,7 @@ namespace torrerel
                         serviceCount += 1;
 
                     }
-                    // Index 0 counts as not found, so a match at the first service never starts
-                    // getCharacteristic_zh.
-                    if (who_is_it > 0)
+                    if (who_is_it >= 0)
                     {
                         ble_Service[count_service_save] = services[who_is_it];
                         my_slect_ser_id = who_is_it;

@@ -165,7 +165,6 @@ namespace torrerel
                             else
                             {
                                 //V8 先换激活方式
-                                // This handler serves the NMMouse, which is written through its control characteristic (Write_data_ble_hxw).
 
                                 //激活V8
                                 if (deviceId_str.Length > 0)
@@ -181,7 +180,7 @@ namespace torrerel
                                     if (login_str == "0")
                                     {
                                         //写入鼠标 已经激活成功
-                                        Write_data_ble_hxw(Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"1\"}$$-"));
+                                        Write_data_ble("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"1\"}$$-");
 
                                         //写入授权成功
                                         auth_result = true;
@@ -190,13 +189,13 @@ namespace torrerel
                                     else
                                     {
                                         //写入鼠标 激活失败先联网激活
-                                        Write_data_ble_hxw(Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-"));
+                                        Write_data_ble("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-");
                                     }
                                 }
                                 else
                                 {
                                     //写入鼠标 激活失败先联网激活
-                                    Write_data_ble_hxw(Encoding.UTF8.GetBytes("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-"));
+                                    Write_data_ble("-$${\"cmd\":\"set_config\",\"set_activated_dtate\":\"0\"}$$-");
                                 }
                             }
 
@@ -322,7 +321,7 @@ namespace torrerel
                         //返回mousebrand MAC地址
                         if (cmd_hexstring.Contains("220210"))
                         {
-                            // Brand is taken from bytes 5 to 7. When byte 7 is zero, only bytes 5
+                            // Brand is taken from bytes 5 to 8. When byte 7 is zero, only bytes 5
                             // and 6 are used and '0' characters are stripped. The address is hex
                             // characters 26 to 37, which are bytes 13 to 18, so the packet must be
                             // at least 19 bytes long.
@@ -332,7 +331,7 @@ namespace torrerel
                             }
                             else
                             {
-                                info_brand_str = Encoding.UTF8.GetString(data, 5, 3);
+                                info_brand_str = Encoding.UTF8.GetString(data, 5, 4);
                             }
 
                             string str_mac = cmd_hexstring.Substring(26, 12);
@@ -360,12 +359,12 @@ namespace torrerel
                             info_bat_str = batpower.ToString();
 
                             // The address from id_mouse is used only when that string is longer
-                            // than 40 characters. In that case 17 characters from offset 23 have
-                            // their colons removed and are upper-cased, so "AA:BB:CC:DD:EE:FF"
-                            // becomes "AABBCCDDEEFF".
+                            // than 40 characters. In that case its last 17 characters, the device's
+                            // address after the adapter's, have their colons removed and are
+                            // upper-cased, so "AA:BB:CC:DD:EE:FF" becomes "AABBCCDDEEFF".
                             if (id_mouse.Length > 40)
                             {
-                                string str_mac = id_mouse.Substring(23, 17).Replace(":", "").ToUpper();
+                                string str_mac = id_mouse.Substring(id_mouse.Length - 17, 17).Replace(":", "").ToUpper();
 
                                 info_mac_str = str_mac;
                                 File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", str_mac + "id_mouse...\n");

@@ -49,6 +49,12 @@ namespace torrerel
                     {
                         Console.WriteLine("正在写入数据123");
 
+                        // An NMMouse is written through its control characteristic.
+                        if (name_mouse_type == "NMMouse")
+                        {
+                            Write_data_ble_hxw(System.Text.Encoding.UTF8.GetBytes(txt));
+                            return;
+                        }
                         bool succ = await WriteBufferToSelectedCharacteristicAsync(System.Text.Encoding.UTF8.GetBytes(txt).AsBuffer());
                     }
                 }
