@@ -1,4 +1,4 @@
-// The host's part (PLAN section 2): Edge.js creates a new instance for each bound method and calls
+// The host's part: Edge.js creates a new instance for each bound method and calls
 // Task<object> M(dynamic input) with an ExpandoObject whose callback prints "<method>: <value>".
 using System;
 using System.Dynamic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Threading;
 using AIMOUSE;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -49,12 +48,9 @@ public class AiMouseTests
         mouse.getDeviceInfo();
         mouse.setCPI("1600");
         mouse.lotBusinessAuth();
-        Assert.True(Rig.WaitFor(() => got.Any(s => s.StartsWith("lot"))));
-        Thread.Sleep(300);
-        var seen = got.ToArray();
-        foreach (var s in new[] { "info: {\"SN\":\"VM2024060100017\"}", "info: {\"battery_power\":\"86\"}", "info: {\"CPI\":\"1600\"}", "info: {\"brand\":\"VM\"}", "info: {\"MAC\":\"C8478C102041\"}", "info: {\"version\":\"v1.3\"}", "lot: True" })
-            Assert.Contains(s, seen);
-        Assert.DoesNotContain("info: {\"\"}", seen);
+        var expected = new[] { "info: {\"SN\":\"VM2024060100017\"}", "info: {\"battery_power\":\"86\"}", "info: {\"CPI\":\"1600\"}", "info: {\"brand\":\"VM\"}", "info: {\"MAC\":\"C8478C102041\"}", "info: {\"version\":\"v1.3\"}", "lot: True" };
+        Assert.True(Rig.WaitFor(() => expected.All(got.Contains)));
+        Assert.DoesNotContain("info: {\"\"}", got);
         string writes = Rig.Writes();
         foreach (var cmd in new[] { "get_SN", "get_battery_power", "get_CPI", "get_brand", "get_MAC", "get_version" })
             Assert.Contains(Hex("{\"cmd\":\"" + cmd + "\"}"), writes);

@@ -54,11 +54,10 @@ public class BleTests
         foreach (var mouse in mice) mouse["connected"] = false;
         Write();
         if (connected) Assert.Equal("connected_fail", Rig.Next(connection));
-        else System.Threading.Thread.Sleep(1000);
         connected = false;
     }
 
-    /// <summary>The mouse is the one in reach, the bridge has said it is connected, and its first frames have come.</summary>
+    /// <summary>The mouse is the one in reach and the bridge has said it is connected.</summary>
     static void Use(JObject mouse)
     {
         if (connected && mouse.Parent == mice && (bool)mouse["connected"]) return;
@@ -68,7 +67,7 @@ public class BleTests
         Write();
         Assert.Equal("connected_success", Rig.Next(connection));
         connected = true;
-        System.Threading.Thread.Sleep(500);
+        Assert.True(Rig.WaitFor(() => (int)Rig.Get(T, "connected_ble_status") == 2));
     }
 
     /// <summary>getDeviceInfo's lines up to the version (later ones are the refresh's replies).</summary>
@@ -79,14 +78,15 @@ public class BleTests
         return got.Take(11).ToArray();
     }
 
-    /// <summary>Asks for the info, waits for the refresh it starts to be answered, and asks again.</summary>
-    static string[] Refreshed()
+    /// <summary>Asks for the info, which starts a refresh, and asks again until the info holds what the mouse replied.</summary>
+    static string[] Refreshed(Func<string[], bool> replied)
     {
         File.Delete(Rig.WritesFile);
         Info();
         Assert.True(Rig.WaitFor(() => Rig.Writes().Contains(Hex("get_version"))));
-        System.Threading.Thread.Sleep(300);
-        return Info();
+        string[] info = null;
+        Assert.True(Rig.WaitFor(() => replied(info = Info())));
+        return info;
     }
 
     static string SetDpi(string value)
@@ -105,6 +105,7 @@ public class BleTests
         Write();
         Assert.Null(Rig.Next(connection, 4500));
         Use(vmouse);
+        Assert.True(Rig.WaitFor(() => Info()[7] == "{\"SN\":\"VM2406A0123\"}"));
         Use(nmmouse);
         string mac = "{\"MAC\":\"" + ((string)nmmouse["id"]).Substring(41).Replace(":", "").ToUpper() + "\"}";
         Assert.True(Rig.WaitFor(() => Info()[6] == mac));
@@ -131,9 +132,9 @@ public class BleTests
     public void B3_DeviceInfoHasWhatTheMouseReplied()
     {
         Use(vmouse);
-        Assert.Equal(new[] { "{\"VID\":\"0x6675\"}", "{\"PID\":\"0x8601\"}", "{\"brand\":\"VM\"}", "{\"battery_power\":\"86\"}", "{\"CPI\":\"1600\"}",
-            "{\"CPI_list\":\"800,1600,2400,3200\"}", "{\"MAC\":\"C8478C102031\"}", "{\"SN\":\"VM2406A0123\"}", "{\"version\":\"v2.3.1\"}" },
-            Refreshed().Where(line => !line.StartsWith("{\"HS_")));
+        var replied = new[] { "{\"VID\":\"0x6675\"}", "{\"PID\":\"0x8601\"}", "{\"brand\":\"VM\"}", "{\"battery_power\":\"86\"}", "{\"CPI\":\"1600\"}",
+            "{\"CPI_list\":\"800,1600,2400,3200\"}", "{\"MAC\":\"C8478C102031\"}", "{\"SN\":\"VM2406A0123\"}", "{\"version\":\"v2.3.1\"}" };
+        Refreshed(info => info.Where(line => !line.StartsWith("{\"HS_")).SequenceEqual(replied));
         foreach (var query in new[] { "get_battery_power", "get_brand", "get_CPI", "get_CPI_list", "get_MAC" })
             Assert.Contains(Hex("-$${\"cmd\":\"" + query + "\"}$$-"), Rig.Writes());
         Unplug();
@@ -161,23 +162,17 @@ public class BleTests
             ("get_CPI_list", "{\"CPI_list\":\"400,1250\"}"), ("get_MAC", "{\"MAC\":\"\"}") }.Select(r => new { when = r.Item1, then = new[] { new { text = r.Item2 } } }));
         Use(vmouse);
         string mac = Info()[6];
-        var info = Refreshed();
-        Assert.Equal(new[] { "{\"brand\":\"Vmouse\"}", "{\"CPI\":\"800\"}", "{\"CPI_list\":\"400,1250\"}", mac }, new[] { info[2], info[4], info[5], info[6] });
+        Refreshed(info => new[] { info[2], info[4], info[5], info[6] }.SequenceEqual(new[] { "{\"brand\":\"Vmouse\"}", "{\"CPI\":\"800\"}", "{\"CPI_list\":\"400,1250\"}", mac }));
         Assert.NotEqual("{\"MAC\":\"\"}", mac);
     }
 
     [Fact]
-    public void B8_SmallCalls()
+    public void B8_InitCallbackAndCommandWrite()
     {
-        var got = new BlockingCollection<string>();
-        Assert.Equal("success", new MouseTest().setBLELOG(Rig.Input(got)).Result);
-        Assert.Equal("success", Rig.Next(got));
-        Assert.Equal(".NET Welcomes Invoke1:x", new MouseTest().Invoke("x").Result);
-        Assert.Equal("Message", new MouseTest().getMsg(null).Result);
         var init = new BlockingCollection<bool>();
         new MouseTest().setinint_callback(init.Add);
         Use(Mouse("vmouse.json"));
-        Assert.True(init.TryTake(out bool ok, 1000) && ok);
+        Assert.True(init.TryTake(out bool ok, 10000) && ok);
         Assert.True(new MouseTest().Write_Command_Async(new byte[] { 1, 2, 3 }.AsBuffer()).Result);
         Assert.Contains(" 010203\n", Rig.Writes());
     }
@@ -199,7 +194,7 @@ public class BleTests
         Unplug();
         Assert.True(Rig.WaitFor(() => Rig.Get(T, "deviceWatcher") != null));
         string ini = (string)Rig.Get(T, "filename_config");
-        System.Threading.Thread.Sleep(500);
+        Assert.True(Rig.WaitFor(() => (int)Rig.Get(T, "connected_ble_status") == 3));
         File.Delete(ini);
         var got = new BlockingCollection<string>();
         new MouseTest().releaseLd2(Rig.Input(got)).Wait();

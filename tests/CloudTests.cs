@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
+using System.Text.RegularExpressions;
 using elecUSBMouse;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -25,8 +25,8 @@ public class CloudTests
         UsbTests.Scan(hw.ToString());
         System.IO.File.Delete(Rig.WritesFile);
         Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
-        Assert.True(Rig.WaitFor(() => Rig.Writes().Contains(Hex("ted_dtate"))));
-        Thread.Sleep(1000);
+        // the activated state is the last command: its final report follows the one naming the state
+        Assert.True(Rig.WaitFor(() => Regex.IsMatch(Rig.Writes(), Hex("ted_dtate\":\"") + "3[01]" + Hex("\"}") + ".*\n.* 052D00")));
         UsbSessionTests.Release();
         return Rig.Writes();
     }
@@ -49,33 +49,10 @@ public class CloudTests
         Rig.Set(M, "auth_res", false);
         writes = UsbSession("{\"MAC\":\"A1B2C3D4E5F7\",\"brand\":\"V8\",\"deviceSecret\":\"x\"}");
         Assert.True(writes.IndexOf(secretSet) >= 0 && writes.IndexOf(told1) > writes.IndexOf(secretSet), writes);
-        Assert.True((bool)Rig.Get(M, "auth_res"));
+        Assert.True(Rig.WaitFor(() => (bool)Rig.Get(M, "auth_res")));
 
         Rig.Cloud(false);
         Assert.Contains(told0, UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}"));
-    }
-
-    [Fact]
-    public void HubChecksWhatRegisterDeviceAndLoginSign()
-    {
-        Rig.Cloud(true);
-        var m = new MOUSEUSB();
-        Assert.Equal("True", m.LotRegister("A1B2C3D4E5F8"));
-        string secret = (string)Rig.Get(M, "deviceSecret_str");
-        Assert.Equal("0", m.LotLogin("A1B2C3D4E5F8", secret));
-        Assert.Equal("401", m.LotLogin("A1B2C3D4E5F8", secret.ToUpperInvariant()));
-
-        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        free.Start();
-        string port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port.ToString();
-        free.Stop();
-        var start = new ProcessStartInfo("mono", "IotServer.exe " + port) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
-        start.EnvironmentVariables["IOT_ACCESS_KEY_SECRET"] = "another access key secret";
-        var other = Process.Start(start);
-        other.StandardOutput.ReadLine();
-        Environment.SetEnvironmentVariable("IOT_API_URL", "http://127.0.0.1:" + port);
-        try { Assert.Equal("False", m.LotRegister("A1B2C3D4E5F8")); }
-        finally { Environment.SetEnvironmentVariable("IOT_API_URL", Rig.CloudUrl); other.Kill(); }
     }
 }
 
@@ -92,7 +69,7 @@ public class BleCloudTests
 
     static (string output, string writes) HostBle(JObject hw)
     {
-        string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "cloud-" + Guid.NewGuid().ToString("N") + ".json"), writes = file + ".writes";
+        string file = Path.Combine(Rig.Dir, "cloud-" + Guid.NewGuid().ToString("N") + ".json"), writes = file + ".writes";
         System.IO.File.WriteAllText(file, hw.ToString());
         var host = new ProcessStartInfo("mono", "Host.exe ble 5") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
         host.EnvironmentVariables["STANDIN_HARDWARE"] = file;

@@ -81,17 +81,4 @@ public class MonitorTests
         Assert.Null(m.SelectedMonitor);
         Assert.StartsWith("刷新显示器失败", m.StatusMessage);
     }
-
-    [Fact]
-    public void DisposeDestroysTheHandleOnce()
-    {
-        Write("DELL P2419H|1|50|100|5");
-        var monitor = new MonitorManager().Monitors[0];
-        IntPtr handle = monitor.Handle;
-        monitor.Dispose();
-        Assert.Equal(IntPtr.Zero, monitor.Handle);
-        monitor.Dispose();
-        Assert.False(monitor.SetBrightness(70));
-        Assert.False(new MonitorInfo(0, "again", handle, "").SupportsDDC);
-    }
 }

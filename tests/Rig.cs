@@ -12,13 +12,14 @@ using System.Threading.Tasks;
 static class Rig
 {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "aimouse-tests-" + Process.GetCurrentProcess().Id);
-    public static readonly string HardwareFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "live-" + Process.GetCurrentProcess().Id + ".json");
+    public static readonly string HardwareFile = Path.Combine(Dir, "live.json");
     public static readonly string WritesFile = Path.Combine(Dir, "writes.txt");
 
     static Rig()
     {
         Directory.CreateDirectory(Dir);
         File.WriteAllText(HardwareFile, "{}");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hardware", "tone.pcm"), Path.Combine(Dir, "tone.pcm"), true);   // the audio the hardware files name
         Environment.SetEnvironmentVariable("STANDIN_HARDWARE", HardwareFile);
         Environment.SetEnvironmentVariable("STANDIN_WRITES", WritesFile);
         var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -52,8 +53,12 @@ static class Rig
     /// <summary>Puts the hardware described by the JSON in place and waits for the stand-ins to see it.</summary>
     public static void Hardware(string json)
     {
+        var seen = new ManualResetEventSlim();
+        Action changed = () => seen.Set();
+        Standin.Hardware.Changed += changed;
         File.WriteAllText(HardwareFile, json);
-        Thread.Sleep(400);
+        seen.Wait(10000);
+        Standin.Hardware.Changed -= changed;
     }
 
     /// <summary>A hardware file from stubs/hardware.</summary>

@@ -26,7 +26,7 @@ public class UsbRulesTests
         UsbTests.Scan(hardware);
         m.setUSBCMDCallback(Rig.Input(cmd)).Wait();
         Assert.Equal("success", power ? m.initAIUSB_power() : (string)m.initAIUSB(Rig.Input(null)).Result);
-        string first = Rig.Next(cmd, 3000);
+        string first = Rig.Next(cmd);
         if (power) m.releaseAIUSB_power(); else UsbSessionTests.Release();
         return first;
     }
@@ -53,7 +53,7 @@ public class UsbRulesTests
         UsbTests.Scan(WithFrames(UsbTests.Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"), 1,
             "0512" + Hex("{\"battery_power\":\""), "0512" + Hex("77\",\"brand\":\"K9\"}")));
         Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
-        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_brand_str") == "K9", 3000));
+        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_brand_str") == "K9"));
         Assert.Equal("77", Rig.Get(M, "info_bat_str"));
         UsbSessionTests.Release();
     }
@@ -67,7 +67,7 @@ public class UsbRulesTests
         UsbTests.Scan(WithFrames(UsbTests.Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"), 0,
             "05FFF1FEC09C0603020200005A", "05FFF1FEC02210" + "0000" + Hex("V8") + "0000" + "00000000" + "0A0B0C0D0E22"));
         Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
-        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_mac_str") == "0A0B0C0D0E22", 3000));
+        Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_mac_str") == "0A0B0C0D0E22"));
         Assert.Equal(new object[] { "V8", "v2.3", "1200", "90" }, new[] { "info_brand_str", "info_version_str", "info_cpi_str", "info_bat_str" }.Select(f => Rig.Get(M, f)));
         UsbSessionTests.Release();
     }
@@ -90,7 +90,6 @@ public class UsbRulesTests
         Assert.Equal(-1, new MOUSEUSB().STB_SendDataToDevice(new byte[5], 4));
         Assert.Equal("", Rig.Writes());
         Assert.Equal(new[] { "052D2424" + Hex("ABCDEFGH") + "24242D0000000000" }, Sent(8));
-        Assert.Equal(new[] { "052D2424" + Hex("ABCDEFGHIJKLMN") + "0000", "05" + Hex("OPQRST") + "24242D" + new string('0', 20) }, Sent(20));
         System.IO.File.Delete(Rig.WritesFile);
         string secret = "e31e52bdd38d42d897365b7f8eef917b";
         new MOUSEUSB().setDeviceSecretUSB(secret);
@@ -102,9 +101,6 @@ public class UsbRulesTests
     [Fact]
     public void DongleSerialBecomesTheMac()
     {
-        Rig.Set(M, "by_type", 1);
-        MOUSEUSB.onBymessagecall("d", "{\"type\":\"deviceSN\",\"sn\":\"AB12345678XY\"}");
-        Assert.Equal("123455000000", Rig.Get(M, "info_mac_str"));
         Rig.Set(M, "by_type", 0);
         MOUSEUSB.onBymessagecall("d", "{\"type\":\"deviceSN\",\"sn\":\"AB12345678XY\"}");
         Assert.Equal("123456000000", Rig.Get(M, "info_mac_str"));

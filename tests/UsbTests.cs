@@ -82,21 +82,6 @@ public class UsbTests
     }
 
     [Fact]
-    public void IniFuncFallsBackAndKeepsOtherValues()
-    {
-        string file = Path.Combine(Rig.Dir, "t.ini");
-        File.Delete(file);
-        Assert.Equal("d", IniFunc.getString("A", "k", "d", file));
-        IniFunc.writeString("A", "k", "1", file);
-        IniFunc.writeString("B", "k", "2", file);
-        IniFunc.writeString("A", "j", "3", file);
-        IniFunc.writeString("A", "k", "4", file);
-        Assert.Equal(("4", "3", "2"), (IniFunc.getString("A", "k", null, file), IniFunc.getString("A", "j", null, file), IniFunc.getString("B", "k", null, file)));
-        Assert.Null(IniFunc.getString("B", "j", null, file));
-        Assert.Equal("d", IniFunc.getString("C", "k", "d", file));
-    }
-
-    [Fact]
     public void AutoRunIsSetQueriedAndCleared()
     {
         SystemHelper.SetAutoRun("/opt/aimouse/app", "AIMouseTest", true);

@@ -1,6 +1,6 @@
-// The AI characteristics (GAPS.md, 003): button and voice frames to the host's command and data callbacks, sorted
-// as 001's handler of the same name does (128 bytes: voice, 16 bytes: a button, others ignored), voice decoded and
-// batched as 002's TransfersThread does for USB.
+// The AI characteristics of the two mice: command and voice frames to the host's command and data callbacks,
+// sorted as 001's handler of the same name does (128 bytes: voice, 16 bytes: a command, others ignored), voice
+// decoded and batched as 002's TransfersThread does for USB.
 using System;
 using System.Threading;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -14,29 +14,36 @@ namespace torrerel
 
         /// <summary>
         /// The NMMouse data characteristic: a 128-byte frame is one IMA-ADPCM block (496 bytes of PCM), ten to a batch
-        /// in s13_sum. A 16-byte frame is a button: its hex is mapped as Characteristic_ValueChanged maps the control
-        /// characteristic's and goes to sendcmdth. After releaseLd2 (ble_Characteristic null) frames are dropped, as
-        /// in 001's handler.
+        /// in s13_sum. A 16-byte frame is a command: its hex goes to sendcmdth as it comes. After releaseLd2
+        /// (ble_Characteristic null) frames are dropped, as in 001's handler.
         /// </summary>
         private void Characteristic_ValueChangedAI(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             if (ble_Characteristic == null)
+            {
                 return;
-            byte[] data = CryptographicBuffer.CopyToByteArray(args.CharacteristicValue), pcm = new byte[496];
+            }
+            byte[] data;
+            CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out data);
             if (data.Length == 128)
             {
+                byte[] pcm = new byte[496];
                 onDataGetInfo(data);
                 adpcm_decoder(data, ref pcm[0]);
                 Array.Copy(pcm, 0, s13_sum, count_send_data * 496, 496);
-                if (++count_send_data == 10)
-                    senddatabatch(s13_sum, ref count_send_data);
+                count_send_data += 1;
+                if (count_send_data == 10)
+                {
+                    count_send_data = 0;
+                    senddatabatch(s13_sum);
+                }
             }
             if (data.Length == 16)
             {
                 onCmdGetInfo(data);
                 cmd_hexstring = BitConverter.ToString(data).Replace("-", "");
-                map_cmd_hexstring();
-                new Thread(sendcmdth).Start();
+                Thread stepthread = new Thread(sendcmdth);
+                stepthread.Start();
             }
         }
 
@@ -46,33 +53,42 @@ namespace torrerel
         /// </summary>
         private void Characteristic_ValueChangedAI_zh(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
-            byte[] data = CryptographicBuffer.CopyToByteArray(args.CharacteristicValue), frame = new byte[32], pcm = new byte[256];
+            byte[] data;
+            CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out data);
             if (data.Length != 128 || ble_Characteristic == null)
             {
                 Characteristic_ValueChangedAI(sender, args);
                 return;
             }
             onDataGetInfo(data);
+            byte[] frame = new byte[32];
+            byte[] pcm = new byte[256];
             for (int i = 0; i < 128; i += 32)
             {
                 Array.Copy(data, i, frame, 0, 32);
                 Sbc_decoder(frame, ref pcm[0]);
                 Array.Copy(pcm, 0, s12_sum, count_send_sbc * 256, 256);
-                if (++count_send_sbc == 20)
-                    senddatabatch(s12_sum, ref count_send_sbc);
+                count_send_sbc += 1;
+                if (count_send_sbc == 20)
+                {
+                    count_send_sbc = 0;
+                    senddatabatch(s12_sum);
+                }
             }
         }
 
-        /// <summary>A full batch goes to the data callback as Base64 on a thread of its own (dropped while the last one is
-        /// still on its way); the next batch starts at the buffer's start.</summary>
-        private void senddatabatch(byte[] sum, ref int count)
+        /// <summary>
+        /// A full batch goes to the data callback as Base64 on a thread of its own (dropped while the last one is
+        /// still on its way).
+        /// </summary>
+        private void senddatabatch(byte[] sum)
         {
-            count = 0;
             data_pcm_base64 = Convert.ToBase64String(sum);
             if (m_back_dataget != null && !data_deal)
             {
                 data_deal = true;
-                new Thread(senddatapcm).Start();
+                Thread gfff = new Thread(senddatapcm);
+                gfff.Start();
             }
         }
     }

@@ -27,7 +27,7 @@ namespace torrerel
             // signature will not verify.
             string s = string.Format("clientId{0}deviceName{1}productKeyYOUR_PRODUCT_KEYtimestamp{2}", devicename, devicename, timestamp);
             Console.WriteLine(s);
-            string hsum = ToHMACSHA1_lower(s, device_secret);
+            string hsum = elecUSBMouse.MOUSEUSB.ToHMACSHA1_lower(s, device_secret);
 
             string postUrl = Environment.GetEnvironmentVariable("IOT_AUTH_URL") ?? "https://YOUR_INSTANCE_ID.http.iothub.aliyuncs.com/auth";
             string param = "{\"version\":\"default\",\"clientId\":\"" + devicename + "\",\"signmethod\":\"hmacsha1\",\"sign\":\"" + hsum + "\",\"productKey\":\"YOUR_PRODUCT_KEY\",\"deviceName\":\"" + devicename +

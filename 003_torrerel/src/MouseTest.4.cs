@@ -392,7 +392,68 @@ namespace torrerel
                             File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", batpower.ToString() + info_version_str + "temp_dpi" + temp_dpi + "...\n");
                         }
 
-                        map_cmd_hexstring();
+                        // Each recognised reply code replaces cmd_hexstring with the next command
+                        // for the step thread. The chain is first-match, so order matters only if
+                        // a packet could contain more than one code. Unmatched packets leave the
+                        // received hex in cmd_hexstring.
+                        if (cmd_hexstring.Contains("9F020109"))
+                        {
+                            cmd_hexstring = "0A67FF18BC2100040101C045028A0FA5";
+
+                        }
+                        else if (cmd_hexstring.Contains("9F020110"))
+                        {
+                            cmd_hexstring = "0A67FF18BC2200040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020101"))
+                        {
+                            cmd_hexstring = "0A67FF18BC3100040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020102"))
+                        {
+                            cmd_hexstring = "0A67FF18BC3200040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020103"))
+                        {
+                            cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020111"))
+                        {
+                            cmd_hexstring = "0A67FF18BC2500040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020112"))
+                        {
+                            cmd_hexstring = "0A67FF18BC2600040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020106"))
+                        {
+                            cmd_hexstring = "0A67FF18BC4300040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020113"))
+                        {
+                            cmd_hexstring = "0A67FF18BC2700040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("9F020114"))
+                        {
+                            cmd_hexstring = "0A67FF18BC2800040101C045028A0FA5";
+                        }
+
+                        else if (cmd_hexstring.Contains("05FFF1FEC09F0104"))
+                        {
+                            cmd_hexstring = "0A67FF18BC3500040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("05FFF1FEC09F0105"))
+                        {
+                            cmd_hexstring = "0A67FF18BC3600040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("05FFF1FEC09F0107"))
+                        {
+                            cmd_hexstring = "0A67FF18BC3700040101C045028A0FA5";
+                        }
+                        else if (cmd_hexstring.Contains("05FFF1FEC09F0108"))
+                        {
+                            cmd_hexstring = "0A67FF18BC3800040101C045028A0FA5";
+                        }
 
                         // A new thread is started for every parsed notification, and nothing here
                         // waits for or limits earlier ones. sendcmdth reads the shared
@@ -418,74 +479,7 @@ namespace torrerel
 
         }
 
-        /// <summary>
-        /// Maps a button's hex (cmd_hexstring) to the command the host knows.
-        /// </summary>
-        private static void map_cmd_hexstring()
-        {
-            // Each recognised reply code replaces cmd_hexstring with the next command
-            // for the step thread. The chain is first-match, so order matters only if
-            // a packet could contain more than one code. Unmatched packets leave the
-            // received hex in cmd_hexstring.
-            if (cmd_hexstring.Contains("9F020109"))
-            {
-                cmd_hexstring = "0A67FF18BC2100040101C045028A0FA5";
 
-            }
-            else if (cmd_hexstring.Contains("9F020110"))
-            {
-                cmd_hexstring = "0A67FF18BC2200040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020101"))
-            {
-                cmd_hexstring = "0A67FF18BC3100040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020102"))
-            {
-                cmd_hexstring = "0A67FF18BC3200040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020103"))
-            {
-                cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020111"))
-            {
-                cmd_hexstring = "0A67FF18BC2500040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020112"))
-            {
-                cmd_hexstring = "0A67FF18BC2600040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020106"))
-            {
-                cmd_hexstring = "0A67FF18BC4300040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020113"))
-            {
-                cmd_hexstring = "0A67FF18BC2700040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("9F020114"))
-            {
-                cmd_hexstring = "0A67FF18BC2800040101C045028A0FA5";
-            }
-
-            else if (cmd_hexstring.Contains("05FFF1FEC09F0104"))
-            {
-                cmd_hexstring = "0A67FF18BC3500040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("05FFF1FEC09F0105"))
-            {
-                cmd_hexstring = "0A67FF18BC3600040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("05FFF1FEC09F0107"))
-            {
-                cmd_hexstring = "0A67FF18BC3700040101C045028A0FA5";
-            }
-            else if (cmd_hexstring.Contains("05FFF1FEC09F0108"))
-            {
-                cmd_hexstring = "0A67FF18BC3800040101C045028A0FA5";
-            }
-        }
     }
 
 

@@ -52,7 +52,7 @@ namespace torrerel
                         // An NMMouse is written through its control characteristic.
                         if (name_mouse_type == "NMMouse")
                         {
-                            Write_data_ble_hxw(System.Text.Encoding.UTF8.GetBytes(txt));
+                            Write_data_ble_pelbevex(System.Text.Encoding.UTF8.GetBytes(txt));
                             return;
                         }
                         bool succ = await WriteBufferToSelectedCharacteristicAsync(System.Text.Encoding.UTF8.GetBytes(txt).AsBuffer());

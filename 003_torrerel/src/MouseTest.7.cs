@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Storage;
 using Windows.Devices.Enumeration;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;

@@ -67,11 +67,11 @@ namespace torrerel
                     write_data[3] = 0x03;
                 if (dpi == "2400")
                     write_data[3] = 0x04;
-                Write_data_ble_hxw(write_data);
+                Write_data_ble_pelbevex(write_data);
             }
             else { 
                 info_cpi_str=input.value;
-                Write_data_ble_hxw_txt(message);
+                Write_data_ble_pelbevex_txt(message);
             }
 
             return "sucess";
@@ -158,6 +158,7 @@ namespace torrerel
         static int my_slect_ser_id = -1;
         static int my_slect_ch_id1 = -1;
         static int my_slect_ch_id2 = -1;
+        static int my_slect_ch_id4 = -1;
 
         static int sum_deveice_count = 0;
         static int current_id_test=0;

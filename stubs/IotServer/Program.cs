@@ -1,7 +1,7 @@
-// Stands in for the three cloud servers the code calls (PLAN section 4), on http://127.0.0.1:<port>/:
+// Stands in for the three cloud servers the code calls, on http://127.0.0.1:<port>/:
 // Aliyun IoT RegisterDevice (GET /?Action=RegisterDevice&...), the IoT hub's device auth (POST /auth)
 // and the rs platform (POST /register, /activate, /login). Signs with the code's placeholder secrets;
-// RS_PID, RS_SECRET, RS_NONCE override the rs values, IOT_ACCESS_KEY_SECRET RegisterDevice's. Start: mono IotServer.exe <port>
+// RS_PID, RS_SECRET, RS_NONCE override the rs values. Start: mono IotServer.exe <port>
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 static class Program
 {
-    static readonly string AccessKeySecret = Environment.GetEnvironmentVariable("IOT_ACCESS_KEY_SECRET") ?? "YOUR_ACCESS_KEY_SECRET";
+    const string AccessKeySecret = "YOUR_ACCESS_KEY_SECRET";
     static readonly string RsPid = Environment.GetEnvironmentVariable("RS_PID");
     static readonly string RsSecret = Environment.GetEnvironmentVariable("RS_SECRET") ?? "YOUR_SECRET";
     static readonly string RsNonce = Environment.GetEnvironmentVariable("RS_NONCE") ?? "YOUR_NONCE";
@@ -22,7 +22,7 @@ static class Program
     static readonly string[] Pids = RsPid != null ? new[] { RsPid } : new[] { "YOUR_PRODUCT_ID", "YOUR_PID" };
 
     static readonly Dictionary<string, string> devices = new Dictionary<string, string>();            // RegisterDevice: DeviceName -> DeviceSecret
-    static readonly Dictionary<string, HashSet<string>> rsSecrets = new Dictionary<string, HashSet<string>>(); // rs: mac -> secrets issued (plain and as sent)
+    static readonly Dictionary<string, string> rsSecrets = new Dictionary<string, string>();               // rs: mac -> secret issued
     static readonly Dictionary<string, string> rsPasswords = new Dictionary<string, string>(), rsTokens = new Dictionary<string, string>();
 
     static void Main(string[] args)
@@ -100,9 +100,7 @@ static class Program
         object fail = RsCheck(j, "mac", "nonce", "pid", "timestamp");
         if (fail != null) return fail;
         string mac = (string)j["mac"], secret = NewId().Substring(0, 30), sent = Encrypt(secret);
-        if (!rsSecrets.ContainsKey(mac)) rsSecrets[mac] = new HashSet<string>();
-        rsSecrets[mac].Add(secret);
-        rsSecrets[mac].Add(sent);
+        rsSecrets[mac] = secret;
         return new { code = "20000", message = "success", deviceSecret = sent };
     }
 
@@ -112,21 +110,21 @@ static class Program
         object fail = RsCheck(j, "deviceSecret", "mac", "pid", "timestamp");
         if (fail != null) return fail;
         string mac = (string)j["mac"], ds = (string)j["deviceSecret"] ?? "";
-        bool issued = rsSecrets.TryGetValue(mac, out var set) && set.Contains(ds);
+        bool issued = rsSecrets.TryGetValue(mac, out string secret) && secret == ds;
         if (!issued && !(ds.Length == 32 && ds.All(char.IsLetterOrDigit))) return Fail("40003", "invalid deviceSecret");
         rsPasswords[mac] = NewId().Substring(0, 16);
         rsTokens[mac] = NewId();
         return new { code = "20000", message = "success", password = rsPasswords[mac], token = rsTokens[mac] };
     }
 
-    // The client sends rs_password_str, the password as EncryptionCBC keeps it (Base64 AES); the plain one is taken too.
+    // The client sends rs_password_str, the password as EncryptionCBC keeps it (Base64 AES).
     static object RsLogin(JObject j)
     {
         object fail = RsCheck(j, "mac", "password", "pid", "timestamp");
         if (fail != null) return fail;
         string mac = (string)j["mac"], pw = (string)j["password"];
         if (!rsPasswords.TryGetValue(mac, out string p)) return Fail("40004", "device not activated");
-        if (pw != p && pw != Encrypt(p)) return Fail("40005", "wrong password");
+        if (pw != Encrypt(p)) return Fail("40005", "wrong password");
         rsTokens[mac] = NewId();
         return new { code = "20000", message = "success", token = rsTokens[mac] };
     }

@@ -4,7 +4,7 @@
 // 001_AIMOUSE call, in the shapes they call them. Async operations are plain Tasks; AsTask(token) throws
 // TaskCanceledException when the token fires first. Devices are the "ble" entries of the hardware file (Standin.Hardware):
 //   { "id", "name", "paired", "connected", "services": [ { "deviceId": "...{<service uuid>}...", "characteristics":
-//     [ { "uuid", "properties": "Read, Write, Notify", "format": <GATT format type, optional> } ] } ], "replies", "frames" }
+//     [ { "uuid", "properties": "Read, Write, Notify" } ] } ], "replies", "frames" }
 // A DeviceWatcher raises Added for each listed device (selectors are not evaluated), then EnumerationCompleted 2 s later
 // (a scan's length). A device raises ConnectionStatusChanged when its "connected" flips (an entry taken out counts as
 // disconnected); GATT calls on a disconnected device answer Unreachable. A write is recorded (STANDIN_WRITES) and answered with the replies it
@@ -84,7 +84,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 namespace Windows.Devices.Enumeration
 {
     public enum DeviceInformationKind { AssociationEndpoint }
-    public enum DeviceAccessStatus { Unspecified, Allowed }
+    public enum DeviceAccessStatus { Allowed }
     public enum DevicePairingProtection { None }
     public enum DevicePairingResultStatus { AlreadyPaired, Failed }
 
@@ -135,7 +135,7 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Devices.Bluetooth
 {
-    public enum BluetoothCacheMode { Cached, Uncached }
+    public enum BluetoothCacheMode { Uncached }
     public enum BluetoothConnectionStatus { Disconnected, Connected }
 
     public class BluetoothLEDevice : IDisposable
@@ -222,7 +222,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify, Indicate }
 
     [Flags]
-    public enum GattCharacteristicProperties { None = 0, Read = 2, Write = 8, Notify = 16, Indicate = 32 }
+    public enum GattCharacteristicProperties { Read = 2, Write = 8, Notify = 16, Indicate = 32 }
 
     public static class GattPresentationFormatTypes
     {
@@ -262,9 +262,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public ushort AttributeHandle { get; internal set; }
         public Guid Uuid => Guid.Parse((string)entry["uuid"]);
         public GattCharacteristicProperties CharacteristicProperties =>
-            (GattCharacteristicProperties)Enum.Parse(typeof(GattCharacteristicProperties), (string)entry["properties"] ?? "None", true);
-        public IReadOnlyList<GattPresentationFormat> PresentationFormats =>
-            entry["format"] == null ? new GattPresentationFormat[0] : new[] { new GattPresentationFormat { FormatType = (byte)entry["format"] } };
+            (GattCharacteristicProperties)Enum.Parse(typeof(GattCharacteristicProperties), (string)entry["properties"], true);
+        public IReadOnlyList<GattPresentationFormat> PresentationFormats => new GattPresentationFormat[0];
         public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
 
         internal void Notify(byte[] value) => ValueChanged?.Invoke(this, new GattValueChangedEventArgs { CharacteristicValue = new IBuffer { Data = value } });

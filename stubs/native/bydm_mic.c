@@ -5,9 +5,9 @@
      message <deviceid> <text...>           TF_DeviceMessage(deviceid, text), text as written
      disconnect <deviceid> <num>            TF_DeviceDisconnected(deviceid, num)
    The script runs once, on its own thread, from the moment sdkInit has been called and the
-   connected, disconnected and message callbacks are registered. The get* calls answer true while
-   the device named is connected; setDeviceMicrophoneEnable keeps the value (getDeviceMicrophoneEnable
-   reads it) and records "<deviceid> 00|01" in STANDIN_WRITES, if set. */
+   connected, disconnected and message callbacks are registered. getDeviceSN answers true while
+   the device named is connected; setDeviceMicrophoneEnable records "<deviceid> 00|01" in
+   STANDIN_WRITES, if set. */
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -19,9 +19,8 @@ typedef void (*msg_cb)(const char *id, const char *data);
 
 static con_cb on_con, on_dis;
 static msg_cb on_msg;
-static void *on_audio;
 static int inited, started;
-static struct { char id[64], name[128]; int connected, mic; } dev[8];
+static struct { char id[64], name[128]; int connected; } dev[8];
 
 static int find(const char *id, int add)
 {
@@ -82,7 +81,6 @@ void sdkInit(int debug) { inited = 1; start(); }
 void registerDeviceConnectedCallbackListener(con_cb f) { on_con = f; start(); }
 void registerDeviceDisconnectedCallbackListener(con_cb f) { on_dis = f; start(); }
 void registerDeviceMessageCallbackListener(msg_cb f) { on_msg = f; start(); }
-void registerDeviceAudioDataCallbackListener(void *f) { on_audio = f; }
 
 int getConnectedDeviceCount(void)
 {
@@ -97,17 +95,7 @@ const char *getDeviceName(const char *id)
 	return i >= 0 ? dev[i].name : "";
 }
 
-int getDongleVersion(const char *id) { return connected(id); }
-int getDeviceVersion(const char *id) { return connected(id); }
-int getDeviceAllDpi(const char *id) { return connected(id); }
-int getDongleSN(const char *id) { return connected(id); }
 int getDeviceSN(const char *id) { return connected(id); }
-
-int getDeviceMicrophoneEnable(const char *id)
-{
-	int i = find(id, 0);
-	return i >= 0 && dev[i].mic;
-}
 
 int setDeviceMicrophoneEnable(const char *id, int enable)
 {
@@ -115,6 +103,5 @@ int setDeviceMicrophoneEnable(const char *id, int enable)
 	const char *w = getenv("STANDIN_WRITES");
 	FILE *f = w && *w ? fopen(w, "a") : NULL;
 	if (f) { fprintf(f, "%s %02X\n", id, enable ? 1 : 0); fclose(f); }
-	if (i >= 0) dev[i].mic = enable != 0;
 	return i >= 0 && dev[i].connected;
 }

@@ -1,7 +1,7 @@
 /* Stand-in for user32.dll's display-monitor calls (002 MonitorControl_DDC/Monitor.cs, through
    MonitorApi): one HMONITOR (1, 2, ...) for each monitor line of the file named by STANDIN_MONITORS
    (format: see dxva2.c, which reads the same file and knows these handles); GetMonitorInfo fills
-   MONITORINFOEXW with szDevice "\\.\DISPLAY<n>", the first monitor being the primary one. */
+   MONITORINFOEXW with szDevice "\\.\DISPLAY<n>". */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -36,6 +36,5 @@ int GetMonitorInfo(void *hmon, MONITORINFOEXW *mi)
 	if (n < 1 || n > count()) return 0;
 	snprintf(s, sizeof s, "\\\\.\\DISPLAY%d", (int)n);
 	for (int k = 0; k == 0 || s[k - 1]; k++) mi->szDevice[k] = s[k];
-	mi->dwFlags = n == 1; /* MONITORINFOF_PRIMARY */
 	return 1;
 }

@@ -15,13 +15,34 @@ namespace elecUSBMouse
         public static void AppendAllText(string path, string contents)
         {
             lock (gate)
+            {
                 System.IO.File.AppendAllText(path, contents);
+            }
         }
 
-        public static bool Exists(string path) => System.IO.File.Exists(path);
-        public static void Delete(string path) => System.IO.File.Delete(path);
-        public static string ReadAllText(string path) => System.IO.File.ReadAllText(path);
-        public static string[] ReadAllLines(string path, Encoding encoding) => System.IO.File.ReadAllLines(path, encoding);
-        public static void WriteAllLines(string path, IEnumerable<string> contents, Encoding encoding) => System.IO.File.WriteAllLines(path, contents, encoding);
+        public static bool Exists(string path)
+        {
+            return System.IO.File.Exists(path);
+        }
+
+        public static void Delete(string path)
+        {
+            System.IO.File.Delete(path);
+        }
+
+        public static string ReadAllText(string path)
+        {
+            return System.IO.File.ReadAllText(path);
+        }
+
+        public static string[] ReadAllLines(string path, Encoding encoding)
+        {
+            return System.IO.File.ReadAllLines(path, encoding);
+        }
+
+        public static void WriteAllLines(string path, IEnumerable<string> contents, Encoding encoding)
+        {
+            System.IO.File.WriteAllLines(path, contents, encoding);
+        }
     }
 }

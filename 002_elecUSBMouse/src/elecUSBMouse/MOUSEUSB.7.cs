@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -18,8 +17,12 @@ namespace elecUSBMouse
 
         public static string ToHMACSHA1_lower(string encryptText, string encryptKey)
         {
-            using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(encryptKey)))
-                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(encryptText))).Replace("-", "").ToLower();
+            HMACSHA1 hMACSHA = new HMACSHA1();
+            hMACSHA.Key = Encoding.UTF8.GetBytes(encryptKey);
+            byte[] bytes = Encoding.UTF8.GetBytes(encryptText);
+            byte[] inArray = hMACSHA.ComputeHash(bytes);
+            string text = BitConverter.ToString(inArray).Replace("-", "").ToLower();
+            return text;
         }
 
         /// <summary>
@@ -61,26 +64,34 @@ namespace elecUSBMouse
         }
 
         /// <summary>
-        /// POSTs the fields (name, value, ...) to the rs platform with their sign: the HMAC-SHA1 of
-        /// every name and value in name order, keyed by secret. Answers the reply, or an empty
-        /// object when the platform cannot be reached.
+        /// POSTs the fields (name, value, ..., in name order) to the rs platform with their sign:
+        /// the HMAC-SHA1 of every name and value in that order, keyed by secret. Answers the reply,
+        /// or an empty object when the platform cannot be reached.
         /// </summary>
         public static JObject rsPost(string path, string secret, params string[] fields)
         {
-            var body = new JObject();
+            JObject body = new JObject();
+            string kStringToSign = "";
             for (int i = 0; i < fields.Length; i += 2)
+            {
                 body[fields[i]] = fields[i + 1];
-            body["sign"] = ToHMACSHA1_lower(string.Concat(body.Properties().OrderBy(p => p.Name, StringComparer.Ordinal).Select(p => p.Name + p.Value)), secret);
+                kStringToSign += fields[i] + fields[i + 1];
+            }
+            body["sign"] = ToHMACSHA1_lower(kStringToSign, secret);
+            HttpWebRequest request = WebRequest.Create(rs_api_url + path) as HttpWebRequest;
+            request.Method = "POST";
+            request.ContentType = "application/json";
+            byte[] buffer = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create(rs_api_url + path);
-                request.Method = "POST";
-                request.ContentType = "application/json";
-                byte[] buffer = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
                 using (Stream reqStream = request.GetRequestStream())
+                {
                     reqStream.Write(buffer, 0, buffer.Length);
-                using (var sr = new StreamReader(request.GetResponse().GetResponseStream(), Encoding.UTF8))
+                }
+                using (StreamReader sr = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(), Encoding.UTF8))
+                {
                     return JObject.Parse(sr.ReadToEnd());
+                }
             }
             catch (Exception ex)
             {
@@ -89,12 +100,15 @@ namespace elecUSBMouse
             }
         }
 
-        static string timestamp() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+        public static string timestamp()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+        }
 
         /// <summary>Registers the mouse with the rs platform, which issues it a new secret. Answers the code.</summary>
         public string thisLotRegister()
         {
-            JObject json = rsPost("/register", rs_secret_str, "pid", rs_pid_str, "mac", info_mac_str, "nonce", rs_nonce_str, "timestamp", timestamp());
+            JObject json = rsPost("/register", rs_secret_str, "mac", info_mac_str, "nonce", rs_nonce_str, "pid", rs_pid_str, "timestamp", timestamp());
             string code = (string)json["code"] ?? "-1";
             if (code == "20000")
                 DecryptionCBC((string)json["deviceSecret"], rs_secret_str, rs_nonce_str);
@@ -104,7 +118,7 @@ namespace elecUSBMouse
         /// <summary>Activates the mouse's deviceSecret with the rs platform and tells the mouse the result.</summary>
         public void thisLotactivate()
         {
-            JObject json = rsPost("/activate", rs_secret_str, "pid", rs_pid_str, "mac", info_mac_str, "deviceSecret", deviceSecret_str, "timestamp", timestamp());
+            JObject json = rsPost("/activate", rs_secret_str, "deviceSecret", deviceSecret_str, "mac", info_mac_str, "pid", rs_pid_str, "timestamp", timestamp());
             if ((string)json["code"] == "20000")
             {
                 EncryptionCBC((string)json["password"], rs_secret_str, rs_nonce_str);
@@ -134,9 +148,15 @@ namespace elecUSBMouse
         public async Task<object> getDeviceInfoUSB(dynamic input)
         {
             m_back_getInfo = input.callback;
-            foreach (var field in new[] { ("battery_power", info_bat_str), ("brand", info_brand_str), ("CPI", info_cpi_str), ("CPI_list", info_cpilist_str),
-                ("MAC", info_mac_str), ("SN", info_sn_str), ("HS_TOKEN", hs_token_str), ("HS_URLPARAM", hs_urlparam_str), ("version", info_version_str) })
-                m_back_getInfo("{\"" + field.Item1 + "\":\"" + field.Item2 + "\"}");
+            m_back_getInfo("{\"battery_power\":\"" + info_bat_str + "\"}");
+            m_back_getInfo("{\"brand\":\"" + info_brand_str + "\"}");
+            m_back_getInfo("{\"CPI\":\"" + info_cpi_str + "\"}");
+            m_back_getInfo("{\"CPI_list\":\"" + info_cpilist_str + "\"}");
+            m_back_getInfo("{\"MAC\":\"" + info_mac_str + "\"}");
+            m_back_getInfo("{\"SN\":\"" + info_sn_str + "\"}");
+            m_back_getInfo("{\"HS_TOKEN\":\"" + hs_token_str + "\"}");
+            m_back_getInfo("{\"HS_URLPARAM\":\"" + hs_urlparam_str + "\"}");
+            m_back_getInfo("{\"version\":\"" + info_version_str + "\"}");
             needfreash = 1;
             return "success";
         }

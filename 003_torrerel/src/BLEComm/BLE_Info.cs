@@ -113,10 +113,21 @@ namespace BLEComm
             return true;
         }
 
-        // A readable name from the uuid: a Bluetooth SIG one by its 16-bit number, any other as custom.
-        static string UuidName(Guid uuid, string kind) => uuid.ToString().EndsWith("-0000-1000-8000-00805f9b34fb") ? kind + " 0x" + uuid.ToString().Substring(4, 4).ToUpper() : "Custom " + kind + ": " + uuid;
-        public static string GetServiceName(GattDeviceService service) => UuidName(service.Uuid, "Service");
-        public static string GetCharacteristicName(GattCharacteristic characteristic) => UuidName(characteristic.Uuid, "Characteristic");
+        /// <summary>
+        /// The service's name for the log: its uuid.
+        /// </summary>
+        public static string GetServiceName(GattDeviceService service)
+        {
+            return "Service: " + service.Uuid;
+        }
+
+        /// <summary>
+        /// The characteristic's name for the log: its uuid.
+        /// </summary>
+        public static string GetCharacteristicName(GattCharacteristic characteristic)
+        {
+            return "Characteristic: " + characteristic.Uuid;
+        }
     }//BLE信息
 
 }
