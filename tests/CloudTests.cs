@@ -53,6 +53,10 @@ public class CloudTests
 
         Rig.Cloud(false);
         Assert.Contains(told0, UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}"));
+        string url = MOUSEUSB.rs_api_url;
+        MOUSEUSB.rs_api_url = "";                   // no platform set: refused as when it is down
+        Assert.Contains(told0, UsbSession("{\"MAC\":\"A1B2C3D4E5F6\",\"brand\":\"M5\",\"deviceSecret\":\"0123456789abcdef0123456789ABCDEF\"}"));
+        MOUSEUSB.rs_api_url = url;
     }
 }
 

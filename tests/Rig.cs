@@ -28,6 +28,10 @@ static class Rig
         free.Stop();
         foreach (var (name, value) in new[] { ("RS_API_URL", CloudUrl), ("IOT_API_URL", CloudUrl), ("IOT_AUTH_URL", CloudUrl + "/auth"), ("RS_SECRET", "rs-secret-16byte"), ("RS_NONCE", "rs-nonce-16bytes") })
             Environment.SetEnvironmentVariable(name, value);
+        // MOUSEUSB reads these once, when it is first touched, which may come before this rig
+        elecUSBMouse.MOUSEUSB.rs_api_url = CloudUrl;
+        Set(typeof(elecUSBMouse.MOUSEUSB), "rs_secret_str", "rs-secret-16byte");
+        Set(typeof(elecUSBMouse.MOUSEUSB), "rs_nonce_str", "rs-nonce-16bytes");
     }
 
     public static readonly string CloudUrl;

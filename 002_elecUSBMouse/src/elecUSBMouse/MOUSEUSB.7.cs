@@ -66,7 +66,7 @@ namespace elecUSBMouse
         /// <summary>
         /// POSTs the fields (name, value, ..., in name order) to the rs platform with their sign:
         /// the HMAC-SHA1 of every name and value in that order, keyed by secret. Answers the reply,
-        /// or an empty object when the platform cannot be reached.
+        /// or an empty object when the platform is not set or cannot be reached.
         /// </summary>
         public static JObject rsPost(string path, string secret, params string[] fields)
         {
@@ -78,12 +78,12 @@ namespace elecUSBMouse
                 kStringToSign += fields[i] + fields[i + 1];
             }
             body["sign"] = ToHMACSHA1_lower(kStringToSign, secret);
-            HttpWebRequest request = WebRequest.Create(rs_api_url + path) as HttpWebRequest;
-            request.Method = "POST";
-            request.ContentType = "application/json";
             byte[] buffer = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
             try
             {
+                HttpWebRequest request = WebRequest.Create(rs_api_url + path) as HttpWebRequest;
+                request.Method = "POST";
+                request.ContentType = "application/json";
                 using (Stream reqStream = request.GetRequestStream())
                 {
                     reqStream.Write(buffer, 0, buffer.Length);
