@@ -100,6 +100,9 @@ public class BleTests
     [Fact]
     public void B1_FindsConnectsAndLosesThePairedMouse()
     {
+        MouseTest.testconnectack("connected_fail");
+        MouseTest.testconnectack("connected_success");
+        Assert.Equal(new[] { "connected_fail", "connected_success" }, new[] { Rig.Next(connection), Rig.Next(connection) }.OrderBy(s => s));
         mice.Add(Mouse("vmouse.json", m => m["paired"] = false));
         mice.Add(Mouse("vmouse.json", m => m["name"] = "Keyboard"));
         Write();
@@ -112,9 +115,28 @@ public class BleTests
         Assert.Equal("{\"brand\":\"NMK1\"}", Info()[2]);
         Environment.SetEnvironmentVariable("STANDIN_BT_STATE", "1");
         Assert.Equal("connected_fail", Rig.Next(connection));
+        Assert.True(Rig.WaitFor(() => (int)Rig.Get(T, "connected_ble_status") == 3));
         Environment.SetEnvironmentVariable("STANDIN_BT_STATE", null);
-        Assert.Equal("connected_fail", Rig.Next(connection));
+        Assert.Null(Rig.Next(connection, 3500));     // the lost link is told once
         connected = false;
+    }
+
+    [Fact]
+    public void MiceWithFewServicesOrCharacteristicsConnect()
+    {
+        var vmouse3 = JObject.Parse(Rig.Fixture("vmouse.json"));
+        vmouse3["ble"][0]["services"][1].Remove();
+        Assert.Contains("lotDeviceConnect: connected_success", BleCloudTests.HostBle(vmouse3).output);
+        var nmmouse1 = JObject.Parse(Rig.Fixture("nmmouse.json"));
+        nmmouse1["ble"][0]["services"][7]["characteristics"][0].Remove();
+        Assert.Contains("releaseLd2: success", BleCloudTests.HostBle(nmmouse1).output);
+    }
+
+    [Fact]
+    public void ValuesWithoutAKnownFormatAreReadLittleEndian()
+    {
+        Assert.True(BLEComm.BLE_Info.FormatValueByPresentation(new byte[] { 0x34, 0x12 }.AsBuffer(), new Windows.Devices.Bluetooth.GenericAttributeProfile.GattPresentationFormat { FormatType = 0x06 }, out string value));
+        Assert.Equal("4660", value);
     }
 
     [Fact]
@@ -164,6 +186,20 @@ public class BleTests
         string mac = Info()[6];
         Refreshed(info => new[] { info[2], info[4], info[5], info[6] }.SequenceEqual(new[] { "{\"brand\":\"Vmouse\"}", "{\"CPI\":\"800\"}", "{\"CPI_list\":\"400,1250\"}", mac }));
         Assert.NotEqual("{\"MAC\":\"\"}", mac);
+    }
+
+    [Fact]
+    public void NMMouseRepliesReachTheCommandCallback()
+    {
+        var cpiList = new JObject { ["text"] = "{\"CPI_list\":\"800,1600\"}" };
+        Use(nmmouse);
+        ((JArray)nmmouse["replies"][2]["then"]).Add(cpiList);
+        Write();
+        var cmd = new BlockingCollection<string>();
+        new MouseTest().setBleCMDCallback(Rig.Input(cmd)).Wait();
+        Assert.Equal("success", SetDpi("1600"));
+        Assert.True(Rig.WaitFor(() => cmd.Contains(Hex((string)cpiList["text"]))));
+        cpiList.Remove();
     }
 
     [Fact]

@@ -71,10 +71,11 @@ public class BleCloudTests
         return HostBle(hw);
     }
 
-    static (string output, string writes) HostBle(JObject hw)
+    internal static (string output, string writes) HostBle(JObject hw)
     {
         string file = Path.Combine(Rig.Dir, "cloud-" + Guid.NewGuid().ToString("N") + ".json"), writes = file + ".writes";
         System.IO.File.WriteAllText(file, hw.ToString());
+        System.IO.File.WriteAllText(writes, "");
         var host = new ProcessStartInfo("mono", "Host.exe ble 5") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
         host.EnvironmentVariables["STANDIN_HARDWARE"] = file;
         host.EnvironmentVariables["STANDIN_WRITES"] = writes;
@@ -86,8 +87,11 @@ public class BleCloudTests
     public void BleMouseIsActivatedAndItsTokensServeTheHost()
     {
         Rig.Cloud(true);
-        var (output, writes) = HostBle("0123456789abcdef0123456789ABCDEF");
+        string secret = Guid.NewGuid().ToString("N");
+        var (output, writes) = HostBle(secret);
         Assert.Contains("lotBusinessAuth: success", output);
+        foreach (string log in Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Host"), "logbledebug.txt", SearchOption.AllDirectories))
+            Assert.DoesNotContain(secret, System.IO.File.ReadAllText(log));
         Assert.Contains("\"set_activated_dtate\":\"1\"", writes);
         Assert.Matches("getDeviceToken: [0-9a-f]{32}\n", output);
         Assert.Contains("getDeviceAuthStatus: true", output);
@@ -124,5 +128,6 @@ public class BleCloudTests
         Assert.Contains("\"set_activated_dtate\":\"0\"", writes);
         Assert.Contains("getDeviceAuthStatus: false", output);
         Assert.Contains("freshToken: false", output);
+        Assert.Equal("-1", new torrerel.MouseTest().LotLogin("E01020304058", "0123456789abcdef0123456789ABCDEF"));
     }
 }

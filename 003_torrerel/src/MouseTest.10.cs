@@ -50,12 +50,11 @@ namespace torrerel
                             Console.WriteLine(the_name);
                         }
 
-                        if (ble_Characteristics[count_service_save].Count > 0)
+                        if (ble_Characteristics[count_service_save].Count > 1)
                         {
 
                              // Index 1 is the control characteristic, so the service must expose
-                             // at least two; with only one, the indexer throws inside
-                             // getDataCharacteristic.
+                             // at least two.
                              getDataCharacteristic(1);
                         
                               // Runs right after getDataCharacteristic starts, not after it
@@ -187,9 +186,11 @@ namespace torrerel
                     var the_name = BLEComm.BLE_Info.GetServiceName(current_service);
 
                 }
-                // Throws when the device reports fewer than four services; getService has no try
-                // around this part, so the exception escapes the async void method.
-                ble_Service[count_service_save] = services[3];
+                // A device with fewer than four services keeps the slot's service as it was.
+                if (services.Count > 3)
+                {
+                    ble_Service[count_service_save] = services[3];
+                }
 
                 File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + @"\logbledebug.txt", name_mouse + services.Count + "getService4 ...\n");
                 int pelbevex_or_zh = 1;

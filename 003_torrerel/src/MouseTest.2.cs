@@ -82,7 +82,12 @@ namespace torrerel
                             {
 
                                 File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", "jsondatazh blue check12...\n");
-                                File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", s + "\n");
+                                // A reply that carries a secret is not written to the log.
+                                bool secret_reply = s.Contains("secretKey") || s.Contains("deviceSecret");
+                                if (!secret_reply)
+                                {
+                                    File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", s + "\n");
+                                }
                                 // Replies of 5 bytes or fewer are logged but otherwise ignored,
                                 // even when they contain braces.
                                 if (receivedData.Length > 5)
@@ -95,7 +100,7 @@ namespace torrerel
                                     if ((ble_connect != true))
                                     {
                                         ble_connect = true;
-                                        File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", Encoding.UTF8.GetString(receivedData) + "zh ble_connect check12...\n");
+                                        File.AppendAllText(Application.UserAppDataPath + @"\logbledebug.txt", (secret_reply ? "" : s) + "zh ble_connect check12...\n");
                                         this.StopBleDeviceWatcher();
                                     }
                                     // Each key is checked by substring and each branch parses the

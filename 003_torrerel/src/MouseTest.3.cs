@@ -42,14 +42,12 @@ namespace torrerel
             request.Method = "POST";
             request.ContentType = "application/json";
             byte[] buffers = encoding.GetBytes(param);
-            // Runs outside the try, so a connection failure here reaches the caller instead of
-            // returning "-1".
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(buffers, 0, buffers.Length);
-            }
             try
             {
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(buffers, 0, buffers.Length);
+                }
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {

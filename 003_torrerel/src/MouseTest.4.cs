@@ -289,7 +289,7 @@ namespace torrerel
                         {
                             dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
 
-                            if (((string)authobject.CPI).Length > 0)
+                            if (((string)authobject.CPI ?? "").Length > 0)
                             {
                                 info_cpi_str = authobject.CPI;
                             }

@@ -168,7 +168,7 @@ namespace torrerel
                                 {
                                     dynamic obj_json = JsonConvert.DeserializeObject(str2);
                                     Console.WriteLine(obj_json.CPI);
-                                    if (((string)obj_json.CPI).Length > 0)
+                                    if (((string)obj_json.CPI ?? "").Length > 0)
                                     {
                                         info_cpi_str = obj_json.CPI;
                                     }

@@ -486,14 +486,14 @@ namespace torrerel
         /// This calls m_back_connected without checking it for null. It is only safe when started
         /// from testconnectack, which does that check first.
         /// </summary>
-        public static void sendconnnectstatus()
+        public static void sendconnnectstatus(object status)
         {
-            m_back_connected(constatus);
+            m_back_connected(status);
         }
 
         /// <summary>
-        /// The status is kept in the static constatus before the thread starts. A second call made
-        /// before the thread reads it can change the value that gets sent.
+        /// The status is also kept in the static constatus; each thread is handed its own status, so
+        /// a second call made before the thread runs does not change the value that gets sent.
         /// </summary>
         public static void testconnectack(string status)
         {
@@ -502,8 +502,8 @@ namespace torrerel
             {
                 // The host callback runs on a new thread, so the caller does not wait for the
                 // host.
-                Thread ctom = new Thread(new ThreadStart(sendconnnectstatus));
-                ctom.Start();
+                Thread ctom = new Thread(new ParameterizedThreadStart(sendconnnectstatus));
+                ctom.Start(status);
             }
 
         }

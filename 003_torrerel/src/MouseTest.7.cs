@@ -125,20 +125,21 @@ namespace torrerel
                 if (timepos_pre != 0)
                 {
                     int blestate = Getbluethstate();
-                    // connected_ble_status is 2 after a tick that saw ble_connect true and 3 after
-                    // one that saw it false, so connect and disconnect are each signalled once per
-                    // transition rather than on every tick.
+                    // connected_ble_status is 2 after a tick that ends with ble_connect true and 3
+                    // after one that ends with it false, so connect and disconnect are each
+                    // signalled once per transition rather than on every tick.
                     if (ble_connect)
                     {
                         // A Getbluethstate of 1 while ble_connect is set is handled as a lost
-                        // link: blestart.txt is removed, connected_fail is sent and ble_connect is
-                        // cleared.
+                        // link: blestart.txt is removed, connected_fail is sent, the mouse config
+                        // is saved and ble_connect is cleared.
                         if (blestate == 1)
                         {
                             if (System.IO.File.Exists(Application.UserAppDataPath + "\\blestart.txt"))
                             {
                                 System.IO.File.Delete(Application.UserAppDataPath + "\\blestart.txt");
                                 testconnectack("connected_fail");
+                                saveMouseConfig();
                                 ble_connect = false;
                             }
                         }
@@ -157,7 +158,7 @@ namespace torrerel
                             testcount_fresh_true = 1;
                             testconnectack("connected_success");
                         }
-                        connected_ble_status = 2;
+                        connected_ble_status = ble_connect ? 2 : 3;
                     }
                     else
                     {

@@ -282,7 +282,7 @@ namespace torrerel
                         if (neweruid == id_mouse_save[i])
                         {
                             System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", i + ":" + id_mouse_save[i] + "blue_remove123123....\n");
-                            ble_Service[i].Dispose();
+                            ble_Service[i]?.Dispose();
                             ble_Characteristic[i] = null;
                             ble_Service[i] = null;
                             break;
@@ -384,7 +384,7 @@ namespace torrerel
         private async void HookNotify_data()
         {
 
-            if (ble_Characteristic[current_id_test].CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify) && ble_Service[current_id_test].ConnectionStatus == BluetoothConnectionStatus.Connected && ble_Characteristic[current_id_test] != null)
+            if (ble_Characteristic[current_id_test] != null && ble_Characteristic[current_id_test].CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify) && ble_Service[current_id_test].ConnectionStatus == BluetoothConnectionStatus.Connected)
             {
                 ble_Characteristic[current_id_test].ValueChanged += Characteristic_ValueChangedlotA;
                 var status = await ble_Characteristic[current_id_test].WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
@@ -486,7 +486,10 @@ namespace torrerel
                 deviceid_success += ("furture\n" + id_mouse_save[count_service_save] + ";");
             }
 
-            ble_Characteristic[count_service_save] = ble_Characteristics[count_service_save][3];
+            if (ble_Characteristics[count_service_save].Count >= 4)
+            {
+                ble_Characteristic[count_service_save] = ble_Characteristics[count_service_save][3];
+            }
             if (ble_Characteristic[count_service_save] != null & ble_Service[count_service_save].ConnectionStatus == BluetoothConnectionStatus.Connected)
             {
                 HookNotify();

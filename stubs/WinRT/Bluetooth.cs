@@ -39,13 +39,16 @@ namespace Windows.Storage.Streams
         public uint Length => (uint)Data.Length;
     }
 
+    public enum ByteOrder { LittleEndian, BigEndian }
+
     public class DataReader
     {
         byte[] data;
         int at;
+        public ByteOrder ByteOrder { get; set; } = ByteOrder.BigEndian;
         public static DataReader FromBuffer(IBuffer buffer) => new DataReader { data = buffer.Data };
         public byte ReadByte() => data[at++];
-        public ushort ReadUInt16() => (ushort)(data[at++] << 8 | data[at++]); // ByteOrder BigEndian, the default
+        public ushort ReadUInt16() => ByteOrder == ByteOrder.BigEndian ? (ushort)(data[at++] << 8 | data[at++]) : (ushort)(data[at++] | data[at++] << 8);
         public string ReadString(uint count)
         {
             at += (int)count;

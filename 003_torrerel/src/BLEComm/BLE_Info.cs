@@ -97,6 +97,8 @@ namespace BLEComm
                     uint numBytesRequired = 2u;
                     if (buffer.Length >= numBytesRequired)
                     {
+                        // GATT values are little-endian.
+                        reader.ByteOrder = ByteOrder.LittleEndian;
                         result = reader.ReadUInt16().ToString();
                         return true;
                     }
