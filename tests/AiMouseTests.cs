@@ -39,6 +39,18 @@ public class AiMouseTests
     }
 
     [Fact]
+    public void InitFailsWithoutTheFourthServiceOrItsFourCharacteristics()
+    {
+        var got = new BlockingCollection<string>();
+        var mouse = Start(got, m => ((JArray)m["services"]).RemoveAt(3));
+        Assert.Equal(new[] { "init: False", "callback: False" }, new[] { Rig.Next(got), Rig.Next(got) });
+        mouse.releaseLd2();
+        mouse = Start(got, m => m["services"][3]["characteristics"] = new JArray(m["services"][3]["characteristics"].Take(2)));
+        Assert.Equal(new[] { "init: False", "callback: False" }, new[] { Rig.Next(got), Rig.Next(got) });
+        mouse.releaseLd2();
+    }
+
+    [Fact]
     public void QueriesCpiAndLotAuthReachTheMouseAndItsRepliesComeBack()
     {
         var got = new BlockingCollection<string>();

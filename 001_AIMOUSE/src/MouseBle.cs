@@ -282,20 +282,30 @@ namespace AIMOUSE
                         {
                             Console.WriteLine(BLE_Info.GetCharacteristicName(dc));
                         }
-                        if(ble_Characteristics.Count>0)
+                        if(ble_Characteristics.Count>3)
                         {
                             getDataCharacteristic(2);
                             onInitChanged(true);
                         }
+                        else
+                        {
+                            onInitChanged(false);
+                        }
+                    }
+                    else
+                    {
+                        onInitChanged(false);
                     }
                 }
                 else
                 {
                     ble_Characteristics = new List<GattCharacteristic>();
+                    onInitChanged(false);
                 }
             }
             catch (Exception)
             {
+                onInitChanged(false);
             }
         }
 
@@ -310,6 +320,7 @@ namespace AIMOUSE
             }
             catch
             {
+                onInitChanged(false);
                 return;
             }
 
@@ -323,6 +334,11 @@ namespace AIMOUSE
                 {
                     BLE_Info.GetServiceName(dc);
 
+                }
+                if (services.Count < 4)
+                {
+                    onInitChanged(false);
+                    return;
                 }
                 ble_Service = services[3];
                 getCharacteristic();
