@@ -36,6 +36,9 @@ public class AiMouseTests
         var mouse = Start(got);
         Assert.Equal(new[] { "init: True", "callback: True" }, new[] { Rig.Next(got), Rig.Next(got) });
         mouse.releaseLd2();
+        mouse.initLd2();
+        Assert.Equal(new[] { "init: True", "callback: True" }, new[] { Rig.Next(got), Rig.Next(got) });
+        mouse.releaseLd2();
     }
 
     [Fact]

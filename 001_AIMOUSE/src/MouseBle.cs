@@ -742,6 +742,14 @@ namespace AIMOUSE
                 ble_Characteristic.ValueChanged -= Characteristic_ValueChanged;
                 ble_Characteristic = null;
             }
+            if (ble_Services != null)
+            {
+                foreach (GattDeviceService dc in ble_Services)
+                {
+                    dc.Dispose();
+                }
+                ble_Services = null;
+            }
             if (ble_Device != null)
             {
                 ble_Device.ConnectionStatusChanged -= CurrentDevice_ConnectionStatusChanged;
@@ -749,6 +757,7 @@ namespace AIMOUSE
                 ble_Device = null;
             }
             StopBleDeviceWatcher();
+            devices.Clear();
         }
 
         /// <summary>
