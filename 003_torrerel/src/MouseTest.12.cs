@@ -43,7 +43,7 @@ namespace torrerel
                 onCmdGetInfo(data);
                 cmd_hexstring = BitConverter.ToString(data).Replace("-", "");
                 Thread stepthread = new Thread(sendcmdth);
-                stepthread.Start();
+                stepthread.Start(cmd_hexstring);
             }
         }
 

@@ -456,11 +456,11 @@ namespace torrerel
                         }
 
                         // A new thread is started for every parsed notification, and nothing here
-                        // waits for or limits earlier ones. sendcmdth reads the shared
-                        // cmd_hexstring, which a later notification may overwrite before it runs.
+                        // waits for or limits earlier ones. Each thread is handed this
+                        // notification's command, so a later notification cannot overwrite it.
                         System.Threading.Thread stepthread = new System.Threading.Thread(this.sendcmdth);
 
-                        stepthread.Start();
+                        stepthread.Start(cmd_hexstring);
 
                     }
                     catch

@@ -608,13 +608,13 @@ namespace torrerel
 
             }).Invoke();
         }
-        public void sendcmdth()
+        public void sendcmdth(object cmd)
         {
             try
             {
                 if (m_back_cmdget != null)
                 {
-                    m_back_cmdget(cmd_hexstring);
+                    m_back_cmdget(cmd);
                 }
             }
             catch
