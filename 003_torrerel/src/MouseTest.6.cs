@@ -731,8 +731,9 @@ namespace torrerel
         }
 
         /// <summary>
-        /// This returns -1 if len does not match the array length. On success it returns the
-        /// payload length, not the length of the framed buffer.
+        /// This returns -1 if len does not match the array length, no characteristic is selected
+        /// or the write fails. On success it returns the payload length, not the length of the
+        /// framed buffer.
         /// </summary>
         public int STB_SendDataToDevice( byte[] data, UInt32 len)
         {
@@ -754,13 +755,14 @@ namespace torrerel
             if (my_slect_ch_id2 >= 0)
             {
                 IBuffer datalents = ((byte[])lx.ToArray()).AsBuffer();
-                // This write is not awaited and its result is never checked. It reports success
-                // even if the write fails or no characteristic is selected.
-                ble_Characteristics[current_id_test][my_slect_ch_id2].WriteValueWithResultAsync(datalents);
+                // The SDK calls this synchronously, so the write is waited for here and its
+                // status decides what the SDK is told.
+                GattWriteResult result = ble_Characteristics[current_id_test][my_slect_ch_id2].WriteValueWithResultAsync(datalents).AsTask().Result;
+                if (result.Status == GattCommunicationStatus.Success) return data.Length;
 
             }
 
-            return data.Length;
+            return -1;
         }
         /// <summary>
         /// The SDK callbacks are stored in fields before they are registered. This keeps the

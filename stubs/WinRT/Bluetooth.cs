@@ -75,6 +75,8 @@ namespace System.Runtime.InteropServices.WindowsRuntime
     {
         public static IBuffer AsBuffer(this byte[] source) => new IBuffer { Data = source };
 
+        public static Task<T> AsTask<T>(this Task<T> operation) => operation;
+
         public static async Task<T> AsTask<T>(this Task<T> operation, CancellationToken token)
         {
             await Task.WhenAny(operation, Task.Delay(-1, token));
