@@ -79,7 +79,7 @@ namespace torrerel
                         stb_app_recv_data_from_device(data1, (uint)data1.Length);
                     }
 
-                    // The empty catch swallows every parse or lookup failure, including a bad JSON
+                    // The catch writes every parse or lookup failure to the console, including a bad JSON
                     // payload or an index past the end of a short packet. When that happens, no
                     // step thread is started for this notification.
                     try
@@ -463,9 +463,9 @@ namespace torrerel
                         stepthread.Start(cmd_hexstring);
 
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        Console.WriteLine(ex.Message);
                     }
 
 

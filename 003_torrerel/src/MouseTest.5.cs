@@ -49,7 +49,7 @@ namespace torrerel
                         BLE_Info.FormatValueByPresentation(buffer, presentationFormat[count_service_save], out s1);
 
                         // Any failure inside, including bad JSON or a missing key under dynamic
-                        // access, is swallowed and the rest of the message is ignored.
+                        // access, is written to the console and the rest of the message is ignored.
                         try
                         {
                             byte[] byteArr;
@@ -200,8 +200,9 @@ namespace torrerel
                                 }
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            Console.WriteLine(ex.Message);
                         }
                     }
                     )();
