@@ -83,7 +83,7 @@ namespace torrerel
             }
             catch (Exception e)
             {
-           
+                onInitChanged(false);
             }
         }
         async void getCharacteristic_data()
@@ -97,7 +97,7 @@ namespace torrerel
                 {
                     // With 7 or more services the data service is the third from last; with fewer,
                     // ble_Service_data keeps whatever it held before, and if that is null the
-                    // access request throws into the empty catch below.
+                    // access request throws into the catch below, which reports init failure.
                     ble_Service_data[count_service_save] = ble_Services[count_service_save][ble_Services[count_service_save].Count - 3];
                 }
                 File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + @"\logbledebug.txt", "ble_Service_data..\n");
@@ -144,7 +144,7 @@ namespace torrerel
             }
             catch (Exception e)
             {
-
+                onInitChanged(false);
             }
         }
 
@@ -160,8 +160,8 @@ namespace torrerel
             Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceServicesResult result;
             try
             {
-                // On an exception the method returns silently, without the device watcher restart
-                // that a non-success status gets below.
+                // On an exception the method reports init failure and returns, without the device
+                // watcher restart that a non-success status gets below.
                 var result1 = await ble_Device.GetGattServicesAsync(Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached);
 
 
@@ -169,6 +169,7 @@ namespace torrerel
             }
             catch (Exception e)
             {
+                onInitChanged(false);
                 return;
             }
             File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + @"\logbledebug.txt", DateTime.Now + "getService1 ...\n");

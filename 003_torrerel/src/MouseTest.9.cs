@@ -360,7 +360,7 @@ namespace torrerel
             }
             catch (Exception ex) 
             {
-            
+                onInitChanged(false);
             }
         }
     }
