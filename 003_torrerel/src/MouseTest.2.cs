@@ -62,9 +62,9 @@ namespace torrerel
                     Boolean iszh = (dataFormat_str == "UTF8") ? true : false;
                     {
 
-                        // Any exception here is swallowed, which covers malformed JSON, a null
-                        // field passed to Length, and file write failures. The rest of the message
-                        // is then not processed.
+                        // Any exception here is written to the console, which covers malformed JSON,
+                        // a null field passed to Length, and file write failures. The rest of the
+                        // message is then not processed.
                         try
                         {
 
@@ -285,9 +285,9 @@ namespace torrerel
                             }
 
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            Console.WriteLine(ex.Message);
                         }
 
                     }
