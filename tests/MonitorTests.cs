@@ -42,6 +42,14 @@ public class MonitorTests
         m.RefreshSelectedMonitor();
         Assert.Equal(40u, m.SelectedMonitor.CurrentBrightness);
         Assert.Equal("已刷新显示器信息", m.StatusMessage);
+
+        Write();                                    // every monitor gone: the selection goes with them, and the UI hears of it
+        var changed = new System.Collections.Generic.List<string>();
+        m.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+        m.RefreshMonitors();
+        Assert.Null(m.SelectedMonitor);
+        Assert.Contains("SelectedMonitor", changed);
+        Assert.Equal("找到 0 个显示器", m.StatusMessage);
     }
 
     [Fact]
@@ -79,6 +87,6 @@ public class MonitorTests
         m = new MonitorManager();
         Assert.Empty(m.Monitors);
         Assert.Null(m.SelectedMonitor);
-        Assert.StartsWith("刷新显示器失败", m.StatusMessage);
+        Assert.Equal("找到 0 个显示器", m.StatusMessage);
     }
 }

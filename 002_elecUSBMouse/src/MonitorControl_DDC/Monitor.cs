@@ -292,7 +292,7 @@ namespace MonitorControl_DDC
                 }
 
                 // 选择第一个显示器
-                _selectedMonitor = Monitors[0];
+                SelectedMonitor = Monitors.FirstOrDefault();
                 StatusMessage = string.Format("找到 {0} 个显示器", Monitors.Count);
             }
             catch (Exception ex)
