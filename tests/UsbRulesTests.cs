@@ -59,6 +59,31 @@ public class UsbRulesTests
     }
 
     [Fact]
+    public void LongRepliesAndKeyLettersInValuesLeaveTheInfoReaderRunning()
+    {
+        string[] Chunks(string head, params string[] texts) => texts.Select(t => head + Hex(t)).ToArray();
+        string a = new string('a', 19), start = "{\"x\":\"" + new string('a', 13);
+        var longHs = new[] { start }.Concat(Enumerable.Repeat(a, 10)).Concat(new[] { "a\"}" }).ToArray();   // 11 reports of 19 bytes
+        var mice = new[]
+        {
+            (UsbTests.Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"), Chunks("0512", start + a + a + "aaa", a + a + a + "aaa", a + a + a + "aaa", a + a + a + "aaa", "a\"}", "{\"note\":\"SNOW\"}", "{\"brand\":\"K4\"}"), "K4"),
+            (UsbTests.Mouse("6675", "8602", "mi_00&col03", "mi_00&col05"), Chunks("0512", longHs.Concat(new[] { "{\"brand\":\"K5\"}" }).ToArray()), "K5"),
+            (UsbTests.Mouse("6675", "8601", "mi_03", "mi_04"), Chunks("00", new[] { a + a + a + "aaaaaaaaaaaaa", a + a + a + "aaaaaaaaaaaaa", a + a + a + "aaaaaaaaaaaaa" }.Concat(longHs).Concat(new[] { "{\"brand\":\"K6\"}" }).ToArray()), "K6"),
+        };
+        foreach (var (mouse, reports, brand) in mice)
+        {
+            var hardware = JObject.Parse(WithFrames(mouse, 1, reports));
+            hardware["usb"][1]["reportLength"] = 80;    // room for the sign-in SDK's full 70-byte reports
+            var m = new MOUSEUSB();
+            m.setUSBCMDTestCallback(Rig.Input(null)).Wait();
+            UsbTests.Scan(hardware.ToString());
+            Assert.Equal("success", m.initAIUSB(Rig.Input(null)).Result);
+            Assert.True(Rig.WaitFor(() => (string)Rig.Get(M, "info_brand_str") == brand), brand);
+            UsbSessionTests.Release();
+        }
+    }
+
+    [Fact]
     public void CommandInterfaceInfoReportsReadAsTheInfoInterfaceReadsThem()
     {
         Rig.Set(M, "info_mac_str", "");

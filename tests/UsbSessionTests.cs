@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using elecUSBMouse;
 using Xunit;
 
@@ -92,6 +93,35 @@ public class UsbSessionTests
         while (Rig.Next(Data, 700) != null) late++;
         Assert.True(late <= 2, late + " batches after the stop button");
         Release();
+    }
+
+    [Fact]
+    public void SlowReceiverGetsOneBatchAtATimeAndReleaseStopsTheMicrophone()
+    {
+        Rig.Set(M, "isstart_record", false);
+        System.IO.File.WriteAllBytes(System.IO.Path.Combine(Rig.Dir, "silence.pcm"), new byte[96000]);   // 3 s
+        var hardware = Newtonsoft.Json.Linq.JObject.Parse(Rig.Fixture("usb-b008-mic.json"));
+        ((Newtonsoft.Json.Linq.JArray)hardware["usb"][0]["frames"]).RemoveAt(1);      // the start button only
+        hardware["audio"][0]["file"] = "silence.pcm";
+        Assert.Equal("success", Start(hardware.ToString()));
+        int busy = 0, most = 0, batches = 0, heard = 0;
+        dynamic slow = Rig.Input(null);
+        slow.callback = (Func<object, Task<object>>)(v =>
+        {
+            most = Math.Max(most, Interlocked.Increment(ref busy));
+            Interlocked.Increment(ref batches);
+            return Task.Delay(500).ContinueWith(t => { Interlocked.Decrement(ref busy); return (object)null; });
+        });
+        new MOUSEUSB().setUSBDATACallback(slow).Wait();
+        Assert.True(Rig.WaitFor(() => batches >= 2));
+        Assert.Equal(1, most);
+
+        MOUSEUSB.CallbackRecorder count = b => heard++;
+        MOUSEUSB.dataGetInfo += count;
+        Release();
+        heard = 0;                                  // at most the buffer on its way at the release
+        Assert.False(Rig.WaitFor(() => heard > 1, 700), heard + " buffers after the release");
+        MOUSEUSB.dataGetInfo -= count;
     }
 
     [Fact]

@@ -55,6 +55,8 @@ public class UsbTests
     {
         Scan(Mouse("10D6", "B008", "mi_00&col03", "mi_00&col05"));
         Assert.Equal(("col03", "col05", "col05", 2), (Handle("myHidDevice"), Handle("myHidDeviceInfo"), Handle("myHidDeviceback"), (int)Rig.Get(M, "type_mouse")));
+        Rig.Call(M, "InitializeUSB");               // a rescan of the same lists keeps the handles open
+        Assert.True(new MOUSEUSB().SendUSBData(new byte[1], 1));
         Scan(Mouse("6675", "8601", "mi_03", "mi_04"));
         Assert.Equal(("mi_03", "mi_04", "mi_04", 1), (Handle("myHidDevice"), Handle("myHidDeviceInfo"), Handle("myHidDeviceback"), (int)Rig.Get(M, "type_mouse")));
         Scan(Mouse("1EA7", "0066", "col01", "col02"));

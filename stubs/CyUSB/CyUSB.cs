@@ -2,7 +2,8 @@
 // entries of the hardware file (Standin.Hardware): { vid, pid, path, reportLength (default 65),
 // frames, replies }, one entry per HID interface. The list follows the live file: an entry added
 // raises DeviceAttached, one taken out raises DeviceRemoved, and a removed device compares equal
-// to null, as the callers' `myHidDevice != null` checks expect. Dispose holds nothing to free. ReadInput waits for
+// to null, as the callers' `myHidDevice != null` checks expect. Dispose closes the handle: it reads
+// and writes no more. ReadInput waits for
 // the next input report (the entry's frames, queued at the first read, then the replies to writes);
 // WriteOutput records the report in STANDIN_WRITES and queues the replies.
 using System;
@@ -28,11 +29,11 @@ namespace CyUSB
     public class USBDevice : IDisposable
     {
         internal JObject entry;
-        internal volatile bool gone;
+        internal volatile bool gone, closed;
         public int VendorID => Convert.ToInt32((string)entry["vid"], 16);
         public int ProductID => Convert.ToInt32((string)entry["pid"], 16);
         public string Path => (string)entry["path"];
-        public void Dispose() { }
+        public void Dispose() { closed = true; }
 
         public static bool operator ==(USBDevice a, USBDevice b) => Alive(a) ? ReferenceEquals(a, b) : !Alive(b);
         public static bool operator !=(USBDevice a, USBDevice b) => !(a == b);
@@ -73,8 +74,8 @@ namespace CyUSB
             lock (reports)
             {
                 if (!opened) { opened = true; Queue(Hardware.Frames(entry)); }
-                while (reports.Count == 0 && !gone) Monitor.Wait(reports, 100);
-                if (gone) return false;
+                while (reports.Count == 0 && !gone && !closed) Monitor.Wait(reports, 100);
+                if (gone || closed) return false;
                 byte[] data = reports.Dequeue();
                 Array.Clear(Inputs.DataBuf, 0, Inputs.RptByteLen);
                 Array.Copy(data, Inputs.DataBuf, Math.Min(data.Length, Inputs.RptByteLen));
@@ -84,7 +85,7 @@ namespace CyUSB
 
         public bool WriteOutput()
         {
-            if (gone) return false;
+            if (gone || closed) return false;
             byte[] data = (byte[])Outputs.DataBuf.Clone();
             Hardware.RecordWrite(Path, data);
             Queue(Hardware.RepliesTo(entry, data));

@@ -21,7 +21,7 @@ namespace NAudio.Wave
         public string ProductName { get; internal set; }
     }
 
-    public class WaveInEvent
+    public class WaveInEvent : IDisposable
     {
         volatile bool recording;
         public int DeviceNumber { get; set; }
@@ -51,5 +51,7 @@ namespace NAudio.Wave
         }
 
         public void StopRecording() { recording = false; }
+
+        public void Dispose() => StopRecording();   // NAudio's Dispose stops a recording and closes the device
     }
 }

@@ -25,7 +25,7 @@ namespace elecUSBMouse
 					{
 						if (item.Path.IndexOf(pathcol) > -1)
                         {
-							if ((object)myHidDeviceInfo != null)
+							if ((object)myHidDeviceInfo != null && (object)myHidDeviceInfo != item)
 							{
 								myHidDeviceInfo.Dispose();
 							}
@@ -86,7 +86,7 @@ namespace elecUSBMouse
 					{
 						if (item.Path.IndexOf(pathcol) > -1)
 						{
-							if ((object)myHidDeviceback != null)
+							if ((object)myHidDeviceback != null && (object)myHidDeviceback != item)
 							{
 								myHidDeviceback.Dispose();
 							}
@@ -125,7 +125,7 @@ namespace elecUSBMouse
 					{
 						if (item2.Path.IndexOf(pathcol) > -1)
 						{
-							if ((object)myHidDevice != null)
+							if ((object)myHidDevice != null && (object)myHidDevice != item2)
 							{
 								myHidDevice.Dispose();
 							}
@@ -304,11 +304,11 @@ namespace elecUSBMouse
 			}
 			return result;
 		}
-		public void sendcmdth()
+		public void sendcmdth(object cmd)
 		{
 			if (m_back_cmdget != null)
 			{
-				m_back_cmdget.Invoke(cmd_hexstring);
+				m_back_cmdget.Invoke(cmd);
 			}
 		}
 		public void startrecord()
@@ -694,7 +694,7 @@ namespace elecUSBMouse
 						if (m_back_cmdget != null)
 						{
 							Thread thread = new Thread(sendcmdth);
-							thread.Start();
+							thread.Start(cmd_hexstring);
 						}
 					}
 					else
@@ -775,7 +775,7 @@ namespace elecUSBMouse
 						if (m_back_cmdget != null)
 						{
 							Thread thread2 = new Thread(sendcmdth);
-							thread2.Start();
+							thread2.Start(cmd_hexstring);
 						}
 					}
 				}

@@ -57,22 +57,36 @@ namespace elecUSBMouse
                         }
                         else if (hexString.Contains("05127B") && !hexString.Contains("7D"))
                         {
+                            if (datalen2 + 19 > rbuf11.Length)
+                            {
+                                datalen2 = 0;
+                            }
                             Array.Copy(rbuf, 2, rbuf11, datalen2, 19);
                             datalen2 += 19;
                         }
                         else if (!hexString.Contains("05127B") && hexString.Contains("7D") &&datalen2 > 0)
                         {
                             int j = (hexString.IndexOf("7D") / 2) - 2;
-                            Array.Copy(rbuf, 2, rbuf11, datalen2, j + 1);
-                            datalen2 += j + 1;
-                            rcv_string_value = Encoding.Default.GetString(rbuf11, 0, datalen2);
+                            if (datalen2 + j + 1 <= rbuf11.Length)
+                            {
+                                Array.Copy(rbuf, 2, rbuf11, datalen2, j + 1);
+                                datalen2 += j + 1;
+                                rcv_string_value = Encoding.Default.GetString(rbuf11, 0, datalen2);
+                            }
                             datalen2 = 0;
                         }
                         else if (datalen2 > 0)
                         {
-                            Array.Copy(rbuf, 2, rbuf11, datalen2, 19);
-                            Encoding.Default.GetString(rbuf, 2, (numBytes - 2));
-                            datalen2 += 19;
+                            if (datalen2 + 19 > rbuf11.Length)
+                            {
+                                datalen2 = 0;
+                            }
+                            else
+                            {
+                                Array.Copy(rbuf, 2, rbuf11, datalen2, 19);
+                                Encoding.Default.GetString(rbuf, 2, (numBytes - 2));
+                                datalen2 += 19;
+                            }
                         }
                         else if (datalen2 == 0 & !hexString.Contains("05FFF1F"))
                         {
@@ -100,10 +114,14 @@ namespace elecUSBMouse
                                 stb_app_recv_data_from_device(buff, (UInt32)(buff.Length));
                                 dat_lens = 0;
                             }
-                            else
+                            else if (dat_lens + j <= rbuf2.Length)
                             {
                                 Array.Copy(rbuf, 2, rbuf2, dat_lens, j);
                                 dat_lens += j;
+                            }
+                            else
+                            {
+                                dat_lens = 0;
                             }
 
                         }
@@ -119,25 +137,39 @@ namespace elecUSBMouse
                         }
                         else if (hexString.Contains("007B") && !hexString.Contains("7D"))
                         {
+                            if (datalen2 + 19 > rbuf11.Length)
+                            {
+                                datalen2 = 0;
+                            }
                             Array.Copy(rbuf, 1, rbuf11, datalen2, 19);
                             datalen2 += 19;
                         }
                         else if (!hexString.Contains("007B") && hexString.Contains("7D") && datalen2 > 0)
                         {
                             int j = (hexString.IndexOf("7D") / 2) - 1;
-                            Array.Copy(rbuf, 1, rbuf11, datalen2, j + 1);
-                            datalen2 += j + 1;
+                            if (datalen2 + j + 1 <= rbuf11.Length)
+                            {
+                                Array.Copy(rbuf, 1, rbuf11, datalen2, j + 1);
+                                datalen2 += j + 1;
 
-                            rcv_string_value = Encoding.Default.GetString(rbuf11, 0, datalen2);
-                            Console.WriteLine(rcv_string_value);
-                            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", datalen1 + ":" + rcv_string_value.Length + "hs_test_read_save……\n");
+                                rcv_string_value = Encoding.Default.GetString(rbuf11, 0, datalen2);
+                                Console.WriteLine(rcv_string_value);
+                                File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", datalen1 + ":" + rcv_string_value.Length + "hs_test_read_save……\n");
+                            }
                             datalen2 = 0;
                         }
                         else if (datalen2 > 0)
                         {
-                            Array.Copy(rbuf, 1, rbuf11, datalen2, 19);
-                            Console.WriteLine(Encoding.Default.GetString(rbuf, 2, (numBytes - 2)));
-                            datalen2 += 19;
+                            if (datalen2 + 19 > rbuf11.Length)
+                            {
+                                datalen2 = 0;
+                            }
+                            else
+                            {
+                                Array.Copy(rbuf, 1, rbuf11, datalen2, 19);
+                                Console.WriteLine(Encoding.Default.GetString(rbuf, 2, (numBytes - 2)));
+                                datalen2 += 19;
+                            }
                         }
                         else if (datalen2 == 0)
                         {
@@ -174,12 +206,16 @@ namespace elecUSBMouse
                                 logTest = "";
                                 dat_lens = 0;
                             }
-                            else
+                            else if (dat_lens + j <= rbuf2.Length)
                             {
                                 Console.WriteLine("save_index_end:" + j);
                                 Array.Copy(rbuf, 1, rbuf2, dat_lens, j);
                                 dat_lens += j;
 
+                            }
+                            else
+                            {
+                                dat_lens = 0;
                             }
 
 
@@ -197,6 +233,10 @@ namespace elecUSBMouse
                         if (index_end % 2 != 0)
                         {
                             index_end = index_end + 1;
+                        }
+                        if (datalen1 + (index_end / 2 - 2) > rbuf1.Length)
+                        {
+                            datalen1 = 0;
                         }
                         Array.Copy(rbuf, 2, rbuf1, datalen1, (index_end / 2 - 2));
                         datalen1 = datalen1 + (index_end / 2 - 2);
@@ -230,7 +270,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.battery_power;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_bat_str = tempstring;
                                 }
@@ -239,7 +279,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.MAC;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_mac_str = tempstring;
                                 }
@@ -248,7 +288,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.brand;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_brand_str = tempstring;
                                 }
@@ -257,7 +297,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.version;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_version_str = tempstring;
                                 }
@@ -266,7 +306,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.CPI;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_cpi_str = tempstring;
                                 }
@@ -275,7 +315,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.CPI_list;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_cpilist_str = tempstring;
                                 }
@@ -285,7 +325,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.SN;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     info_sn_str = tempstring;
                                 }
@@ -294,7 +334,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.productKey;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     productKey_str = tempstring;
                                 }
@@ -303,7 +343,7 @@ namespace elecUSBMouse
                             {
 
                                 tempstring = item.secretKey;
-                                if (tempstring.Length > 0)
+                                if (!string.IsNullOrEmpty(tempstring))
                                 {
                                     secretKey_str = tempstring;
                                 }
@@ -354,7 +394,7 @@ namespace elecUSBMouse
                                     {
                                         tempstring = item.battery_power;
 
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_bat_str = tempstring;
                                         }
@@ -364,7 +404,7 @@ namespace elecUSBMouse
 
                                         tempstring = item.MAC;
                                         deviceId_str = item.MAC;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_mac_str = tempstring;
                                         }
@@ -372,7 +412,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("brand"))
                                     {
                                         tempstring = item.brand;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_brand_str = tempstring;
                                         }
@@ -380,7 +420,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("version"))
                                     {
                                         tempstring = item.version;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_version_str = tempstring;
                                         }
@@ -388,7 +428,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("\"CPI\""))
                                     {
                                         tempstring = item.CPI;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_cpi_str = tempstring;
                                         }
@@ -396,7 +436,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("CPI_list"))
                                     {
                                         tempstring = item.CPI_list;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_cpilist_str = tempstring;
                                         }
@@ -404,7 +444,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("SN"))
                                     {
                                         tempstring = item.SN;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             info_sn_str = tempstring;
                                         }
@@ -412,7 +452,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("productKey"))
                                     {
                                         tempstring = item.productKey;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             productKey_str = tempstring;
                                         }
@@ -420,7 +460,7 @@ namespace elecUSBMouse
                                     if (logTest.Contains("secretKey"))
                                     {
                                         tempstring = item.secretKey;
-                                        if (tempstring.Length > 0)
+                                        if (!string.IsNullOrEmpty(tempstring))
                                         {
                                             secretKey_str = tempstring;
                                         }
@@ -656,8 +696,8 @@ namespace elecUSBMouse
                         cmd_hexstring = "0A67FF18BC" + getstring;
                         if (m_back_cmdget != null)
                         {
-                            Thread th = new Thread(new ThreadStart(sendcmdth));
-                            th.Start();
+                            Thread th = new Thread(new ParameterizedThreadStart(sendcmdth));
+                            th.Start(cmd_hexstring);
                         }
                         string value1 = cmd_hexstring.Substring(10, 2);
                         File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", value1 + "hexstring...\n");

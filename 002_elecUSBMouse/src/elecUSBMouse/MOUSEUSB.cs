@@ -417,11 +417,15 @@ namespace elecUSBMouse
         //push_data
         public void senddatapcm()
         {
+            // The batch stays busy until the receiver has finished with it.
             if (m_back_dataget != null)
             {
-                m_back_dataget(data_pcm_base64);
+                m_back_dataget(data_pcm_base64).ContinueWith(t => data_deal = false);
             }
-            data_deal = false;
+            else
+            {
+                data_deal = false;
+            }
         }
 
         //录音回调
@@ -512,8 +516,9 @@ namespace elecUSBMouse
         {
             if (waveSource != null)
             {
-                // The recorder reference is dropped without stopping it here. isstart_record is
-                // reset only when a recorder existed.
+                // The recorder is stopped and its device closed before the reference is dropped.
+                // isstart_record is reset only when a recorder existed.
+                waveSource.Dispose();
                 waveSource = null;
                 isstart_record = false;
             }
@@ -541,10 +546,10 @@ namespace elecUSBMouse
                         // The interface is picked by substrings of the device path ("mi_"
                         // interface number, "col" collection). If several entries of one device
                         // match, the last one enumerated wins. The handle it replaces is disposed
-                        // first.
+                        // first, unless a rescan of the same list finds that same handle again.
                         if (MyUsbDevice.Path.IndexOf("col05") > -1)
                         {
-                            if (myHidDeviceback != null)
+                            if (myHidDeviceback != null && myHidDeviceback != MyUsbDevice)
                             {
                                 myHidDeviceback.Dispose();
                             }
@@ -555,7 +560,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("mi_04") > -1 && MyUsbDevice.Path.IndexOf("col02") > -1)
                         {
-                            if (myHidDeviceback != null)
+                            if (myHidDeviceback != null && myHidDeviceback != MyUsbDevice)
                             {
                                 myHidDeviceback.Dispose();
                             }
@@ -566,7 +571,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("mi_01") > -1 && MyUsbDevice.Path.IndexOf("col01") > -1)
                         {
-                            if (myHidDeviceback != null)
+                            if (myHidDeviceback != null && myHidDeviceback != MyUsbDevice)
                             {
                                 myHidDeviceback.Dispose();
                             }
@@ -579,7 +584,7 @@ namespace elecUSBMouse
                         // covers devices exposing a single collection on that interface.
                         if (MyUsbDevice.Path.IndexOf("mi_01") > -1 && MyUsbDevice.Path.IndexOf("col") < 0)
                         {
-                            if (myHidDeviceback != null)
+                            if (myHidDeviceback != null && myHidDeviceback != MyUsbDevice)
                             {
                                 myHidDeviceback.Dispose();
                             }
@@ -605,7 +610,7 @@ namespace elecUSBMouse
                         // ones.
                         if (MyUsbDevice.Path.IndexOf("mi_00") > -1 && MyUsbDevice.Path.IndexOf("col03") > -1)
                         {
-                            if (myHidDevice != null)
+                            if (myHidDevice != null && myHidDevice != MyUsbDevice)
                             {
                                 myHidDevice.Dispose();
                             }
@@ -613,7 +618,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("col05") > -1)
                         {
-                            if (myHidDeviceInfo != null)
+                            if (myHidDeviceInfo != null && myHidDeviceInfo != MyUsbDevice)
                             {
                                 myHidDeviceInfo.Dispose();
                             }
@@ -621,7 +626,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("mi_04") > -1 && MyUsbDevice.Path.IndexOf("col02") > -1)
                         {
-                            if (myHidDeviceInfo != null)
+                            if (myHidDeviceInfo != null && myHidDeviceInfo != MyUsbDevice)
                             {
                                 myHidDeviceInfo.Dispose();
                             }
@@ -629,7 +634,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("mi_01") > -1 && MyUsbDevice.Path.IndexOf("col01") > -1)
                         {
-                            if (myHidDevice != null)
+                            if (myHidDevice != null && myHidDevice != MyUsbDevice)
                             {
                                 myHidDevice.Dispose();
                             }
@@ -637,7 +642,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("mi_01") > -1 && MyUsbDevice.Path.IndexOf("col") < 0)
                         {
-                            if (myHidDevice != null)
+                            if (myHidDevice != null && myHidDevice != MyUsbDevice)
                             {
                                 myHidDevice.Dispose();
                             }
@@ -689,7 +694,7 @@ namespace elecUSBMouse
                     // hs_type. Interface 03 below becomes the command handle, with type_mouse 1.
                     if (MyUsbDevice.Path != null && MyUsbDevice.Path.IndexOf("mi_04") > -1)
                     {
-                        if (myHidDeviceback != null)
+                        if (myHidDeviceback != null && myHidDeviceback != MyUsbDevice)
                         {
                             myHidDeviceback.Dispose();
                         }
@@ -709,7 +714,7 @@ namespace elecUSBMouse
                     {
                         if (MyUsbDevice.Path.IndexOf("mi_03") > -1)
                         {
-                            if (myHidDevice != null)
+                            if (myHidDevice != null && myHidDevice != MyUsbDevice)
                             {
                                 myHidDevice.Dispose();
                             }
@@ -719,7 +724,7 @@ namespace elecUSBMouse
                         }
                         if (MyUsbDevice.Path.IndexOf("mi_04") > -1)
                         {
-                            if (myHidDeviceInfo != null)
+                            if (myHidDeviceInfo != null && myHidDeviceInfo != MyUsbDevice)
                             {
                                 myHidDeviceInfo.Dispose();
                             }
@@ -741,7 +746,7 @@ namespace elecUSBMouse
                     deviceIndex = usbDevices_back.DeviceIndex(MyUsbDevice);
                     if (MyUsbDevice.Path != null && MyUsbDevice.Path.IndexOf("mi_03") > -1)
                     {
-                        if (myHidDeviceback != null)
+                        if (myHidDeviceback != null && myHidDeviceback != MyUsbDevice)
                         {
                             myHidDeviceback.Dispose();
                         }
@@ -760,7 +765,7 @@ namespace elecUSBMouse
                     {
                         if (MyUsbDevice.Path.IndexOf("mi_03") > -1)
                         {
-                            if (myHidDevice != null)
+                            if (myHidDevice != null && myHidDevice != MyUsbDevice)
                             {
                                 myHidDevice.Dispose();
                             }
