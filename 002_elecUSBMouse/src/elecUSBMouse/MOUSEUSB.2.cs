@@ -867,7 +867,7 @@ namespace elecUSBMouse
 			byte[] bytes = Encoding.UTF8.GetBytes(str);
 			for (int i = 0; i < bytes.Length; i++)
 			{
-				stringBuilder.Append("%" + Convert.ToString(bytes[i], 16));
+				stringBuilder.Append("%" + bytes[i].ToString("x2"));
 			}
 			return stringBuilder.ToString();
 		}

@@ -125,11 +125,13 @@ namespace elecUSBMouse
                     if (state == "0")
                     {
                         cmd_hexstring = "0A67FF18BC2200040101C045028A0FA5";
+                        byaudio_enable = false;
                         setDeviceMicrophoneEnable(deveice_id_str, 0);
                     }
                     if (state == "1")
                     {
                         cmd_hexstring = "0A67FF18BC2100040101C045028A0FA5";
+                        byaudio_enable = true;
                         setDeviceMicrophoneEnable(deveice_id_str, 1);
                     }
                     if (m_back_cmdget != null)
