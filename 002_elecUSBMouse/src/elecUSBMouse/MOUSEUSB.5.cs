@@ -471,14 +471,14 @@ namespace elecUSBMouse
         {
 
         }
-        public static void sendconnnectstatus()
+        public static void sendconnnectstatus(object status)
         {
 
-            m_back_usbaddremove(constatus);
+            m_back_usbaddremove(status);
         }
         /// <summary>
-        /// The status is stored in a shared field and sent on a new thread. A second call before
-        /// that thread reads the field can replace the status.
+        /// The status is stored in a shared field and sent on a new thread, which is handed its own
+        /// status, so a second call before that thread runs does not replace it.
         /// </summary>
         public static void testconnectack(string status)
         {
@@ -486,7 +486,7 @@ namespace elecUSBMouse
             if (m_back_usbaddremove != null)
             {
                 Thread tmp = new Thread(sendconnnectstatus);
-                tmp.Start();
+                tmp.Start(status);
             }
         }
         public async Task<Object> initAIUSB(dynamic input)
