@@ -6,7 +6,9 @@ namespace elecUSBMouse
     /// <summary>
     /// System.IO.File for this namespace, with the appends taken one at a time: the bridge logs
     /// from its reader, timer and host threads into one file, and two appends at once throw a
-    /// sharing violation into whichever thread came second.
+    /// sharing violation into whichever thread came second. An append runs in a finally block,
+    /// where the Thread.Abort that releaseAIUSB sends a reader waits for it, so an aborted reader
+    /// never leaves the file open.
     /// </summary>
     static class File
     {
@@ -14,9 +16,15 @@ namespace elecUSBMouse
 
         public static void AppendAllText(string path, string contents)
         {
-            lock (gate)
+            try
             {
-                System.IO.File.AppendAllText(path, contents);
+            }
+            finally
+            {
+                lock (gate)
+                {
+                    System.IO.File.AppendAllText(path, contents);
+                }
             }
         }
 

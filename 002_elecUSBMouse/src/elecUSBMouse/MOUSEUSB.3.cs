@@ -96,7 +96,7 @@ namespace elecUSBMouse
                     // file.
                     string logResult = Regex.Replace(result, "\"DeviceSecret\"\\s*:\\s*\"[^\"]*\"", "\"DeviceSecret\":\"***\"");
                     Console.WriteLine(logResult);
-                    System.IO.File.AppendAllText(Application.UserAppDataPath + @"\" + "logdebug.txt", logResult + "LotRegister ....\n");
+                    File.AppendAllText(Application.UserAppDataPath + @"\" + "logdebug.txt", logResult + "LotRegister ....\n");
                     RetCode = json["Success"].ToString();
                     Console.WriteLine(RetCode);
 
@@ -181,7 +181,7 @@ namespace elecUSBMouse
                     // The token is masked before logging.
                     string logResult = Regex.Replace(result, "\"token\"\\s*:\\s*\"[^\"]*\"", "\"token\":\"***\"");
                     Console.WriteLine(logResult);
-                    System.IO.File.AppendAllText(Application.UserAppDataPath + @"\" + "logdebug.txt", logResult + "LotLogin ....\n");
+                    File.AppendAllText(Application.UserAppDataPath + @"\" + "logdebug.txt", logResult + "LotLogin ....\n");
                     RetCode = json["code"].ToString();
 
                     if (RetCode == "0")
