@@ -32,6 +32,8 @@ static class Rig
         elecUSBMouse.MOUSEUSB.rs_api_url = CloudUrl;
         Set(typeof(elecUSBMouse.MOUSEUSB), "rs_secret_str", "rs-secret-16byte");
         Set(typeof(elecUSBMouse.MOUSEUSB), "rs_nonce_str", "rs-nonce-16bytes");
+        // The USB bridge loads mouse.ini at its first start: an earlier run's would answer for the mouse.
+        File.Delete((string)Get(typeof(elecUSBMouse.MOUSEUSB), "filename_config"));
     }
 
     public static readonly string CloudUrl;
