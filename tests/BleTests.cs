@@ -1,4 +1,4 @@
-// B1-B8: the BLE bridge (003 MouseTest) through the host's calls, on the Windows BLE stand-in. The bridge keeps
+// B1-B8: the BLE bridge (torrerel's MouseTest) through the host's calls, on the Windows BLE stand-in. The bridge keeps
 // its state in statics for the whole run (and has five device slots), so these tests run in the order written and
 // change mice as a user does: the mouse in use goes out of reach (connected_fail at the bridge's next 3 s tick),
 // then another one is turned on: a known one reconnects, a new one is found by the watcher. Release comes last:

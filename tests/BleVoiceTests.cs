@@ -1,4 +1,4 @@
-// B5: button commands and voice from the BLE bridge (003 MouseTest) to the host's callbacks. The host's runs go in a
+// B5: button commands and voice from the BLE bridge (torrerel's MouseTest) to the host's callbacks. The host's runs go in a
 // process of their own each (Host.exe ble, as BleCloudTests does), so the bridge's statics and connection stay as
 // BleTests keeps them.
 using System;

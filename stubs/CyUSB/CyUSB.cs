@@ -1,4 +1,4 @@
-// Stand-in for Cypress's CyUSB.dll (HID part only, the members 002 calls). Devices are the "usb"
+// Stand-in for Cypress's CyUSB.dll (HID part only, the members elecUSBMouse calls). Devices are the "usb"
 // entries of the hardware file (Standin.Hardware): { vid, pid, path, reportLength (default 65),
 // frames, replies }, one entry per HID interface. The list follows the live file: an entry added
 // raises DeviceAttached, one taken out raises DeviceRemoved, and a removed device compares equal

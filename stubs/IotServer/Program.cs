@@ -18,7 +18,7 @@ static class Program
     static readonly string RsPid = Environment.GetEnvironmentVariable("RS_PID");
     static readonly string RsSecret = Environment.GetEnvironmentVariable("RS_SECRET") ?? "YOUR_SECRET";
     static readonly string RsNonce = Environment.GetEnvironmentVariable("RS_NONCE") ?? "YOUR_NONCE";
-    // rs_pid_str's placeholders: 002 "YOUR_PRODUCT_ID", 003 "YOUR_PID".
+    // rs_pid_str's placeholders: elecUSBMouse "YOUR_PRODUCT_ID", torrerel "YOUR_PID".
     static readonly string[] Pids = RsPid != null ? new[] { RsPid } : new[] { "YOUR_PRODUCT_ID", "YOUR_PID" };
 
     static readonly Dictionary<string, string> devices = new Dictionary<string, string>();            // RegisterDevice: DeviceName -> DeviceSecret

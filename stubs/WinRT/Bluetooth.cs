@@ -1,6 +1,6 @@
 // Stand-in for the Windows Runtime Bluetooth LE API (Windows.Devices.Enumeration, Windows.Devices.Bluetooth
 // [.GenericAttributeProfile|.Advertisement], Windows.Storage.Streams, Windows.Security.Cryptography, Windows.Foundation)
-// and the AsBuffer/AsTask extensions of System.Runtime.InteropServices.WindowsRuntime: only the members 003_torrerel and
+// and the AsBuffer/AsTask extensions of System.Runtime.InteropServices.WindowsRuntime: only the members torrerel and
 // AIMOUSE call, in the shapes they call them. Async operations are plain Tasks; AsTask(token) throws
 // TaskCanceledException when the token fires first. Devices are the "ble" entries of the hardware file (Standin.Hardware):
 //   { "id", "name", "paired", "connected", "services": [ { "deviceId": "...{<service uuid>}...", "characteristics":

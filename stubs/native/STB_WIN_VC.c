@@ -1,4 +1,4 @@
-/* Stand-in for STB_WIN_VC.dll, the sign-in SDK (002 MOUSEUSB, 003 MouseTest); stdcall there is
+/* Stand-in for STB_WIN_VC.dll, the sign-in SDK (elecUSBMouse's MOUSEUSB, torrerel's MouseTest); stdcall there is
    plain cdecl here. It keeps the registered callbacks; stb_app_start_identify sends "STB_IDENTIFY"
    to the device through the send callback; data the device hands back (stb_app_recv_data_from_device)
    signs in: event STB_MQTT_CONNECT_ONLINE. stb_app_get_token_async then raises

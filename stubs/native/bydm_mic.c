@@ -1,4 +1,4 @@
-/* Stand-in for bydm_mic.dll, the dongle SDK (002 MOUSEUSB). The dongle and its devices play the
+/* Stand-in for bydm_mic.dll, the dongle SDK (elecUSBMouse's MOUSEUSB). The dongle and its devices play the
    plain-text script named by STANDIN_DONGLE, one command a line ('#' lines and blank lines skipped):
      sleep <ms>
      connect <deviceid> <num> [name...]     TF_DeviceConnected(deviceid, num); getDeviceName gives name

@@ -1,4 +1,4 @@
-/* Stand-in for dxva2.dll's DDC/CI calls (002 MonitorControl_DDC/Monitor.cs, through MonitorApi).
+/* Stand-in for dxva2.dll's DDC/CI calls (elecUSBMouse's MonitorControl_DDC/Monitor.cs, through MonitorApi).
    The monitors are the plain-text file named by STANDIN_MONITORS, one monitor a line (lines that
    start with '#' or hold no '|' are skipped), in the order user32's EnumDisplayMonitors lists them:
      <description>|<ddc 0/1>|<brightness>|<max>|<colour preset>

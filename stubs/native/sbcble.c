@@ -1,4 +1,4 @@
-/* Stand-in for sbcble.dll (the mouse audio decoders, used by 002 and 003).
+/* Stand-in for sbcble.dll (the mouse audio decoders, used by elecUSBMouse and torrerel).
    Sbc_decoder hands one 32-byte mono SBC frame to Debian's libsbc and writes its 128 samples
    (256 bytes, 16-bit LE). adpcm_decoder decodes one 128-byte IMA-ADPCM block: a 4-byte header
    (int16 LE predictor, uint8 step index, reserved) and 124 data bytes, low nibble first, each

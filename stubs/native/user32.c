@@ -1,4 +1,4 @@
-/* Stand-in for user32.dll's display-monitor calls (002 MonitorControl_DDC/Monitor.cs, through
+/* Stand-in for user32.dll's display-monitor calls (elecUSBMouse's MonitorControl_DDC/Monitor.cs, through
    MonitorApi): one HMONITOR (1, 2, ...) for each monitor line of the file named by STANDIN_MONITORS
    (format: see dxva2.c, which reads the same file and knows these handles); GetMonitorInfo fills
    MONITORINFOEXW with szDevice "\\.\DISPLAY<n>". */

@@ -1,6 +1,6 @@
 // The AI characteristics of the two mice: command and voice frames to the host's command and data callbacks,
-// sorted as 001's handler of the same name does (128 bytes: voice, 16 bytes: a command, others ignored), voice
-// decoded and batched as 002's TransfersThread does for USB.
+// sorted as AIMOUSE's handler of the same name does (128 bytes: voice, 16 bytes: a command, others ignored), voice
+// decoded and batched as elecUSBMouse's TransfersThread does for USB.
 using System;
 using System.Threading;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -15,7 +15,7 @@ namespace torrerel
         /// <summary>
         /// The NMMouse data characteristic: a 128-byte frame is one IMA-ADPCM block (496 bytes of PCM), ten to a batch
         /// in s13_sum. A 16-byte frame is a command: its hex goes to sendcmdth as it comes. After releaseLd2
-        /// (ble_Characteristic null) frames are dropped, as in 001's handler.
+        /// (ble_Characteristic null) frames are dropped, as in AIMOUSE's handler.
         /// </summary>
         private void Characteristic_ValueChangedAI(GattCharacteristic sender, GattValueChangedEventArgs args)
         {

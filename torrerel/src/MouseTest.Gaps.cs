@@ -95,7 +95,7 @@ namespace torrerel
         }
 
         /// <summary>
-        /// Registers devicename with the IoT platform through a signed GET, as 002's LotRegister does. On success the
+        /// Registers devicename with the IoT platform through a signed GET, as elecUSBMouse's LotRegister does. On success the
         /// returned DeviceSecret is kept in deviceSecret_str and written to the mouse. Returns the Success field as
         /// text ("True" or "False"), or "-1" if the request or parsing throws.
         /// </summary>

@@ -1,4 +1,4 @@
-// The ListView column sorter that 001 (MouseBle) and 003 (MouseTest) keep as a field; both reach it
+// The ListView column sorter that AIMOUSE (MouseBle) and torrerel (MouseTest) keep as a field; both reach it
 // through the namespace LvYeCommon.
 namespace LvYeCommon
 {
