@@ -118,12 +118,11 @@ namespace AIMOUSE
                         {
                             if (deviceInfo.Name != "")
                             {
-                                var deviceid = deviceInfo.Id;
                                 Console.WriteLine(deviceInfo.Name);
                                 devices.Add(deviceInfo.Id, deviceInfo);
                                 if (deviceInfo.Name == "VMouse")
                                 {
-                                    id_mouse = deviceid;
+                                    id_mouse = deviceInfo.Id;
                                     name_mouse = deviceInfo.Name;
                                     StopBleDeviceWatcher();
                                     pair_service();
@@ -346,7 +345,7 @@ namespace AIMOUSE
             else
             {
                 Console.WriteLine("设备不可访问");
-                onInitChanged(false); ;
+                onInitChanged(false);
             }
         }
 
@@ -767,13 +766,11 @@ namespace AIMOUSE
         public bool setCPI(string value)
         {
 
-            var setback = 1;
-
             string sendstr = "{\"cmd\":\"set_config\",\"set_CPI\":\"" + value + "\"}";
 
             Write_data_ble(sendstr);
 
-            return setback == 1;
+            return true;
 
         }
 
