@@ -37,20 +37,20 @@ namespace elecUSBMouse
             // The string to sign percent-encodes the whole query a second time, so the
             // already-encoded colon must be encoded again. For example, 12:30:00 becomes
             // 12%3A30%3A00 in the query and 12%253A30%253A00 here.
-            string EncodeTime2 =encodedTime.Replace("%3A", "%253A");
+            string encodedTimeToSign =encodedTime.Replace("%3A", "%253A");
             Console.WriteLine(SignatureNonce);
-            Console.WriteLine(EncodeTime2);
+            Console.WriteLine(encodedTimeToSign);
             Console.WriteLine("=============" + currentUnixTimeMilliseconds + "=================");
 
             // The canonical string is "GET&%2F&" followed by the encoded query, with parameters in
             // alphabetical order. Its names and values must match the URL built below exactly, or
             // the signature is rejected.
-            string kStringToSign1 = "GET&%2F&AccessKeyId%3DYOUR_ACCESS_KEY_ID%26Action%3DRegisterDevice%26DeviceName%3D";
-            string kStringToSign2 = devicename + "%26Format%3DJSON%26IotInstanceId%3DYOUR_IOT_INSTANCE_ID%26ProductKey%3DYOUR_PRODUCT_KEY%26RegionId%3Dcn-shenzhen%26" +
+            string kStringToSignHead = "GET&%2F&AccessKeyId%3DYOUR_ACCESS_KEY_ID%26Action%3DRegisterDevice%26DeviceName%3D";
+            string kStringToSignDevice = devicename + "%26Format%3DJSON%26IotInstanceId%3DYOUR_IOT_INSTANCE_ID%26ProductKey%3DYOUR_PRODUCT_KEY%26RegionId%3Dcn-shenzhen%26" +
                                                 "SignatureMethod%3DHMAC-SHA1%26SignatureNonce%3D";
-            string kStringToSign3 = SignatureNonce + "%26SignatureVersion%3D1.0%26Timestamp%3D";
-            string kStringToSign4 = EncodeTime2 + "%26Version%3D2018-01-20";
-            string kStringToSign = kStringToSign1+ kStringToSign2+ kStringToSign3+ kStringToSign4;
+            string kStringToSignNonce = SignatureNonce + "%26SignatureVersion%3D1.0%26Timestamp%3D";
+            string kStringToSignTime = encodedTimeToSign + "%26Version%3D2018-01-20";
+            string kStringToSign = kStringToSignHead+ kStringToSignDevice+ kStringToSignNonce+ kStringToSignTime;
             Console.WriteLine(kStringToSign);
 
 
@@ -64,14 +64,14 @@ namespace elecUSBMouse
             // into the query.
             string Signature = UrlEncode(Base64Sign);
 
-            string Url1_1 = "AccessKeyId=YOUR_ACCESS_KEY_ID&Action=RegisterDevice&DeviceName=";
-            string Url1_2 = devicename + "&Format=JSON&IotInstanceId=YOUR_IOT_INSTANCE_ID&ProductKey=YOUR_PRODUCT_KEY&RegionId=cn-shenzhen&Signature=";
-            string Url1_3 = Signature + "&SignatureMethod=HMAC-SHA1&SignatureNonce=";
-            string Url1_4 = SignatureNonce + "&SignatureVersion=1.0&Timestamp=";
-            string Url1_5 = queryDateUTC + "&Version=2018-01-20";
-            string Url1 = Url1_1 + Url1_2 + Url1_3 + Url1_4 + Url1_5;
+            string queryHead = "AccessKeyId=YOUR_ACCESS_KEY_ID&Action=RegisterDevice&DeviceName=";
+            string queryDevice = devicename + "&Format=JSON&IotInstanceId=YOUR_IOT_INSTANCE_ID&ProductKey=YOUR_PRODUCT_KEY&RegionId=cn-shenzhen&Signature=";
+            string querySignature = Signature + "&SignatureMethod=HMAC-SHA1&SignatureNonce=";
+            string queryNonce = SignatureNonce + "&SignatureVersion=1.0&Timestamp=";
+            string queryTime = queryDateUTC + "&Version=2018-01-20";
+            string queryString = queryHead + queryDevice + querySignature + queryNonce + queryTime;
 
-            string Url = (Environment.GetEnvironmentVariable("IOT_API_URL") ?? "https://iot.cn-shenzhen.aliyuncs.com") + "?" + Url1;
+            string Url = (Environment.GetEnvironmentVariable("IOT_API_URL") ?? "https://iot.cn-shenzhen.aliyuncs.com") + "?" + queryString;
 
 
 
@@ -106,13 +106,13 @@ namespace elecUSBMouse
                     {
                         Console.WriteLine("ret_code123123");
 
-                        string PayLoadState1 = json["Data"]["DeviceSecret"].ToString();
+                        string issuedSecret = json["Data"]["DeviceSecret"].ToString();
 
                         // Writes the same secret to the device twice, 100 ms apart.
-                        setDeviceSecretUSB(PayLoadState1);
+                        setDeviceSecretUSB(issuedSecret);
                         Thread.Sleep(100);
-                        setDeviceSecretUSB(PayLoadState1);
-                        deviceSecret_str = PayLoadState1;
+                        setDeviceSecretUSB(issuedSecret);
+                        deviceSecret_str = issuedSecret;
                     }
                     else
                     {
