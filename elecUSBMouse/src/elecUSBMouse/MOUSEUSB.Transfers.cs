@@ -345,14 +345,14 @@ namespace elecUSBMouse
 		public void TransfersThread()
 		{
 			byte[] array = new byte[100];
-			byte[] array2 = new byte[256];
-			byte[] sourceArray = new byte[32];
-			byte[] sourceArray2 = new byte[4960];
-			byte[] sourceArray3 = new byte[128];
-			byte[] array3 = new byte[1024];
-			byte[] array4 = new byte[200];
-			byte[] array5 = new byte[200];
-			byte[] array6 = new byte[496];
+			byte[] sbc_pcm = new byte[256];
+			byte[] sbc_frame = new byte[32];
+			byte[] adpcm_batch = new byte[4960];
+			byte[] adpcm_frames = new byte[128];
+			byte[] sbc_batch = new byte[1024];
+			byte[] json_buf = new byte[200];
+			byte[] sdk_buf = new byte[200];
+			byte[] adpcm_pcm = new byte[496];
 			int lastindex= 0;
 			int lastindex_bt=0;
 			int lastindex_adpcm = 0;
@@ -364,18 +364,18 @@ namespace elecUSBMouse
 				{
 					break;
 				}
-				byte[] array7 = new byte[32];
-				Array.Copy(array, 0, array7, 0, 32);
-				string text = BitConverter.ToString(array7).Replace("-", "");
+				byte[] report_head = new byte[32];
+				Array.Copy(array, 0, report_head, 0, 32);
+				string text = BitConverter.ToString(report_head).Replace("-", "");
 				cmd_hexstring = text;
 				if (type_mouse == 7)
 				{
-                    var intro_1 = System.Text.Encoding.Default.GetString(array);
+                    var report_text = System.Text.Encoding.Default.GetString(array);
 					if (array[2] != 0 && array[3]==0 && array[4] ==0 && array[5] ==0 )
                     {
-						string b1 =intro_1.Substring(1,2);
-						Console.WriteLine(b1);
-						info_brand_str=b1;
+						string brand_text =report_text.Substring(1,2);
+						Console.WriteLine(brand_text);
+						info_brand_str=brand_text;
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_brand_str + "robinfo_brand_str...\n");
 					}
 					if (array[2] ==0 &&  array[3] ==0 && array[4]==0)
@@ -392,9 +392,9 @@ namespace elecUSBMouse
 						int yearp= array[9];
 						int monthp= array[10];
 						int dayp= array[11];
-						string b1=yearp.ToString()+"."+monthp.ToString()+"."+dayp.ToString();
-						Console.WriteLine(b1);
-						info_version_str=b1;
+						string version_text=yearp.ToString()+"."+monthp.ToString()+"."+dayp.ToString();
+						Console.WriteLine(version_text);
+						info_version_str=version_text;
 						text=text.Replace("EFAA080002E100E3", "version");
 
 					}
@@ -453,10 +453,10 @@ namespace elecUSBMouse
 				{
 					if (text.Contains("B52D"))
 					{
-						string b1 = text.Substring(4, 6);
-						string before_1 = b1.Substring(0, 1);
-						string before_2 = b1.Substring(2, 2);
-						string before_3 = b1.Substring(4, 2);
+						string mac_hex = text.Substring(4, 6);
+						string before_1 = mac_hex.Substring(0, 1);
+						string before_2 = mac_hex.Substring(2, 2);
+						string before_3 = mac_hex.Substring(4, 2);
 						info_mac_str = "42" + before_3 + before_2 + before_1 + "00000";
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_mac_str + "hexstring12...\n");
 					}
@@ -500,22 +500,22 @@ namespace elecUSBMouse
 						else
 						if (text.Contains("05127B") && !text.Contains("7D"))
 						{
-							if (lastindex_bt + 19 > array4.Length)
+							if (lastindex_bt + 19 > json_buf.Length)
 							{
 								lastindex_bt = 0;
 							}
-							Array.Copy(array, 2, array4, lastindex_bt, 19);
+							Array.Copy(array, 2, json_buf, lastindex_bt, 19);
 							lastindex_bt=lastindex_bt+19;
 						}
 						else
 						if (!text.Contains("05127B") && text.Contains("7D") && lastindex_bt>0)
 						{
 							int last_index=(text.IndexOf("7D")/2)-2;
-							if (last_index >= 0 && lastindex_bt + last_index + 1 <= array4.Length)
+							if (last_index >= 0 && lastindex_bt + last_index + 1 <= json_buf.Length)
 							{
-								Array.Copy(array, 2, array4, lastindex_bt, last_index+1);
+								Array.Copy(array, 2, json_buf, lastindex_bt, last_index+1);
 								lastindex_bt = lastindex_bt + last_index+1;
-								var intro = System.Text.Encoding.Default.GetString(array4, 0, lastindex_bt);
+								var intro = System.Text.Encoding.Default.GetString(json_buf, 0, lastindex_bt);
 								Console.WriteLine(intro);
 								File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", intro + "hexstring12...\n");
 							}
@@ -524,13 +524,13 @@ namespace elecUSBMouse
 						else
 						if (lastindex_bt>0)
 						{
-							if (lastindex_bt + 19 > array4.Length)
+							if (lastindex_bt + 19 > json_buf.Length)
 							{
 								lastindex_bt = 0;
 							}
 							else
 							{
-								Array.Copy(array, 2, array4, lastindex_bt, 19);
+								Array.Copy(array, 2, json_buf, lastindex_bt, 19);
 								Console.WriteLine(Encoding.Default.GetString(array, 2, num - 2));
 								lastindex_bt=lastindex_bt+19;
 							}
@@ -556,7 +556,7 @@ namespace elecUSBMouse
 								}
 								else
 								{
-									Array.Copy(array5, 0, array_data, 0, lastindex);
+									Array.Copy(sdk_buf, 0, array_data, 0, lastindex);
 									Array.Copy(array, 2, array_data, lastindex, last_index);
 								}
 								if(last_index==7 && lastindex!=38)
@@ -568,10 +568,10 @@ namespace elecUSBMouse
 								stb_app_recv_data_from_device(array_data,(uint)array_data.Length);
 								lastindex=0;
 							}
-							else if (lastindex + last_index <= array5.Length)
+							else if (lastindex + last_index <= sdk_buf.Length)
                             {
 								Console.WriteLine("save_index_end:" + last_index);
-								Array.Copy(array, 2, array5, lastindex, last_index);
+								Array.Copy(array, 2, sdk_buf, lastindex, last_index);
 								lastindex=lastindex+last_index;
 							}
 							else
@@ -583,7 +583,7 @@ namespace elecUSBMouse
 					if (text.Contains("05FFF1FEC02210"))
 					{
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "mac123213...\n");
-						string a2 = text.Substring(34, 12);
+						string mac_hex = text.Substring(34, 12);
 						if(array[11]==0)
 						{
 							info_brand_str=Encoding.Default.GetString(array, 9, 2).Replace("0","");
@@ -593,17 +593,17 @@ namespace elecUSBMouse
 							info_brand_str = Encoding.Default.GetString(array, 9, 4);
 						}
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_brand_str + "macqq12321312...\n");
-						info_mac_str = a2;
+						info_mac_str = mac_hex;
 					}
 					if (text.Contains("05FFF1FEC026"))
                     {
-						int count_cpilist=array7[7];
+						int count_cpilist=report_head[7];
 						if(count_cpilist>0)
 						{
 							info_cpilist_str="";
 							for(int i_1=0;i_1<count_cpilist;i_1++)
                             {
-								info_cpilist_str=info_cpilist_str+(array7[8+i_1]*100).ToString()+",";
+								info_cpilist_str=info_cpilist_str+(report_head[8+i_1]*100).ToString()+",";
 							}
 							File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_cpilist_str + "info_cpilist_str...\n");
 						}
@@ -611,12 +611,12 @@ namespace elecUSBMouse
 					if (cmd_hexstring.Contains("05FFF1FEC09C06"))
                     {
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "temp_dpi123213...\n");
-						string a2 = cmd_hexstring.Substring(14, 4);
-						int version_main=array7[7];
-						int version_small=array7[8];
+						string dpi_hex = cmd_hexstring.Substring(14, 4);
+						int version_main=report_head[7];
+						int version_small=report_head[8];
 						info_version_str = "v" + version_small.ToString() + "." + version_main.ToString();
-						int cpi_now=array7[9];
-						int battery_now=array7[12];
+						int cpi_now=report_head[9];
+						int battery_now=report_head[12];
 						info_bat_str=battery_now.ToString();
 						if (cpi_now >= 1 && cpi_now <= 4)
 						{
@@ -681,16 +681,16 @@ namespace elecUSBMouse
 						cmd_hexstring = "0A67FF18BC3800040101C045028A0FA5";
 					}
 				}
-				string text2 = cmd_hexstring.Substring(10, cmd_hexstring.Length - 10);
+				string cmd_body = cmd_hexstring.Substring(10, cmd_hexstring.Length - 10);
                
 				if (type_mouse == 1)
 				{
-					string aaa = BitConverter.ToString(array).Replace("-", "");
-					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", aaa + "hexstring1201...\n");
+					string report_hex = BitConverter.ToString(array).Replace("-", "");
+					File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", report_hex + "hexstring1201...\n");
 					if (array[2] == 255 && array[4] == 188 && text.Contains(info_mac_str))
 					{
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", text + "hexstring1202...\n");
-						cmd_hexstring = "0A67FF18BC" + text2;
+						cmd_hexstring = "0A67FF18BC" + cmd_body;
 						if (m_back_cmdget != null)
 						{
 							Thread thread = new Thread(sendcmdth);
@@ -702,15 +702,15 @@ namespace elecUSBMouse
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", text + "hexstring1203...\n");
 						if (!needmic)
 						{
-							Array.Copy(array, 1, sourceArray, 0, 32);
-							Sbc_decoder(sourceArray, ref array2[0]);
-							Array.Copy(array2, 0, array3, lastindex_adpcm * 256, 256);
+							Array.Copy(array, 1, sbc_frame, 0, 32);
+							Sbc_decoder(sbc_frame, ref sbc_pcm[0]);
+							Array.Copy(sbc_pcm, 0, sbc_batch, lastindex_adpcm * 256, 256);
 							lastindex_adpcm++;
 
 							if (lastindex_adpcm == 4)
 							{
 								lastindex_adpcm = 0;
-								data_pcm_base64 = Convert.ToBase64String(array3);
+								data_pcm_base64 = Convert.ToBase64String(sbc_batch);
 								rec_work=true;
 								if (m_back_dataget != null && !data_deal)
 								{
@@ -726,16 +726,16 @@ namespace elecUSBMouse
 				}
 				else if (text.Contains("05FFF1FEC03021"))
                 {
-					int ddd=array[7];
-					if (ddd==lastindex_adpcm)
+					int frame_index=array[7];
+					if (frame_index==lastindex_adpcm)
 					{
-						Array.Copy(array, 8, sourceArray3, lastindex_adpcm*32, 32);
+						Array.Copy(array, 8, adpcm_frames, lastindex_adpcm*32, 32);
 						lastindex_adpcm++;
 						if (lastindex_adpcm == 4)
 						{
-							adpcm_decoder(sourceArray3, ref array6[0]);
+							adpcm_decoder(adpcm_frames, ref adpcm_pcm[0]);
 							lastindex_adpcm = 0;
-							Array.Copy(array6, 0, sourceArray2, count_send_data*496, 496);
+							Array.Copy(adpcm_pcm, 0, adpcm_batch, count_send_data*496, 496);
 							
 							count_send_data ++;
 
@@ -745,9 +745,9 @@ namespace elecUSBMouse
                            
 								using (FileStream fileStream = new FileStream(Application.UserAppDataPath + "\\test1231.pcm", FileMode.Append))
 								{
-									fileStream.Write(sourceArray2, 0, sourceArray2.Length);
+									fileStream.Write(adpcm_batch, 0, adpcm_batch.Length);
 								}
-								data_pcm_base64 = Convert.ToBase64String(sourceArray2);
+								data_pcm_base64 = Convert.ToBase64String(adpcm_batch);
 								rec_work=true;
 								if (m_back_dataget != null && !data_deal)
 								{
@@ -763,7 +763,7 @@ namespace elecUSBMouse
 					else
                     {
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt",
-	ddd + "index_adpcm" + lastindex_adpcm + "hexstring12...\n");
+	frame_index + "index_adpcm" + lastindex_adpcm + "hexstring12...\n");
 						lastindex_adpcm=0;
 					}
                 }
@@ -780,11 +780,11 @@ namespace elecUSBMouse
 					}
 				}
                 int v1 = array[5];
-                string text3 = cmd_hexstring.Substring(10, 2);
+                string cmd_code = cmd_hexstring.Substring(10, 2);
 				if (needmic)
 				{
 					Console.WriteLine(v1 + "接收到数据……" + num);
-					if (text3 == "27" || text3 == "21" || text3== "25" || text3== "31")
+					if (cmd_code == "27" || cmd_code == "21" || cmd_code== "25" || cmd_code== "31")
 					{
 						try
                         {
@@ -800,7 +800,7 @@ namespace elecUSBMouse
 						}
 						
 					}
-                    if (text3 == "28" || text3 == "22" || text3 == "26" || text3 == "32")
+                    if (cmd_code == "28" || cmd_code == "22" || cmd_code == "26" || cmd_code == "32")
                     {
 						data_deal = false;
 						try
@@ -828,9 +828,9 @@ namespace elecUSBMouse
 
 			for (int i = 0; i < secretkey.Length; i++)
 			{
-				int ascwee = arrChar[i];
-				Console.WriteLine(ascwee);
-				if (ascwee > 300 || ascwee < 48)
+				int char_code = arrChar[i];
+				Console.WriteLine(char_code);
+				if (char_code > 300 || char_code < 48)
 				{
 					return false;
 				}
