@@ -21,7 +21,7 @@ namespace elecUSBMouse
         /// Handles JSON notifications from the device library: serial, dongle version, DPI levels
         /// and button events.
         /// </summary>
-        public static void onBymessagecall(string num1,string b)
+        public static void onBymessagecall(string device_id,string b)
         {
             // Payloads are routed by substring match, not by a parsed message type. A single
             // message can match more than one branch, and the branches run in order.
@@ -73,9 +73,9 @@ namespace elecUSBMouse
             if (b.Contains("index"))
             {
                 JObject jObject = (JObject)JsonConvert.DeserializeObject(b);
-                string status = (string)jObject["index"].ToString();
+                string button_index = (string)jObject["index"].ToString();
                 string state = (string)jObject["status"].ToString();
-                if (status == "103" && state == "0")
+                if (button_index == "103" && state == "0")
                 {
                     cmd_hexstring = "0A67FF18BC4300040101C045028A0FA5";
                     if (m_back_cmdget != null)
@@ -83,7 +83,7 @@ namespace elecUSBMouse
                         m_back_cmdget(cmd_hexstring);
                     }
                 }
-                if (status == "100" && state == "0")
+                if (button_index == "100" && state == "0")
                 {
                     // Button 100 toggles the microphone. The local flag decides which way it
                     // switches, so the flag and the device state must stay in step.
@@ -105,7 +105,7 @@ namespace elecUSBMouse
                     }
                 }
                 // If state is neither 0 nor 1, the previous cmd_hexstring is sent again.
-                if (status == "104")
+                if (button_index == "104")
                 {
                     if(state == "0")
                     {
@@ -120,7 +120,7 @@ namespace elecUSBMouse
                         m_back_cmdget(cmd_hexstring);
                     }
                 }
-                if (status == "102")
+                if (button_index == "102")
                 {
                     if (state == "0")
                     {
@@ -139,7 +139,7 @@ namespace elecUSBMouse
                         m_back_cmdget(cmd_hexstring);
                     }
                 }
-                if (status == "96")
+                if (button_index == "96")
                 {
                     cmd_hexstring = "0A67FF18BC4200040101C045028A0FA5";
                     if (m_back_cmdget != null)
@@ -147,7 +147,7 @@ namespace elecUSBMouse
                         m_back_cmdget(cmd_hexstring);
                     }
                 }
-                if (status == "97")
+                if (button_index == "97")
                 {
                     if (state == "1")
                     {
@@ -166,9 +166,9 @@ namespace elecUSBMouse
             Console.WriteLine(b);
         }
         static private Func<object, Task<object>> m_back_cmdget = null;
-        public static void onBYdisconcall(string num1, int b)
+        public static void onBYdisconcall(string device_id, int b)
         {
-            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", num1 + "onBYdisconcall....\n");
+            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", device_id + "onBYdisconcall....\n");
             // A zero code marks the device as gone. The timer keeps this state until a device is
             // seen again.
             if (b == 0)
@@ -187,12 +187,12 @@ namespace elecUSBMouse
         /// string (1 for receiver, 0 otherwise). The serial then arrives asynchronously through
         /// onBymessagecall.
         /// </summary>
-        public static void onBYconcall(string num1,int b)
+        public static void onBYconcall(string device_id,int b)
         {
             byte[] rcv_buff = new byte[200];
-            string deveice_id = num1;
-            deveice_id_str = num1;
-            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", num1 + "onBYconcall....\n");
+            string deveice_id = device_id;
+            deveice_id_str = device_id;
+            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", device_id + "onBYconcall....\n");
             int slat_cnt = getConnectedDeviceCount();
             // Type 7 is one of the types the timer and initAIUSB treat as connected without a HID
             // handle.
@@ -200,7 +200,7 @@ namespace elecUSBMouse
             have_hid = 2;
             // The device id, minus dashes, is a provisional MAC string until the serial reply
             // overwrites it.
-            info_mac_str = num1.Replace("-", "");
+            info_mac_str = device_id.Replace("-", "");
             if (b == 1)
             {
                 by_type = 1;
@@ -210,8 +210,8 @@ namespace elecUSBMouse
                 by_type = 0;
             }
             getDeviceSN(deveice_id_str);
-            IntPtr foo = getDeviceName(deveice_id);
-            Console.WriteLine(Marshal.PtrToStringAnsi(foo));
+            IntPtr deviceNamePtr = getDeviceName(deveice_id);
+            Console.WriteLine(Marshal.PtrToStringAnsi(deviceNamePtr));
         }
         private static Func<object, Task<object>> m_back_lotAuth = null;
         private static Func<object, Task<object>> m_back_usbaddremove = null;
@@ -331,9 +331,9 @@ namespace elecUSBMouse
                 byte[] arr1 = new byte[20];
                 arr1[0] = 0x05;
                 arr1[19] = 0x00;
-                for (int my = 0; my < pack_cnt_num; my++)
+                for (int chunk_index = 0; chunk_index < pack_cnt_num; chunk_index++)
                 {
-                    Array.Copy(data_change.ToArray(), my * 17, arr1, 1, 17);
+                    Array.Copy(data_change.ToArray(), chunk_index * 17, arr1, 1, 17);
                     SendUSBDataback(arr1, 20);
                 }
                 // There is a pause between the full chunks and the final report that holds the

@@ -473,7 +473,7 @@ namespace elecUSBMouse
                                         {
                                             deviceSecret_str = tempstring;
                                         }
-                                        bool cs = check_secret(deviceSecret_str);
+                                        bool secret_ok = check_secret(deviceSecret_str);
                                         string str_securest="";
                                         string secretPath = DeviceSecretFilePath(deviceId_str);
                                         if (secretPath != null && File.Exists(secretPath))
@@ -496,7 +496,7 @@ namespace elecUSBMouse
                                         File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", deviceSecret_str.Length + ":deviceSecret……\n");
                                         if (info_brand_str != "V8")
                                         {
-                                            if (deviceSecret_str.Length == 32 & cs==true)
+                                            if (deviceSecret_str.Length == 32 & secret_ok==true)
                                             {
 
                                                 File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "start deviceSecret……\n");
@@ -601,7 +601,7 @@ namespace elecUSBMouse
                 if (hexString.Contains("05FFF1FEC02210"))
                 {
                     File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "mac123213...\n");
-                    string check_status = hexString.Substring(34, 12);
+                    string mac_hex = hexString.Substring(34, 12);
                     if (rbuf[11] == 0x00)
                     {
                         info_brand_str = Encoding.Default.GetString(rbuf, 9, 2);
@@ -612,7 +612,7 @@ namespace elecUSBMouse
                         info_brand_str = Encoding.Default.GetString(rbuf, 9, 4);
                     }
                     File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_brand_str + "macaa12321312...\n");
-                    info_mac_str = check_status;
+                    info_mac_str = mac_hex;
                 }
                 if (hexString.Contains("05FFF1FEC09C06"))
                 {
@@ -699,9 +699,9 @@ namespace elecUSBMouse
                             Thread th = new Thread(new ParameterizedThreadStart(sendcmdth));
                             th.Start(cmd_hexstring);
                         }
-                        string value1 = cmd_hexstring.Substring(10, 2);
-                        File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", value1 + "hexstring...\n");
-                        if (value1 == "27" || value1 == "21" || value1 == "25" || value1 == "31")
+                        string cmd_code = cmd_hexstring.Substring(10, 2);
+                        File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", cmd_code + "hexstring...\n");
+                        if (cmd_code == "27" || cmd_code == "21" || cmd_code == "25" || cmd_code == "31")
                         {
                             try
                             {
@@ -716,7 +716,7 @@ namespace elecUSBMouse
                                 Console.WriteLine("StartRecording……"); ;
                             }
                         }
-                        if (value1 == "28" || value1 == "22" || value1 == "26" || value1 == "32")
+                        if (cmd_code == "28" || cmd_code == "22" || cmd_code == "26" || cmd_code == "32")
                         {
                             data_deal = false;
                             try

@@ -54,7 +54,7 @@ namespace elecUSBMouse
         static Thread tXfers_usbcheck;
 
         static string productKey_str,deviceId_str;
-        static Thread thread123;
+        static Thread thread;
 
         //录音回调
         public delegate void CallbackRecorder(byte[] info);
@@ -459,8 +459,8 @@ namespace elecUSBMouse
                     data_deal = true;
                     // Each completed batch is sent on its own new thread, so a slow receiver of
                     // m_back_dataget does not hold up the recording callback.
-                    Thread gfff = new Thread(senddatapcm);
-                    gfff.Start();
+                    Thread sendThread = new Thread(senddatapcm);
+                    sendThread.Start();
                 }
             }
             rec_work = true;
@@ -477,17 +477,17 @@ namespace elecUSBMouse
                 for (int waveInDevice = 0; waveInDevice < waveInDevices; waveInDevice++)
                 {
                     WaveInCapabilities deviceInfo = WaveIn.GetCapabilities(waveInDevice);
-                    string str1 = deviceInfo.ProductName;
+                    string product_name = deviceInfo.ProductName;
                     // The first input device whose product name contains one of these substrings
                     // is chosen. The match is case-sensitive except for the two spellings of
                     // "mouse". If none match, no recorder is created.
-                    if (str1.Contains("mouse") || str1.Contains("Mouse") || str1.Contains("AI") || str1.Contains("Telink"))
+                    if (product_name.Contains("mouse") || product_name.Contains("Mouse") || product_name.Contains("AI") || product_name.Contains("Telink"))
                     {
                         wavetype = waveInDevice;
                         needmic = true;
                         break;
                     }
-                    Console.WriteLine(str1);
+                    Console.WriteLine(product_name);
                 }
             }
             if (needmic == false)
