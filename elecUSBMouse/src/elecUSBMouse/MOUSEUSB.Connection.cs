@@ -73,8 +73,8 @@ namespace elecUSBMouse
             if (b.Contains("index"))
             {
                 JObject jObject = (JObject)JsonConvert.DeserializeObject(b);
-                string button_index = (string)jObject["index"].ToString();
-                string state = (string)jObject["status"].ToString();
+                string button_index = jObject["index"].ToString();
+                string state = jObject["status"].ToString();
                 if (button_index == "103" && state == "0")
                 {
                     cmd_hexstring = "0A67FF18BC4300040101C045028A0FA5";
@@ -189,8 +189,6 @@ namespace elecUSBMouse
         /// </summary>
         public static void onBYconcall(string device_id,int b)
         {
-            byte[] rcv_buff = new byte[200];
-            string deveice_id = device_id;
             deveice_id_str = device_id;
             File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", device_id + "onBYconcall....\n");
             int slat_cnt = getConnectedDeviceCount();
@@ -210,7 +208,7 @@ namespace elecUSBMouse
                 by_type = 0;
             }
             getDeviceSN(deveice_id_str);
-            IntPtr deviceNamePtr = getDeviceName(deveice_id);
+            IntPtr deviceNamePtr = getDeviceName(device_id);
             Console.WriteLine(Marshal.PtrToStringAnsi(deviceNamePtr));
         }
         private static Func<object, Task<object>> m_back_lotAuth = null;
@@ -218,8 +216,7 @@ namespace elecUSBMouse
         private static Func<object, Task<object>> m_back_usbaddlog = null;
         public async Task<Object> setUSBCMDTestCallback(dynamic input)
         {
-            string da = System.Windows.Forms.Application.UserAppDataPath;
-            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", da + "setUSBCMDTestCallback....\n");
+            File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", Application.UserAppDataPath + "setUSBCMDTestCallback....\n");
             File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "setUSBCMDTestCallback....\n");
             // The callback is replaced on every call, but timer and USB setup run only once per
             // process.
@@ -366,8 +363,7 @@ namespace elecUSBMouse
         {
             if (tXfers_usbcheck != null)
             {
-                string tmp = "OnTimedEvent checek_usb_connect ...\n";
-                File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", tmp);
+                File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "OnTimedEvent checek_usb_connect ...\n");
                 tXfers_usbcheck.Abort();
                 tXfers_usbcheck = null;
                 initusb = false;

@@ -21,8 +21,7 @@ namespace elecUSBMouse
             hMACSHA.Key = Encoding.UTF8.GetBytes(encryptKey);
             byte[] bytes = Encoding.UTF8.GetBytes(encryptText);
             byte[] inArray = hMACSHA.ComputeHash(bytes);
-            string text = BitConverter.ToString(inArray).Replace("-", "").ToLower();
-            return text;
+            return BitConverter.ToString(inArray).Replace("-", "").ToLower();
         }
 
         /// <summary>

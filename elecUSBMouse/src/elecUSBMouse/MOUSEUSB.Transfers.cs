@@ -14,7 +14,6 @@ namespace elecUSBMouse
 		private static void GetConnectedDevices_AOC()
 		{
 			string pathcol = "col06";
-			int num = usbDevices_back.Count;
 			foreach (USBDevice item in usbDevices_back)
 			{
 				if (item.VendorID == 13652)
@@ -34,7 +33,6 @@ namespace elecUSBMouse
 					}
 				}
 			}
-			int num2 = usbDevices.Count;
 			foreach (USBDevice item2 in usbDevices)
 			{
 				if (item2.VendorID == 13652)
@@ -54,7 +52,6 @@ namespace elecUSBMouse
 		}
 		private static void GetConnectedDevices_by()
 		{
-			int num = usbDevices_back.Count;
 			string pathcol="col01";
 			foreach (USBDevice item in usbDevices_back)
 			{
@@ -95,7 +92,6 @@ namespace elecUSBMouse
 					}
 				}
 			}
-			int num2 = usbDevices.Count;
 			foreach (USBDevice item2 in usbDevices)
 			{
 				if ((item2.VendorID == 0x1EA7 && item2.ProductID == 0x64) || (item2.VendorID == 0x1EA7 && item2.ProductID == 0x66) || (item2.VendorID == 0x32C2  && item2.ProductID == 0x64) || (item2.VendorID == 0x32C2 && item2.ProductID == 0x66) || (item2.VendorID == 0x1EA7 && item2.ProductID == 0x67))
@@ -381,7 +377,7 @@ namespace elecUSBMouse
 					if (array[2] ==0 &&  array[3] ==0 && array[4]==0)
 					{
 						
-						int battery = (int)array[1];
+						int battery = array[1];
 						Console.WriteLine(battery.ToString());
 						info_bat_str = battery.ToString();
 						File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", info_bat_str + "robinfo_bat_str...\n");

@@ -38,7 +38,6 @@ namespace elecUSBMouse
                 }
                 string logTest = Encoding.Default.GetString(rbuf);
                 string hexString = BitConverter.ToString(rbuf).Replace("-", "");
-                String hexString2 = hexString;
 
 
 
@@ -375,8 +374,7 @@ namespace elecUSBMouse
                         {
                             if (tempStroing.Length > 0)
                             {
-                                string strTempn = logTest;
-                                logTest = tempStroing + strTempn;
+                                logTest = tempStroing + logTest;
                             }
                             dynamic item = null;
                             try
@@ -687,13 +685,11 @@ namespace elecUSBMouse
                     }
                     if (cmd_hexstring.Contains("05120A2700"))
                     {
-                        string tempss = cmd_hexstring.Substring(14, cmd_hexstring.Length - 14);
-                        cmd_hexstring = "0A67FF18BC" + tempss;
+                        cmd_hexstring = "0A67FF18BC" + cmd_hexstring.Substring(14, cmd_hexstring.Length - 14);
                     }
                     if (cmd_hexstring.Contains("0A67FF18BC"))
                     {
-                        string getstring = cmd_hexstring.Substring(10, (cmd_hexstring.Length - 10));
-                        cmd_hexstring = "0A67FF18BC" + getstring;
+                        cmd_hexstring = "0A67FF18BC" + cmd_hexstring.Substring(10, (cmd_hexstring.Length - 10));
                         if (m_back_cmdget != null)
                         {
                             Thread th = new Thread(new ParameterizedThreadStart(sendcmdth));
@@ -713,7 +709,7 @@ namespace elecUSBMouse
                             catch
                             {
                                 File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "error startrec...\n");
-                                Console.WriteLine("StartRecording……"); ;
+                                Console.WriteLine("StartRecording……");
                             }
                         }
                         if (cmd_code == "28" || cmd_code == "22" || cmd_code == "26" || cmd_code == "32")
@@ -729,7 +725,7 @@ namespace elecUSBMouse
                             catch
                             {
                                 File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "error stoprec...\n");
-                                Console.WriteLine("StopRecording……"); ;
+                                Console.WriteLine("StopRecording……");
                             }
                         }
                     }

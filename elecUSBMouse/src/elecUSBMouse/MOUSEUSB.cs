@@ -527,9 +527,6 @@ namespace elecUSBMouse
 
         static void GetConnectedDevices()
         {
-            int i, cnt;
-
-            cnt = usbDevices_back.Count;
             // usbDevices_back is scanned first for the secondary interface (myHidDeviceback).
             // usbDevices is scanned next for the command and info interfaces.
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices_back)
@@ -589,7 +586,7 @@ namespace elecUSBMouse
                                 myHidDeviceback.Dispose();
                             }
                             myHidDeviceback = MyUsbDevice as CyUSB.CyHidDevice;
-                            type_mouse = type_mouse = 2;
+                            type_mouse = 2;
                             have_hid = 2;
                             File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "GetConnectedDevices_hs...\n");
                         }
@@ -597,7 +594,6 @@ namespace elecUSBMouse
                 }
             }
 
-            cnt = usbDevices.Count;
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices)
             {
                 if (((MyUsbDevice.VendorID == 0x10D6) && (MyUsbDevice.ProductID == PID)) || ((MyUsbDevice.VendorID == 0x6675) && (MyUsbDevice.ProductID == PID_tlw)) || ((MyUsbDevice.VendorID == 0x10D6) && (MyUsbDevice.ProductID == PID_tlw1)))
@@ -683,8 +679,6 @@ namespace elecUSBMouse
 
         static void GetConnectedDevices_zh()
         {
-            int i, cnt;
-            cnt = usbDevices_back.Count;
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices_back)
             {
                 if (((MyUsbDevice.VendorID == 0x6675) && (MyUsbDevice.ProductID == PID_zh)))
@@ -704,7 +698,6 @@ namespace elecUSBMouse
                 }
             }
 
-            cnt = usbDevices.Count;
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices)
             {
                 if (((MyUsbDevice.VendorID == 0x6675) && (MyUsbDevice.ProductID == PID_zh)))
@@ -737,8 +730,6 @@ namespace elecUSBMouse
 
         static void GetConnectedDevices_ROB()
         {
-            int i, cnt;
-            cnt = usbDevices_back.Count;
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices_back)
             {
                 if (((MyUsbDevice.VendorID == VID_ROB) && (MyUsbDevice.ProductID == PID_ROB)))
@@ -755,7 +746,6 @@ namespace elecUSBMouse
                 }
             }
 
-            cnt = usbDevices.Count;
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices)
             {
                 if (((MyUsbDevice.VendorID == VID_ROB) && (MyUsbDevice.ProductID == PID_ROB)))
@@ -783,8 +773,6 @@ namespace elecUSBMouse
 
         static void GetConnectedDevices_YX()
         {
-            int i, cnt;
-            cnt = usbDevices.Count;
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices)
             {
                 if (((MyUsbDevice.VendorID == VID_YX) && (MyUsbDevice.ProductID == PID_YX)))
