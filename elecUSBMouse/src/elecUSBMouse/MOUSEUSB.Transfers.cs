@@ -16,7 +16,7 @@ namespace elecUSBMouse
 			string pathcol = "col06";
 			foreach (USBDevice item in usbDevices_back)
 			{
-				if (item.VendorID == 13652)
+				if (item.VendorID == VID_LANRALIN)
 				{
 					type_mouse = 4;
 					deviceIndex = usbDevices_back.DeviceIndex(item);
@@ -35,7 +35,7 @@ namespace elecUSBMouse
 			}
 			foreach (USBDevice item2 in usbDevices)
 			{
-				if (item2.VendorID == 13652)
+				if (item2.VendorID == VID_LANRALIN)
 				{
 					type_mouse = 4;
 					deviceIndex = usbDevices.DeviceIndex(item2);
@@ -55,25 +55,25 @@ namespace elecUSBMouse
 			string pathcol="col01";
 			foreach (USBDevice item in usbDevices_back)
 			{
-				if ((item.VendorID==0x1EA7&&item.ProductID==0x64)||(item.VendorID==0x1EA7&&item.ProductID==0x66) || ( item.VendorID == 0x32C2  && item.ProductID == 0x64)||(item.VendorID == 0x32C2  && item.ProductID == 0x66)||(item.VendorID == 0x1EA7  && item.ProductID == 0x67))
+				if ((item.VendorID==VID_by&&item.ProductID==PID_by)||(item.VendorID==VID_by1&&item.ProductID==PID_by1) || ( item.VendorID == VID_by2  && item.ProductID == PID_by2)||(item.VendorID == VID_by3  && item.ProductID == PID_by3)||(item.VendorID == VID_by4  && item.ProductID == PID_by4))
 				{
-					if (item.VendorID == 0x1EA7  && item.ProductID == 0x64)
+					if (item.VendorID == VID_by  && item.ProductID == PID_by)
 					{
                         pathcol = "col01";
 					}
-					if (item.VendorID == 0x1EA7  && item.ProductID == 0x66)
+					if (item.VendorID == VID_by1  && item.ProductID == PID_by1)
 					{
                         pathcol = "col02";
 					}
-					if (item.VendorID == 0x32C2 && item.ProductID == 0x64)
+					if (item.VendorID == VID_by2 && item.ProductID == PID_by2)
 					{
                         pathcol = "col01";
 					}
-					if (item.VendorID == 0x32C2 && item.ProductID == 0x66)
+					if (item.VendorID == VID_by3 && item.ProductID == PID_by3)
 					{
                         pathcol = "col02";
 					}
-					if (item.VendorID == 0x1EA7 && item.ProductID == 0x67)
+					if (item.VendorID == VID_by4 && item.ProductID == PID_by4)
 					{
 						pathcol="col02";
 					}
@@ -94,25 +94,25 @@ namespace elecUSBMouse
 			}
 			foreach (USBDevice item2 in usbDevices)
 			{
-				if ((item2.VendorID == 0x1EA7 && item2.ProductID == 0x64) || (item2.VendorID == 0x1EA7 && item2.ProductID == 0x66) || (item2.VendorID == 0x32C2  && item2.ProductID == 0x64) || (item2.VendorID == 0x32C2 && item2.ProductID == 0x66) || (item2.VendorID == 0x1EA7 && item2.ProductID == 0x67))
+				if ((item2.VendorID == VID_by && item2.ProductID == PID_by) || (item2.VendorID == VID_by1 && item2.ProductID == PID_by1) || (item2.VendorID == VID_by2  && item2.ProductID == PID_by2) || (item2.VendorID == VID_by3 && item2.ProductID == PID_by3) || (item2.VendorID == VID_by4 && item2.ProductID == PID_by4))
 				{
-					if (item2.VendorID == 0x1EA7 && item2.ProductID == 0x64)
+					if (item2.VendorID == VID_by && item2.ProductID == PID_by)
 					{
 						pathcol = "col01";
 					}
-					if (item2.VendorID == 0x1EA7 && item2.ProductID == 0x66)
+					if (item2.VendorID == VID_by1 && item2.ProductID == PID_by1)
 					{
 						pathcol = "col02";
 					}
-					if (item2.VendorID == 0x32C2 && item2.ProductID == 0x64)
+					if (item2.VendorID == VID_by2 && item2.ProductID == PID_by2)
 					{
 						pathcol = "col01";
 					}
-					if (item2.VendorID == 0x32C2 && item2.ProductID == 0x66)
+					if (item2.VendorID == VID_by3 && item2.ProductID == PID_by3)
 					{
 						pathcol = "col02";
 					}
-					if (item2.VendorID == 0x1EA7 && item2.ProductID == 0x67)
+					if (item2.VendorID == VID_by4 && item2.ProductID == PID_by4)
 					{
 						pathcol = "col02";
 					}
@@ -139,7 +139,7 @@ namespace elecUSBMouse
 			Console.WriteLine("usb add123....");
 			File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", uSBEventArgs.VendorID + "UsbDevices_DeviceAttached..\n");
 			startevent_add = true;
-			if (uSBEventArgs.VendorID == 0x10D6 && uSBEventArgs.ProductID == 45064)
+			if (uSBEventArgs.VendorID == VID && uSBEventArgs.ProductID == PID)
 			{
 				Console.WriteLine("usb add 789....");
 			}
@@ -151,7 +151,7 @@ namespace elecUSBMouse
 			{
 				return;
 			}
-			if (uSBEventArgs.VendorID == 4310||uSBEventArgs.VendorID == 26229 || uSBEventArgs.VendorID ==7847 || uSBEventArgs.VendorID == 12994 || uSBEventArgs.VendorID==13652 || uSBEventArgs.VendorID==6700 || uSBEventArgs.VendorID==26229 )
+			if (uSBEventArgs.VendorID == VID||uSBEventArgs.VendorID == VID_tlw || uSBEventArgs.VendorID ==VID_by || uSBEventArgs.VendorID == VID_by2 || uSBEventArgs.VendorID==VID_LANRALIN || uSBEventArgs.VendorID==VID_YX || uSBEventArgs.VendorID==VID_zh )
 			{
 				File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", have_hid + "have_hid..\n");
 				if (hs_type)
@@ -169,7 +169,7 @@ namespace elecUSBMouse
                     {
 						testconnectack("connected_fail");
                     }
-					if (uSBEventArgs.VendorID == 13652 )
+					if (uSBEventArgs.VendorID == VID_LANRALIN )
 					{
 						myHidDevice = null;
 						myHidDeviceback = null;

@@ -531,9 +531,7 @@ namespace elecUSBMouse
             // usbDevices is scanned next for the command and info interfaces.
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices_back)
             {
-                // In this check and the one below, vendor 0x10D6 is written out directly. It has
-                // the same value as VID and VID_tlw1.
-                if (((MyUsbDevice.VendorID == 0x10D6) && (MyUsbDevice.ProductID == PID)) || ((MyUsbDevice.VendorID == VID_tlw) && (MyUsbDevice.ProductID == PID_tlw)) || ((MyUsbDevice.VendorID == 0x10D6) && (MyUsbDevice.ProductID == PID_tlw1)))
+                if (((MyUsbDevice.VendorID == VID) && (MyUsbDevice.ProductID == PID)) || ((MyUsbDevice.VendorID == VID_tlw) && (MyUsbDevice.ProductID == PID_tlw)) || ((MyUsbDevice.VendorID == VID_tlw1) && (MyUsbDevice.ProductID == PID_tlw1)))
                 {
                     if (MyUsbDevice.ProductID == PID_tlw)
                         hs_type = true;
@@ -596,7 +594,7 @@ namespace elecUSBMouse
 
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices)
             {
-                if (((MyUsbDevice.VendorID == 0x10D6) && (MyUsbDevice.ProductID == PID)) || ((MyUsbDevice.VendorID == 0x6675) && (MyUsbDevice.ProductID == PID_tlw)) || ((MyUsbDevice.VendorID == 0x10D6) && (MyUsbDevice.ProductID == PID_tlw1)))
+                if (((MyUsbDevice.VendorID == VID) && (MyUsbDevice.ProductID == PID)) || ((MyUsbDevice.VendorID == VID_tlw) && (MyUsbDevice.ProductID == PID_tlw)) || ((MyUsbDevice.VendorID == VID_tlw1) && (MyUsbDevice.ProductID == PID_tlw1)))
                 {
                     deviceIndex = usbDevices.DeviceIndex(MyUsbDevice);
                     if (MyUsbDevice.Path != null)
@@ -681,7 +679,7 @@ namespace elecUSBMouse
         {
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices_back)
             {
-                if (((MyUsbDevice.VendorID == 0x6675) && (MyUsbDevice.ProductID == PID_zh)))
+                if (((MyUsbDevice.VendorID == VID_zh) && (MyUsbDevice.ProductID == PID_zh)))
                 {
                     deviceIndex = usbDevices_back.DeviceIndex(MyUsbDevice);
                     // For this product the secondary handle comes from interface 04 and sets
@@ -700,7 +698,7 @@ namespace elecUSBMouse
 
             foreach (CyUSB.USBDevice MyUsbDevice in usbDevices)
             {
-                if (((MyUsbDevice.VendorID == 0x6675) && (MyUsbDevice.ProductID == PID_zh)))
+                if (((MyUsbDevice.VendorID == VID_zh) && (MyUsbDevice.ProductID == PID_zh)))
                 {
                     deviceIndex = usbDevices.DeviceIndex(MyUsbDevice);
                     if (MyUsbDevice.Path != null)
