@@ -393,7 +393,7 @@ namespace MonitorControl_DDC
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
         /// CallerMemberName fills propertyName only when the caller leaves it out; every caller
-        /// shown passes the name explicitly.
+        /// here passes the name explicitly.
         /// </summary>
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = "null")
         {

@@ -758,8 +758,8 @@ namespace elecUSBMouse
                                 myHidDevice.Dispose();
                             }
                             myHidDevice = MyUsbDevice as CyUSB.CyHidDevice;
-                            // type_mouse marks the detected family. In the scans shown, 1 is this
-                            // vendor's family, 2 the first group, 5 YX, 6 the PC fallback and 7
+                            // type_mouse marks the detected family: 1 is the zh family, 2 the first
+                            // group, 3 by, 4 LANRALIN, 5 YX, 6 the PC fallback and 7
                             // this one.
                             type_mouse = 7;
                             have_hid = 2;
