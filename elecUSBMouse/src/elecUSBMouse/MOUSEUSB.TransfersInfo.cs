@@ -36,7 +36,7 @@ namespace elecUSBMouse
                 {
                     break;
                 }
-                string logTest = Encoding.Default.GetString(rbuf);
+                string reportText = Encoding.Default.GetString(rbuf);
                 string hexString = BitConverter.ToString(rbuf).Replace("-", "");
 
 
@@ -202,7 +202,7 @@ namespace elecUSBMouse
                                 Console.WriteLine("index_end:" + buff.Length);
 
                                 stb_app_recv_data_from_device(buff, (UInt32)(buff.Length));
-                                logTest = "";
+                                reportText = "";
                                 dat_lens = 0;
                             }
                             else if (dat_lens + j <= rbuf2.Length)
@@ -365,21 +365,21 @@ namespace elecUSBMouse
                     }
                 }
 
-                if (type_mouse == 1 && logTest.Length > 0)
+                if (type_mouse == 1 && reportText.Length > 0)
                 {
                     datalen1 = 0;
                     Array.Clear(rbuf1, 0, rbuf1.Length);
                     {
-                        if (logTest.Length > 0 && logTest.Contains("}"))
+                        if (reportText.Length > 0 && reportText.Contains("}"))
                         {
                             if (tempStroing.Length > 0)
                             {
-                                logTest = tempStroing + logTest;
+                                reportText = tempStroing + reportText;
                             }
                             dynamic item = null;
                             try
                             {
-                                item = JsonConvert.DeserializeObject(logTest);
+                                item = JsonConvert.DeserializeObject(reportText);
                             }
                             catch
                             {
@@ -388,7 +388,7 @@ namespace elecUSBMouse
                             if (item != null)
                             {
                                 {
-                                    if (logTest.Contains("battery_power"))
+                                    if (reportText.Contains("battery_power"))
                                     {
                                         tempstring = item.battery_power;
 
@@ -397,7 +397,7 @@ namespace elecUSBMouse
                                             info_bat_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("MAC"))
+                                    if (reportText.Contains("MAC"))
                                     {
 
                                         tempstring = item.MAC;
@@ -407,7 +407,7 @@ namespace elecUSBMouse
                                             info_mac_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("brand"))
+                                    if (reportText.Contains("brand"))
                                     {
                                         tempstring = item.brand;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -415,7 +415,7 @@ namespace elecUSBMouse
                                             info_brand_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("version"))
+                                    if (reportText.Contains("version"))
                                     {
                                         tempstring = item.version;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -423,7 +423,7 @@ namespace elecUSBMouse
                                             info_version_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("\"CPI\""))
+                                    if (reportText.Contains("\"CPI\""))
                                     {
                                         tempstring = item.CPI;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -431,7 +431,7 @@ namespace elecUSBMouse
                                             info_cpi_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("CPI_list"))
+                                    if (reportText.Contains("CPI_list"))
                                     {
                                         tempstring = item.CPI_list;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -439,7 +439,7 @@ namespace elecUSBMouse
                                             info_cpilist_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("SN"))
+                                    if (reportText.Contains("SN"))
                                     {
                                         tempstring = item.SN;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -447,7 +447,7 @@ namespace elecUSBMouse
                                             info_sn_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("productKey"))
+                                    if (reportText.Contains("productKey"))
                                     {
                                         tempstring = item.productKey;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -455,7 +455,7 @@ namespace elecUSBMouse
                                             productKey_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("secretKey"))
+                                    if (reportText.Contains("secretKey"))
                                     {
                                         tempstring = item.secretKey;
                                         if (!string.IsNullOrEmpty(tempstring))
@@ -463,7 +463,7 @@ namespace elecUSBMouse
                                             secretKey_str = tempstring;
                                         }
                                     }
-                                    if (logTest.Contains("deviceSecret"))
+                                    if (reportText.Contains("deviceSecret"))
                                     {
                                         tempstring = item.deviceSecret;
                                         auth_ready = true;
@@ -550,7 +550,7 @@ namespace elecUSBMouse
                             {
 
                                 File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", "pasererror....\n");
-                                if (logTest.Contains("deviceSecret"))
+                                if (reportText.Contains("deviceSecret"))
                                 {
                                     string str_securest="";
                                     string secretPath = DeviceSecretFilePath(deviceId_str);
@@ -592,7 +592,7 @@ namespace elecUSBMouse
                         }
                         else
                         {
-                            tempStroing = logTest;
+                            tempStroing = reportText;
                         }
                     }
                 }

@@ -228,20 +228,20 @@ namespace elecUSBMouse
         public void EncryptionCBC(string encryString, string secretKey, string iv)
         {
             byte[] rs;
-            using (var des = Aes.Create())
+            using (var aes = Aes.Create())
             {
                 // AES accepts only 16, 24 or 32-byte keys, so the UTF-8 encoding of secretKey must
                 // be exactly one of those lengths. Multi-byte characters count as more than one
                 // byte.
-                des.Key = Encoding.UTF8.GetBytes(secretKey);
+                aes.Key = Encoding.UTF8.GetBytes(secretKey);
                 //设置加密算法模式为cbc
-                des.Mode = CipherMode.CBC;
+                aes.Mode = CipherMode.CBC;
                 //设置填充模式
-                des.Padding = PaddingMode.PKCS7;
+                aes.Padding = PaddingMode.PKCS7;
                 //设置偏移量
-                des.IV = Encoding.UTF8.GetBytes(iv);
+                aes.IV = Encoding.UTF8.GetBytes(iv);
                 //根据设置的参数创建加密对象。
-                ICryptoTransform encryptor = des.CreateEncryptor();
+                ICryptoTransform encryptor = aes.CreateEncryptor();
                 using (MemoryStream ms = new MemoryStream())
                 {
                     using (CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
@@ -267,23 +267,23 @@ namespace elecUSBMouse
         {
             string result = string.Empty;
             Console.WriteLine($"开始解密：{result}");
-            using (var des = Aes.Create())
+            using (var aes = Aes.Create())
             {
-                des.Key = Encoding.UTF8.GetBytes(secretKey);
+                aes.Key = Encoding.UTF8.GetBytes(secretKey);
                 //设置加密算法模式为cbc
-                des.Mode = CipherMode.CBC;
+                aes.Mode = CipherMode.CBC;
                 //设置填充模式
-                des.Padding = PaddingMode.PKCS7;
+                aes.Padding = PaddingMode.PKCS7;
                 //设置偏移量
-                des.IV = Encoding.UTF8.GetBytes(iv);
+                aes.IV = Encoding.UTF8.GetBytes(iv);
                 //根据设置的参数创建解密对象
-                var encryptor = des.CreateDecryptor();
+                var decryptor = aes.CreateDecryptor();
 
                 // decryString must be valid Base64 of whole 16-byte blocks. A wrong key, wrong IV
                 // or damaged data usually fails the padding check while reading and throws.
                 using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(decryString)))
                 {
-                    using (CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Read))
+                    using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                     {
                         using (StreamReader sw = new StreamReader(cs))
                         {
