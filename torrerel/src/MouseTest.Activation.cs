@@ -1,4 +1,4 @@
-// The members MouseTest calls and did not hold: the watcher's stop, the secret check, the rs platform's
+// The device watcher's stop, the secret check, two empty steps of reading a VMouse's characteristics, the rs platform's
 // register, activate and login calls, and the IoT platform's RegisterDevice.
 using System;
 using System.IO;
@@ -42,14 +42,14 @@ namespace torrerel
         }
 
         /// <summary>
-        /// Called once a VMouse's characteristics are read; nothing more is needed here.
+        /// Called once a VMouse's characteristics are read; it does nothing.
         /// </summary>
         private void savestatus()
         {
         }
 
         /// <summary>
-        /// Called once a VMouse's data characteristic is chosen; nothing more is needed here.
+        /// Called once a VMouse's data characteristic is chosen; it does nothing.
         /// </summary>
         private void pair_service_output()
         {
