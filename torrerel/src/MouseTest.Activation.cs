@@ -31,8 +31,8 @@ namespace torrerel
 
             for (int i = 0; i < secretkey.Length; i++)
             {
-                int ascwee = arrChar[i];
-                if (ascwee > 300 || ascwee < 48)
+                int char_code = arrChar[i];
+                if (char_code > 300 || char_code < 48)
                 {
                     return false;
                 }

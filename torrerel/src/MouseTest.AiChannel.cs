@@ -87,8 +87,8 @@ namespace torrerel
             if (m_back_dataget != null && !data_deal)
             {
                 data_deal = true;
-                Thread gfff = new Thread(senddatapcm);
-                gfff.Start();
+                Thread send_thread = new Thread(senddatapcm);
+                send_thread.Start();
             }
         }
     }

@@ -118,8 +118,8 @@ namespace torrerel
             // Elapsed runs every 3 s, so a gap over 10 s since the last tick (sleep or a stall)
             // skips this tick's state handling; timepos_pre is still updated below, so the next
             // tick resumes.
-            Int64 testpos = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            if (((testpos - timepos_pre) / 1000) <= 10)
+            Int64 timepos_now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            if (((timepos_now - timepos_pre) / 1000) <= 10)
             {
                 // timepos_pre is 0 only before the first tick, which only records the time.
                 if (timepos_pre != 0)
@@ -183,7 +183,7 @@ namespace torrerel
                     }
                 }
             }
-            timepos_pre = testpos;
+            timepos_pre = timepos_now;
         }
         private static void SetTimer()
         {
@@ -245,17 +245,17 @@ namespace torrerel
                     bytes = msEncrypt.ToArray();
                 }
             }
-            string ddd = Convert.ToBase64String(bytes);
+            string encrypted_text = Convert.ToBase64String(bytes);
             // The result goes into rs_password_str as Base64 text instead of being returned.
-            rs_password_str = ddd;
+            rs_password_str = encrypted_text;
 
 
-            System.Console.WriteLine("\n加密：" + ddd.Length);
+            System.Console.WriteLine("\n加密：" + encrypted_text.Length);
         }
 
         public void DecryptionCBC(string decryString, string secretKey, string iv)
         {
-            string hhh = string.Empty;
+            string decrypted_text = string.Empty;
             using (System.Security.Cryptography.Aes aesAlg = System.Security.Cryptography.Aes.Create())
             {
                 aesAlg.Key = Encoding.UTF8.GetBytes(secretKey);
@@ -268,16 +268,16 @@ namespace torrerel
                 using (MemoryStream msdecrypt = new MemoryStream(Convert.FromBase64String(decryString)))
                 using (var csDecrypt = new CryptoStream(msdecrypt, decryptor, System.Security.Cryptography.CryptoStreamMode.Read))
                 using (StreamReader srDecrypt = new StreamReader(csDecrypt))
-                    hhh = srDecrypt.ReadToEnd();
+                    decrypted_text = srDecrypt.ReadToEnd();
                 
             }
-            System.Console.WriteLine("\n解密：" + hhh.Length);
+            System.Console.WriteLine("\n解密：" + decrypted_text.Length);
             // Only a 30-character plaintext is kept and sent to the device as its deviceSecret; any other
             // length is dropped without a message.
-            if (hhh.Length == 30)
+            if (decrypted_text.Length == 30)
             {
-                deviceSecret_str = hhh;
-                Write_data_ble("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + hhh + "\"}$$-");
+                deviceSecret_str = decrypted_text;
+                Write_data_ble("-$${\"cmd\":\"set_config\",\"set_deviceSecret\":\"" + decrypted_text + "\"}$$-");
             }
         }
         public void auth_data()

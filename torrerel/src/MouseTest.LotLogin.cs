@@ -55,10 +55,10 @@ namespace torrerel
 
                     // The reader is already at the end, so this always prints an empty string.
                     Console.WriteLine("Fun2 Ret=" + reader.ReadToEnd());
-                    JObject jsut = Newtonsoft.Json.JsonConvert.DeserializeObject(r) as JObject;
-                    // A copy is made so the token is taken out of the logged text only, while jsut
+                    JObject reply_json = Newtonsoft.Json.JsonConvert.DeserializeObject(r) as JObject;
+                    // A copy is made so the token is taken out of the logged text only, while reply_json
                     // keeps it.
-                    JObject redacted = jsut == null ? null : (JObject)jsut.DeepClone();
+                    JObject redacted = reply_json == null ? null : (JObject)reply_json.DeepClone();
                     (redacted?["info"] as JObject)?.Remove("token");
                     string logged = redacted == null ? r : redacted.ToString(Formatting.None);
                     Console.WriteLine(logged);
@@ -66,7 +66,7 @@ namespace torrerel
                     File.AppendAllText(Application.UserAppDataPath + "\\logdebug.txt", logged + "LotLogin ....\n");
                     // A reply that is not a JSON object, or has no "code", throws here and falls
                     // through to "-1".
-                    retcode = jsut["code"].ToString();
+                    retcode = reply_json["code"].ToString();
                     if (retcode == "0")
                     {
                         Console.WriteLine("token received");

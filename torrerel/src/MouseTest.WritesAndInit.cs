@@ -70,7 +70,7 @@ namespace torrerel
                 Console.WriteLine("写入失败");
             }
         }
-        private async void Write_data_ble_pelbevex( byte[] test123)
+        private async void Write_data_ble_pelbevex( byte[] cmd_bytes)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace torrerel
                 {
                     Console.WriteLine("正在写入数据123");
 
-                    bool succ = await WriteBufferToSelectedCharacteristicAsync_hx(test123.AsBuffer());
+                    bool succ = await WriteBufferToSelectedCharacteristicAsync_hx(cmd_bytes.AsBuffer());
                 }
 
 
@@ -502,8 +502,8 @@ namespace torrerel
             {
                 // The host callback runs on a new thread, so the caller does not wait for the
                 // host.
-                Thread ctom = new Thread(new ParameterizedThreadStart(sendconnnectstatus));
-                ctom.Start(status);
+                Thread send_thread = new Thread(new ParameterizedThreadStart(sendconnnectstatus));
+                send_thread.Start(status);
             }
 
         }
@@ -740,21 +740,21 @@ namespace torrerel
 
             if (data.Length != len) return -1;
 
-            List<byte> lx = new List<byte>();
+            List<byte> frame_bytes = new List<byte>();
             // The frame is 45,36,36, then the payload, then 36,36,45, then a trailing 0. For a
             // 2-byte payload {1, 2}, that is 9 bytes: {45,36,36,1,2,36,36,45,0}.
-            lx.Add(45);
-            lx.Add(36);
-            lx.Add(36);
-            for(int i=0;i<data.Length;i++) lx.Add(data[i]);
-            lx.Add(36);
-            lx.Add(36);
-            lx.Add(45);
-            lx.Add(0);
+            frame_bytes.Add(45);
+            frame_bytes.Add(36);
+            frame_bytes.Add(36);
+            for(int i=0;i<data.Length;i++) frame_bytes.Add(data[i]);
+            frame_bytes.Add(36);
+            frame_bytes.Add(36);
+            frame_bytes.Add(45);
+            frame_bytes.Add(0);
 
             if (my_slect_ch_id2 >= 0)
             {
-                IBuffer datalents = ((byte[])lx.ToArray()).AsBuffer();
+                IBuffer datalents = ((byte[])frame_bytes.ToArray()).AsBuffer();
                 // The SDK calls this synchronously, so the write is waited for here and its
                 // status decides what the SDK is told.
                 GattWriteResult result = ble_Characteristics[current_id_test][my_slect_ch_id2].WriteValueWithResultAsync(datalents).AsTask().Result;
@@ -805,8 +805,8 @@ namespace torrerel
                 {
                     File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", "getService12....\n");
 
-                    Thread stest_init = new Thread(new ThreadStart(getService));
-                    stest_init.Start();
+                    Thread service_thread = new Thread(new ThreadStart(getService));
+                    service_thread.Start();
                 }
 
                 Console.WriteLine("回调成功" + "\n");
@@ -833,9 +833,9 @@ namespace torrerel
 
             if (name_mouse_type == "NMMouse")
             {
-                byte[] test123 = new byte[3] { 12, 0, 0 };
+                byte[] info_query_1 = new byte[3] { 12, 0, 0 };
 
-                byte[] test123_1 = new byte[3] { 18, 0, 0 };
+                byte[] info_query_2 = new byte[3] { 18, 0, 0 };
 
 
                 // Identification starts only on the second call in a row that finds no token. A
@@ -845,9 +845,9 @@ namespace torrerel
                     get_hs_token_count = 0;
                     File.AppendAllText(Application.UserAppDataPath + "\\logbledebug.txt", name_mouse_type + "get_info_thest12....\n");
 
-                    Write_data_ble_pelbevex(test123);
+                    Write_data_ble_pelbevex(info_query_1);
                     Thread.Sleep(30);
-                    Write_data_ble_pelbevex(test123_1);
+                    Write_data_ble_pelbevex(info_query_2);
                     Thread.Sleep(30);
                 }
                 else

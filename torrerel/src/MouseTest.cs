@@ -197,21 +197,21 @@ namespace torrerel
                     {
                         string neweruid = deviceInfo.Id;
                         devices.Add(deviceInfo.Id, deviceInfo);
-                        string isConn = deviceInfo.Pairing.IsPaired.ToString();
+                        string isPaired = deviceInfo.Pairing.IsPaired.ToString();
                         string canpare = deviceInfo.Pairing.CanPair.ToString();
                         bool checkrealmouse = false;
                         if (deviceInfo.Name == "NMMouse" || deviceInfo.Name == "VMouse" || deviceInfo.Name.Contains("AI"))
                         {
-                            if (isConn == "True")
+                            if (isPaired == "True")
                             {
                                 checkrealmouse = true;
                             }
                         }
                         if (checkrealmouse)
                         {
-                            System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", "DeviceWatcher_Added" + deviceInfo.Name + "ispaired:" + isConn + "canpair:" + canpare + "idmouse" + name_mouse + "\n");
+                            System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", "DeviceWatcher_Added" + deviceInfo.Name + "ispaired:" + isPaired + "canpair:" + canpare + "idmouse" + name_mouse + "\n");
                         }
-                        if (checkrealmouse && isConn == "True" && !ble_connect && neweruid != id_mouse && !deviceid_success.Contains(neweruid) && !id_mouse_sum.Contains(neweruid))
+                        if (checkrealmouse && isPaired == "True" && !ble_connect && neweruid != id_mouse && !deviceid_success.Contains(neweruid) && !id_mouse_sum.Contains(neweruid))
                         {
                             System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", "DeviceWatcher_Added_con:id:" + neweruid + "idmouse:" + id_mouse + "\n");
                             System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", "deviceid_success:" + deviceid_success + "\n");
@@ -241,18 +241,18 @@ namespace torrerel
                     {
                         string neweruid = deviceInfoUpdate.Id;
                         devices[deviceInfoUpdate.Id].Update(deviceInfoUpdate);
-                        string isConn = devices[deviceInfoUpdate.Id].Pairing.IsPaired.ToString();
+                        string isPaired = devices[deviceInfoUpdate.Id].Pairing.IsPaired.ToString();
                         string canpare = devices[deviceInfoUpdate.Id].Pairing.CanPair.ToString();
                         bool checkrealmouse = false;
                         if (devices[deviceInfoUpdate.Id].Name == "NMMouse" || devices[deviceInfoUpdate.Id].Name == "VMouse" || devices[deviceInfoUpdate.Id].Name.Contains("AI"))
                         {
-                            if (isConn == "True")
+                            if (isPaired == "True")
                             {
                                 checkrealmouse = true;
                                 System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", "DeviceWatcher_Updated11231" + devices[deviceInfoUpdate.Id].Name + "canpare" + canpare + "idmouse" + name_mouse + "\n");
                             }
                         }
-                        if (checkrealmouse && isConn == "True" && !ble_connect && neweruid != id_mouse && !deviceid_success.Contains(neweruid) && !id_mouse_sum.Contains(neweruid))
+                        if (checkrealmouse && isPaired == "True" && !ble_connect && neweruid != id_mouse && !deviceid_success.Contains(neweruid) && !id_mouse_sum.Contains(neweruid))
                         {
                             System.IO.File.AppendAllText(System.Windows.Forms.Application.UserAppDataPath + "\\logbledebug.txt", "DeviceWatcher_Updated_con:id:" + neweruid + "idmouse:" + id_mouse + "\n");
                             count_service_save = sum_deveice_count;
