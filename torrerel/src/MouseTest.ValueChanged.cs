@@ -92,22 +92,22 @@ namespace torrerel
                         // Keys are found by substring, not by parsed field, so one payload can
                         // trigger several blocks. For example, any payload holding "CPI_list" also
                         // holds "CPI" and enters both blocks.
-                        string send_cmdstep_str = Encoding.UTF8.GetString(data);
+                        string received_str = Encoding.UTF8.GetString(data);
 
                         //授权签名
-                        if (send_cmdstep_str.IndexOf("secretKey") > -1)
+                        if (received_str.IndexOf("secretKey") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             secretKey_str = authobject.secretKey;
                         }
                         //设备密钥
-                        if (send_cmdstep_str.IndexOf("deviceSecret") > -1)
+                        if (received_str.IndexOf("deviceSecret") > -1)
                         {
                             // The device secret is checked before the stored file can replace it.
                             // check_pass therefore always reflects the secret the mouse sent,
                             // while deviceSecret_str may end up holding the stored one.
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             deviceSecret_str = authobject.deviceSecret;
                             auth_ready = true;
@@ -204,10 +204,10 @@ namespace torrerel
                         }
 
                         //设备序列号
-                        if (send_cmdstep_str.IndexOf("MAC") > -1)
+                        if (received_str.IndexOf("MAC") > -1)
                         {
 
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             Console.WriteLine(authobject.MAC);
 
@@ -230,9 +230,9 @@ namespace torrerel
                         }
 
                         //        productKey
-                        if (send_cmdstep_str.IndexOf("productKey") > -1)
+                        if (received_str.IndexOf("productKey") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             Console.WriteLine(authobject.productKey);
                             // Empty strings are ignored here and in the blocks below that check
@@ -247,25 +247,25 @@ namespace torrerel
                         }
 
                         //序列号
-                        if (send_cmdstep_str.IndexOf("SN") > -1)
+                        if (received_str.IndexOf("SN") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             info_sn_str = authobject.SN;
                         }
 
                         //        version
-                        if (send_cmdstep_str.IndexOf("version") > -1)
+                        if (received_str.IndexOf("version") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             info_version_str = authobject.version;
                         }
 
                         //品牌
-                        if (send_cmdstep_str.IndexOf("brand") > -1)
+                        if (received_str.IndexOf("brand") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             if (((string)authobject.brand).Length > 0)
                             {
@@ -274,9 +274,9 @@ namespace torrerel
                         }
 
                         //CPI_list
-                        if (send_cmdstep_str.IndexOf("CPI_list") > -1)
+                        if (received_str.IndexOf("CPI_list") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             if (((string)authobject.CPI_list).Length > 0)
                             {
@@ -285,9 +285,9 @@ namespace torrerel
                         }
 
                         //CPI
-                        if (send_cmdstep_str.IndexOf("CPI") > -1)
+                        if (received_str.IndexOf("CPI") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
 
                             if (((string)authobject.CPI ?? "").Length > 0)
                             {
@@ -296,9 +296,9 @@ namespace torrerel
                         }
 
                         //Batterypower 电量
-                        if (send_cmdstep_str.IndexOf("battery_power") > -1)
+                        if (received_str.IndexOf("battery_power") > -1)
                         {
-                            dynamic authobject = JsonConvert.DeserializeObject(send_cmdstep_str);
+                            dynamic authobject = JsonConvert.DeserializeObject(received_str);
                             if (((string)authobject.battery_power).Length > 0)
                             {
                                 info_bat_str = authobject.battery_power;

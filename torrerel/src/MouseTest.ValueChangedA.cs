@@ -44,9 +44,9 @@ namespace torrerel
                 new Action(delegate
                     {
                         IBuffer buffer = args.CharacteristicValue;//接收到的数据
-                        string s1 = "";
+                        string formatted_str = "";
                         // The formatted text is never used; only the raw bytes below are parsed.
-                        BLE_Info.FormatValueByPresentation(buffer, presentationFormat[count_service_save], out s1);
+                        BLE_Info.FormatValueByPresentation(buffer, presentationFormat[count_service_save], out formatted_str);
 
                         // Any failure inside, including bad JSON or a missing key under dynamic
                         // access, is written to the console and the rest of the message is ignored.
@@ -54,26 +54,26 @@ namespace torrerel
                         {
                             byte[] byteArr;
                             CryptographicBuffer.CopyToByteArray(buffer, out byteArr); //将Characteristic的值转换为byte[]
-                            string str2;
+                            string received_str;
                             Console.WriteLine(Encoding.UTF8.GetString(byteArr));
                             // Payloads of five bytes or fewer are only logged, never parsed or
                             // passed to listeners.
                             if (byteArr.Length > 5)
                             {
-                                str2 = Encoding.UTF8.GetString(byteArr);
+                                received_str = Encoding.UTF8.GetString(byteArr);
                                 // Keys are found by plain substring search, so a key name
                                 // appearing inside any value also triggers its branch, and each
                                 // branch parses the JSON again.
-                                if (str2.IndexOf("secretKey") > -1) //执行鉴权
+                                if (received_str.IndexOf("secretKey") > -1) //执行鉴权
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     secretKey_str = obj_json.secretKey;
                                 }
                                 // Setting auth_ready before the checks means it is true even when
                                 // authentication later fails.
-                                if (str2.IndexOf("deviceSecret") > -1) //执行鉴权
+                                if (received_str.IndexOf("deviceSecret") > -1) //执行鉴权
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     deviceSecret_str = obj_json.deviceSecret;
                                     auth_ready = true;
                                     // The non-short-circuit & means check_secret always runs, even
@@ -95,9 +95,9 @@ namespace torrerel
                                 }
                                 // The "MAC" text also sits inside other strings, so a missing MAC
                                 // key throws here and aborts the remaining branches.
-                                if (str2.IndexOf("MAC") > -1)//获取设备MAC
+                                if (received_str.IndexOf("MAC") > -1)//获取设备MAC
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.MAC);
                                     deviceId_str = obj_json.MAC;
                                     // An empty MAC leaves the previously stored address in place.
@@ -106,9 +106,9 @@ namespace torrerel
                                         info_mac_str = deviceId_str;
                                     }
                                 }
-                                if (str2.IndexOf("productKey") > -1)
+                                if (received_str.IndexOf("productKey") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.productKey);
                                     if (((string)obj_json.productKey).Length > 0)
                                     {
@@ -117,13 +117,13 @@ namespace torrerel
                                 }
                                 // "SN" is a substring match, so any payload containing those
                                 // letters enters this branch.
-                                if (str2.IndexOf("SN") > -1)
+                                if (received_str.IndexOf("SN") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.SN);
-                                    string s1_tmp = obj_json.SN;
-                                    char[] sn_char = s1_tmp.ToCharArray();
-                                    for (int i_tmp = 0; i_tmp < s1_tmp.Length; i_tmp++)
+                                    string sn_raw = obj_json.SN;
+                                    char[] sn_char = sn_raw.ToCharArray();
+                                    for (int i_tmp = 0; i_tmp < sn_raw.Length; i_tmp++)
                                     {
                                         if (sn_char[i_tmp] > 200)
                                         {     //不合规
@@ -138,15 +138,15 @@ namespace torrerel
                                     }
                                 }
                                 // Unlike the other fields, the version is stored even when empty.
-                                if (str2.IndexOf("version") > -1)
+                                if (received_str.IndexOf("version") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.version);
                                     info_version_str = obj_json.version;
                                 }
-                                if (str2.IndexOf("brand") > -1)
+                                if (received_str.IndexOf("brand") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.brand);
                                     if (((string)obj_json.brand).Length > 0)
                                     {
@@ -155,27 +155,27 @@ namespace torrerel
                                 }
                                 // A payload with "CPI_list" also matches the "CPI" check below, so
                                 // both branches run for it.
-                                if (str2.IndexOf("CPI_list") > -1)
+                                if (received_str.IndexOf("CPI_list") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.CPI_list);
                                     if (((string)obj_json.CPI_list).Length > 0)
                                     {
                                         info_cpilist_str = obj_json.CPI_list;
                                     }
                                 }
-                                if (str2.IndexOf("CPI") > -1)
+                                if (received_str.IndexOf("CPI") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.CPI);
                                     if (((string)obj_json.CPI ?? "").Length > 0)
                                     {
                                         info_cpi_str = obj_json.CPI;
                                     }
                                 }
-                                if (str2.IndexOf("battery_power") > -1)
+                                if (received_str.IndexOf("battery_power") > -1)
                                 {
-                                    dynamic obj_json = JsonConvert.DeserializeObject(str2);
+                                    dynamic obj_json = JsonConvert.DeserializeObject(received_str);
                                     Console.WriteLine(obj_json.battery_power);
                                     if (((string)obj_json.battery_power).Length > 0)
                                     {
@@ -184,17 +184,17 @@ namespace torrerel
                                 }
                                 // Every parsed payload is forwarded whole, after the stored fields
                                 // have been updated from it.
-                                onDeviceGetInfo(str2);
+                                onDeviceGetInfo(received_str);
                                 if (m_back_getInfo != null)
                                 {
-                                    if (str2.Length > 0)
+                                    if (received_str.Length > 0)
                                     {
-                                        m_back_getInfo(str2);
+                                        m_back_getInfo(received_str);
                                     }
                                 }
                                 // A set_config reply is reported as success whenever the text
                                 // appears, whatever its content.
-                                if (str2.Contains("set_config"))
+                                if (received_str.Contains("set_config"))
                                 {
                                     m_back_getSetconfig("success");
                                 }

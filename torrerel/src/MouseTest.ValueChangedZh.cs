@@ -187,9 +187,9 @@ namespace torrerel
                                         String s1 = Encoding.UTF8.GetString(receivedData);
                                         dynamic obj = JsonConvert.DeserializeObject(jsonparam_s);
                                         Console.WriteLine(obj.SN);
-                                        string s2 = Convert.ToString(obj.SN);
-                                        char[] cs = s2.ToCharArray();
-                                        for (int i = 0; i < s2.Length; i++)
+                                        string sn_raw = Convert.ToString(obj.SN);
+                                        char[] cs = sn_raw.ToCharArray();
+                                        for (int i = 0; i < sn_raw.Length; i++)
                                         {
 
                                             if (cs[i] > 200)
