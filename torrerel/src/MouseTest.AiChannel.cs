@@ -14,7 +14,7 @@ namespace torrerel
 
         /// <summary>
         /// The NMMouse data characteristic: a 128-byte frame is one IMA-ADPCM block (496 bytes of PCM), ten to a batch
-        /// in s13_sum. A 16-byte frame is a command: its hex goes to sendcmdth as it comes. After releaseLd2
+        /// in adpcm_batch. A 16-byte frame is a command: its hex goes to sendcmdth as it comes. After releaseLd2
         /// (ble_Characteristic null) frames are dropped, as in AIMOUSE's handler.
         /// </summary>
         private void Characteristic_ValueChangedAI(GattCharacteristic sender, GattValueChangedEventArgs args)
@@ -30,12 +30,12 @@ namespace torrerel
                 byte[] pcm = new byte[496];
                 onDataGetInfo(data);
                 adpcm_decoder(data, ref pcm[0]);
-                Array.Copy(pcm, 0, s13_sum, count_send_data * 496, 496);
+                Array.Copy(pcm, 0, adpcm_batch, count_send_data * 496, 496);
                 count_send_data += 1;
                 if (count_send_data == 10)
                 {
                     count_send_data = 0;
-                    senddatabatch(s13_sum);
+                    senddatabatch(adpcm_batch);
                 }
             }
             if (data.Length == 16)
@@ -49,7 +49,7 @@ namespace torrerel
 
         /// <summary>
         /// The VMouse characteristic at my_slect_ch_id1: a 128-byte frame holds four 32-byte SBC frames (256 bytes of
-        /// PCM each), twenty to a batch in s12_sum; other frames as on the NMMouse.
+        /// PCM each), twenty to a batch in sbc_batch; other frames as on the NMMouse.
         /// </summary>
         private void Characteristic_ValueChangedAI_zh(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
@@ -67,12 +67,12 @@ namespace torrerel
             {
                 Array.Copy(data, i, frame, 0, 32);
                 Sbc_decoder(frame, ref pcm[0]);
-                Array.Copy(pcm, 0, s12_sum, count_send_sbc * 256, 256);
+                Array.Copy(pcm, 0, sbc_batch, count_send_sbc * 256, 256);
                 count_send_sbc += 1;
                 if (count_send_sbc == 20)
                 {
                     count_send_sbc = 0;
-                    senddatabatch(s12_sum);
+                    senddatabatch(sbc_batch);
                 }
             }
         }

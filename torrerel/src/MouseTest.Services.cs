@@ -363,7 +363,7 @@ namespace torrerel
                 Console.WriteLine("该特征支持操作属性 {" + ble_Characteristic_data[count_service_save].CharacteristicProperties.ToString() + "}");
 
                 HookNotify_data();
-                welcomGattAsyncCallback();
+                SubscribeNotifyAsync_data();
 
             }
             catch (Exception e)

@@ -163,8 +163,8 @@ namespace torrerel
         static int sum_deveice_count = 0;
         static int current_id_test=0;
         static int count_send_data = 0;
-        static byte[] s12_sum = new byte[5120];
-        static byte[] s13_sum = new byte[4960];
+        static byte[] sbc_batch = new byte[5120];
+        static byte[] adpcm_batch = new byte[4960];
 
         static bool needrecon_blue = true;
 

@@ -25,7 +25,7 @@ namespace torrerel
         /// that slot as connected. Being async void, exceptions escaping the try are not seen by
         /// the caller.
         /// </summary>
-        async private void welcomGattAsyncCallback()
+        async private void SubscribeNotifyAsync_data()
         {
             GattClientCharacteristicConfigurationDescriptorValue cccdValue = GattClientCharacteristicConfigurationDescriptorValue.None;
             // Without the data characteristic array there is nothing to subscribe to; the method
@@ -138,7 +138,7 @@ namespace torrerel
         /// Same sequence as the data variant but for ble_Characteristic; it additionally attaches
         /// handlers to the two characteristics picked by uuid.
         /// </summary>
-        async private void welcomGattAsync()
+        async private void SubscribeNotifyAsync_zh()
         {
             GattClientCharacteristicConfigurationDescriptorValue cccdValue = GattClientCharacteristicConfigurationDescriptorValue.None;
             if (ble_Characteristic == null)
@@ -269,7 +269,7 @@ namespace torrerel
                         System.Console.WriteLine("该特征支持操作属性 {" + properties.ToString() + "}");
                     //设置特征notify注册回调函数
                     HookNotify_zh();
-                    welcomGattAsync();
+                    SubscribeNotifyAsync_zh();
                 }
                 catch (Exception ex)
                 {
