@@ -162,10 +162,7 @@ namespace torrerel
             {
                 // On an exception the method reports init failure and returns, without the device
                 // watcher restart that a non-success status gets below.
-                var result1 = await ble_Device.GetGattServicesAsync(Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached);
-
-
-                result = result1;
+                result = await ble_Device.GetGattServicesAsync(Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached);
             }
             catch (Exception e)
             {

@@ -308,7 +308,6 @@ namespace torrerel
                         //十六进制命令
                         string hex_str = BitConverter.ToString(data).Replace("-", "");
                         Console.WriteLine(hex_str);
-                        int cmd_len = (int)data.Length;
                         cmd_hexstring = hex_str;
                         //返回版本类型
                         if (cmd_hexstring.Contains("960200"))

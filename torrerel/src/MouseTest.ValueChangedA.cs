@@ -130,8 +130,7 @@ namespace torrerel
                                             sn_char[i_tmp] = '1';
                                         }
                                     }
-                                    string sn_tmp = new string(sn_char);
-                                    Console.WriteLine(sn_str = sn_tmp);
+                                    Console.WriteLine(sn_str = new string(sn_char));
                                     if (sn_str.Length > 0)
                                     {
                                         info_sn_str = sn_str;

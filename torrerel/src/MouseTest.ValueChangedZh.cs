@@ -58,8 +58,6 @@ namespace torrerel
 
                     String dataFormat_str = "";
                     BLEComm.BLE_Info.FormatValueByPresentation(data, presentationFormat[current_id_test], out dataFormat_str);
-                    // iszh is computed from the presentation format but is not used afterwards.
-                    Boolean iszh = (dataFormat_str == "UTF8") ? true : false;
                     {
 
                         // Any exception here is written to the console, which covers malformed JSON,
@@ -184,7 +182,6 @@ namespace torrerel
                                     // still triggers it.
                                     if (jsonparam_s.IndexOf("SN") > -1)
                                     {
-                                        String s1 = Encoding.UTF8.GetString(receivedData);
                                         dynamic obj = JsonConvert.DeserializeObject(jsonparam_s);
                                         Console.WriteLine(obj.SN);
                                         string sn_raw = Convert.ToString(obj.SN);

@@ -754,10 +754,9 @@ namespace torrerel
 
             if (my_slect_ch_id2 >= 0)
             {
-                IBuffer datalents = ((byte[])frame_bytes.ToArray()).AsBuffer();
                 // The SDK calls this synchronously, so the write is waited for here and its
                 // status decides what the SDK is told.
-                GattWriteResult result = ble_Characteristics[current_id_test][my_slect_ch_id2].WriteValueWithResultAsync(datalents).AsTask().Result;
+                GattWriteResult result = ble_Characteristics[current_id_test][my_slect_ch_id2].WriteValueWithResultAsync(frame_bytes.ToArray().AsBuffer()).AsTask().Result;
                 if (result.Status == GattCommunicationStatus.Success) return data.Length;
 
             }

@@ -463,7 +463,6 @@ namespace torrerel
                 }
                 if (n == 4)
                 {
-                    string output1 = "\n" + output;
                     savestatus();
                 }
             }
