@@ -248,7 +248,7 @@ namespace torrerel
                         return false;
                     }
                 }
-                catch (Exception ex) when (ex.HResult == unchecked((int)0x80070005))
+                catch (Exception ex) when (ex.HResult == unchecked((int)E_ACCESSDENIED))
                 {
                     // HResult 0x80070005 - E_ACCESSDENIED
                     // This usually happens when a device reports that it support writing, but it actually doesn't.
@@ -342,7 +342,7 @@ namespace torrerel
                         return false;
                     }
                 }
-                catch (Exception ex) when (ex.HResult == unchecked((int)0x80070005))
+                catch (Exception ex) when (ex.HResult == unchecked((int)E_ACCESSDENIED))
                 {
                     // HResult 0x80070005 - E_ACCESSDENIED
                     // This usually happens when a device reports that it support writing, but it actually doesn't.
@@ -437,7 +437,7 @@ namespace torrerel
                         return false;
                     }
                 }
-                catch (Exception ex) when (ex.HResult == unchecked((int)0x80070005))
+                catch (Exception ex) when (ex.HResult == unchecked((int)E_ACCESSDENIED))
                 {
                     // HResult 0x80070005 - E_ACCESSDENIED
                     // This usually happens when a device reports that it support writing, but it actually doesn't.
