@@ -305,7 +305,7 @@ namespace torrerel
                 // Notification subscription comes after the format is set, so received values can
                 // be read with the current format.
                 HookNotify();
-                GetDeviceInfoAsync();
+                SubscribeNotifyAsync();
            
             }
             catch (Exception e)

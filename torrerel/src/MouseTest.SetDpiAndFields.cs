@@ -191,7 +191,7 @@ namespace torrerel
         /// Turns on notify or indicate for the characteristic in slot count_service_save. If that
         /// works, it records the device in the same slot and reports the connection.
         /// </summary>
-        private async void GetDeviceInfoAsync()
+        private async void SubscribeNotifyAsync()
         {
             if (ble_Characteristic == null)
                 return;
