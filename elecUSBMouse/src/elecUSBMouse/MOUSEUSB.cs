@@ -459,8 +459,8 @@ namespace elecUSBMouse
                     data_deal = true;
                     // Each completed batch is sent on its own new thread, so a slow receiver of
                     // m_back_dataget does not hold up the recording callback.
-                    Thread sendThread = new Thread(senddatapcm);
-                    sendThread.Start();
+                    Thread send_thread = new Thread(senddatapcm);
+                    send_thread.Start();
                 }
             }
             rec_work = true;
